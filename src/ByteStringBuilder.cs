@@ -1,0 +1,73 @@
+using System.IO;
+using System.Text;
+
+namespace EASendMail
+{
+    /// <summary>
+    /// Accumulates bytes in memory and produces byte strings.
+    /// </summary>
+    internal sealed class ByteStringBuilder
+    {
+        private MemoryStream stream;
+
+        public ByteStringBuilder()
+        {
+            stream = new MemoryStream();
+        }
+
+        public ByteStringBuilder(int capacity)
+        {
+            stream = new MemoryStream(capacity);
+        }
+
+        public void Write4(ByteString value)
+        {
+            Write3(value.Bytes, 0, value.Length);
+        }
+
+        public void Write3(byte[] buffer, int offset, int count)
+        {
+            stream.Write(buffer, offset, count);
+        }
+
+        public void Write2(byte[] buffer)
+        {
+            stream.Write(buffer, 0, buffer.Length);
+        }
+
+        public void WriteByte2(byte value)
+        {
+            stream.WriteByte(value);
+        }
+
+        public int Length
+        {
+            get
+            {
+                return (int)stream.Length;
+            }
+        }
+
+        public ByteString ToByteString()
+        {
+            return new ByteString(stream.ToArray());
+        }
+
+        public string ToString(Encoding encoding)
+        {
+            byte[] data = stream.ToArray();
+            return encoding.GetString(data, 0, data.Length);
+        }
+
+        public byte[] ToArray()
+        {
+            return stream.ToArray();
+        }
+
+        public void Reset()
+        {
+            stream.Seek(0L, SeekOrigin.Begin);
+            stream.SetLength(0L);
+        }
+    }
+}
