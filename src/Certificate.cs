@@ -14,13 +14,11 @@ namespace EASendMail
     [Threading(ThreadingModel.Both)]
     [Version(117964807u)]
     [Activatable(117964807u)]
-    public sealed class Certificate : EASendMail.ICertificate, Windows.Foundation.IStringable
+    public sealed partial class Certificate : EASendMail.ICertificate, Windows.Foundation.IStringable
     {
-        extern string Windows.Foundation.IStringable.ToString();
-
-        /// <summary>
-        /// Construct a Certificate object
-        /// </summary>      
-        public extern Certificate();
+        string Windows.Foundation.IStringable.ToString()
+        {
+            return ToString();
+        }
     }
 }

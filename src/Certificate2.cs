@@ -3,9 +3,9 @@ namespace EASendMail
     /// <summary>
     /// Holds no state; it only satisfies the certificate slot each address carries.
     /// </summary>
-    internal sealed class Certificate2 : ICertificate
+    public sealed partial class Certificate : ICertificate
     {
-        public Certificate2()
+        public Certificate()
         { }
     }
 }

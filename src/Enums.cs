@@ -3,7 +3,7 @@ using Windows.Foundation.Metadata;
 namespace EASendMail
 {
     [Version(117964807u)]
-    internal enum DsnNotify : int
+    public enum DsnNotify : int
     {
         None = 0,
         OnSuccess = 2,
@@ -13,7 +13,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum TransferEncoding : int
+    public enum TransferEncoding : int
     {
         EncodingAuto = 0,
         EncodingQuotedPrintable = 1,
@@ -22,7 +22,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum HtmlImportOptions : int
+    public enum HtmlImportOptions : int
     {
         NoOptions = 0,
         ImportLocalPictures = 1,
@@ -32,14 +32,14 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum HtmlConvertOptions : int
+    public enum HtmlConvertOptions : int
     {
         NoOptions = 0,
         ConvertHtmlToText = 1,
     }
 
     [Version(117964807u)]
-    internal enum MailPriority : int
+    public enum MailPriority : int
     {
         Normal = 0,
         High = 1,
@@ -47,7 +47,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum QuoteStyle : int
+    public enum QuoteStyle : int
     {
         EASendMailStyle = 0,
         OutlookExpressStyle = 1,
@@ -55,7 +55,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum EncodingKind : int
+    public enum EncodingKind : int
     {
         EncodingText = 0,
         EncodingBinary = 1,
@@ -63,7 +63,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum SendProtocol : int
+    public enum SendProtocol : int
     {
         SMTP = 0,
         ExchangeEWS = 1,
@@ -72,7 +72,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum AuthType : int
+    public enum AuthType : int
     {
         AuthAuto = 0,
         AuthLogin = 1,
@@ -84,7 +84,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum ConnectionType : int
+    public enum ConnectionType : int
     {
         ConnectNormal = 0,
         ConnectSSLAuto = 1,
@@ -94,7 +94,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum ProxyType : int
+    public enum ProxyType : int
     {
         Socks4 = 0,
         Socks5 = 1,
@@ -102,7 +102,7 @@ namespace EASendMail
     }
 
     [Version(117964807u)]
-    internal enum BodyEncoding : int
+    public enum BodyEncoding : int
     {
         Encoding7bit = 0,
         Encoding8bit = 1,

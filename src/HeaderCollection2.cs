@@ -10,7 +10,7 @@ namespace EASendMail
     /// Keeps headers in insertion order and allows duplicate keys; key lookups match ignoring case
     /// and act on the first match only.
     /// </summary>
-    internal sealed class HeaderCollection2 : System.Collections.Generic.IList<HeaderItem2>, IHeaderCollection
+    public sealed class HeaderCollection2 : System.Collections.Generic.IList<HeaderItem2>, IHeaderCollection
     {
         private List<HeaderItem2> items = new List<HeaderItem2>();
         public HeaderCollection2()

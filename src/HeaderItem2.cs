@@ -3,7 +3,7 @@ using System.Text;
 
 namespace EASendMail
 {
-    internal sealed class HeaderItem2 : IHeaderItem
+    public sealed class HeaderItem2 : IHeaderItem
     {
         string headerKey;
         string headerValue;

@@ -6,11 +6,11 @@ namespace EASendMail
     /// Address fields are trimmed on every assignment; the name loses angle brackets, quotes and
     /// whitespace at the ends.
     /// </summary>
-    internal sealed class MailAddress2 : IMailAddress
+    public sealed class MailAddress2 : IMailAddress
     {
         private string name;
         string address;
-        Certificate2 certificate;
+        Certificate certificate;
         private object tag;
         string additional;
 
@@ -18,7 +18,7 @@ namespace EASendMail
         {
             this.name = "";
             this.address = "";
-            certificate = new Certificate2();
+            certificate = new Certificate();
             this.additional = "";
             string addressPart = "";
             string namePart = "";
@@ -48,7 +48,7 @@ namespace EASendMail
         {
             this.name = "";
             this.address = "";
-            this.certificate = new Certificate2();
+            this.certificate = new Certificate();
             this.additional = "";
             Name = displayName;
             Address = emailAddress;
@@ -145,7 +145,7 @@ namespace EASendMail
             }
         }
 
-        public Certificate2 Certificate
+        public Certificate Certificate
         {
             get
             {

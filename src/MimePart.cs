@@ -12,11 +12,7 @@ namespace EASendMail
 	using Windows.Storage.Streams;
 
 
-	[global::Windows.Foundation.Metadata.MarshalingBehaviorAttribute(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
-	[global::Windows.Foundation.Metadata.ThreadingAttribute(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
-	[global::Windows.Foundation.Metadata.VersionAttribute((uint)117964807U)]
-	[global::Windows.Foundation.Metadata.ActivatableAttribute(117964807U)]
-    internal sealed class MimePart : global::EASendMail.IMimePartPtr, global::EASendMail.IAttachment
+    public sealed partial class Attachment : global::EASendMail.IMimePartPtr, global::EASendMail.IAttachment
 	{
         private string _Path;
         private bool _IsFileLoaded;
@@ -34,7 +30,7 @@ namespace EASendMail
         private string m_sSource;
         internal byte[] encodedContent;
 
-        public MimePart()
+        public Attachment()
         {
             _Path = "";
             m_MimeHeaders = new HeaderCollection2();

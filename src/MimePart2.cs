@@ -8,7 +8,7 @@ namespace EASendMail
 	/// One MIME part. content holds the decoded bytes and EncodedBuffer holds the encoded form.
 	/// Each getter rebuilds its side from the other when that side is empty, then caches it.
 	/// </summary>
-	internal sealed class MimePart2 : IMimePartPtr
+	public sealed class MimePart2 : IMimePartPtr
 	{
 		private TransferEncoding headerEncoding;
 		private HeaderCollection2 headers = new HeaderCollection2();

@@ -7,7 +7,7 @@ namespace EASendMail
 	/// List of child parts. Lookups compare ignoring case and return the first match's index, or
 	/// -1.
 	/// </summary>
-	internal sealed class MimePartCollection2 : IList<IMimePartPtr>, System.Collections.Generic.ICollection<IMimePartPtr>, System.Collections.Generic.IEnumerable<IMimePartPtr>, System.Collections.IEnumerable, IMimePartCollection
+	public sealed class MimePartCollection2 : IList<IMimePartPtr>, System.Collections.Generic.ICollection<IMimePartPtr>, System.Collections.Generic.IEnumerable<IMimePartPtr>, System.Collections.IEnumerable, IMimePartCollection
 	{
 		/// IList<MimePart>
 		private List<IMimePartPtr> parts = new List<IMimePartPtr>();

@@ -3,7 +3,7 @@ namespace EASendMail
 	/// <summary>
 	/// Sent and Total are stored as given, and nothing keeps Sent within Total.
 	/// </summary>
-	internal sealed class ProgressEventArgs : IProgressInfo
+	public sealed class ProgressEventArgs : IProgressInfo
 	{
 		private int sent;
 		private int total;

@@ -6,7 +6,7 @@ namespace EASendMail
 	/// <summary>
 	/// mail server configuration in string format
 	/// </summary>
-	internal sealed class ServerConfig : ISmtpServer
+	public sealed class ServerConfig : ISmtpServer
 	{
 		private string server;
 		private string ewsImpersonatedUser;

@@ -13,7 +13,7 @@ namespace EASendMail
     using System.Runtime.InteropServices.WindowsRuntime;
     using System.Threading.Tasks;
 
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
         /// <summary>
         /// Close runs first and the log, last response and failed recipients are reset, so each
@@ -89,7 +89,7 @@ namespace EASendMail
             }
 
             // The Connected event fires only after the connect has succeeded and been logged.
-            EventHandler<StatusEventArgs> handler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref ConnectedTokens).InvocationList;
+            EventHandler<StatusEventArgs> handler = Connected;
             if (handler != null)
             {
                 StatusEventArgs args = new StatusEventArgs();
@@ -202,7 +202,7 @@ namespace EASendMail
                         receivedCount = sentCount;
                     }
 
-                    EventHandler<ProgressEventArgs> handler = EventRegistrationTokenTable<EventHandler<ProgressEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref SendingDataStreamTokens).InvocationList;
+                    EventHandler<ProgressEventArgs> handler = SendingDataStream;
                     if (handler != null)
                     {
                         ProgressEventArgs args = new ProgressEventArgs();

@@ -7,7 +7,7 @@ using Windows.Storage;
 
 namespace EASendMail
 {
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
         public Windows.Foundation.IAsyncAction ConnectAsync(ServerConfig server)
         {
@@ -114,7 +114,7 @@ namespace EASendMail
         private async System.Threading.Tasks.Task QuitInternalAsync()
         {
             // Disconnecting handlers run synchronously before QUIT is sent.
-            EventHandler<StatusEventArgs> handler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref DisconnectingTokens).InvocationList;
+            EventHandler<StatusEventArgs> handler = Disconnecting;
             if (handler != null)
             {
                 StatusEventArgs args = new StatusEventArgs();

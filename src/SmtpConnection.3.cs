@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace EASendMail
 {
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
         /// <summary>
         /// Signs in with SASL XOAUTH2: the user and the token are sent in one base64 line, and a
@@ -91,7 +91,7 @@ namespace EASendMail
         /// Sends content that is already encoded. When from or recipients is null, it is taken from
         /// the From, To, Cc and Bcc headers of the content.
         /// </summary>
-        private async Task SendMessageDataAsync(ServerConfig server, byte[] content, MailAddress2 from, RecipientList recipients)
+        private async Task SendMessageDataAsync(ServerConfig server, byte[] content, MailAddress2 from, AddressCollection recipients)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace EASendMail
 
                 if (protocol == SendProtocol.GmailApi)
                 {
-                    await SendRawAsync(server, content);
+                    await PostEwsMessageAsync(server, content);
                     return;
                 }
 
@@ -157,7 +157,7 @@ namespace EASendMail
                     }
                     // If no To header is found the string is empty. Cc and Bcc addresses are then
                     // added to this list.
-                    recipients = new RecipientList(stringBuilder.ToString(), true);
+                    recipients = new AddressCollection(stringBuilder.ToString(), true);
 
                     stringBuilder.Remove(0, stringBuilder.Length);
                     position = cursor.Clone();
@@ -169,7 +169,7 @@ namespace EASendMail
                         stringBuilder.Append(text);
                         stringBuilder.Append(",");
                     }
-                    RecipientList addressCollection = new RecipientList(stringBuilder.ToString(), true);
+                    AddressCollection addressCollection = new AddressCollection(stringBuilder.ToString(), true);
                     for (int i = 0; i < addressCollection.Count; i++)
                     {
                         recipients.Add(addressCollection[i]);
@@ -185,7 +185,7 @@ namespace EASendMail
                         stringBuilder.Append(text);
                         stringBuilder.Append(",");
                     }
-                    addressCollection = new RecipientList(stringBuilder.ToString(), true);
+                    addressCollection = new AddressCollection(stringBuilder.ToString(), true);
                     for (int i = 0; i < addressCollection.Count; i++)
                     {
                         recipients.Add(addressCollection[i]);
@@ -227,7 +227,7 @@ namespace EASendMail
 
                     if (server.Protocol == SendProtocol.GmailApi)
                     {
-                        await SendRawAsync(server, message.u_EncodedContent(SendProtocol.ExchangeEWS));
+                        await PostEwsMessageAsync(server, message.u_EncodedContent(SendProtocol.ExchangeEWS));
                         return;
                     }
 

@@ -7,9 +7,9 @@ using Windows.Data.Xml.Dom;
 
 namespace EASendMail
 {
-	internal sealed partial class SmtpConnection : ISmtpClient
+	public sealed partial class SmtpConnection : ISmtpClient
 	{
-		private async Task SendRawDataAsync(byte[] data, MailAddress2 sender, RecipientList recipients)
+		private async Task SendRawDataAsync(byte[] data, MailAddress2 sender, AddressCollection recipients)
 		{
 			if (socket == null)
 			{
@@ -82,7 +82,7 @@ namespace EASendMail
 				notify = DsnNotify.None;
 			}
 
-			RecipientList list = recipients;
+			AddressCollection list = recipients;
 			int accepted = 0;
 			for (int index = 0; index < list.Count; index++)
 			{
@@ -150,16 +150,16 @@ namespace EASendMail
 
 					// The handler is asked only when more recipients remain; for the last
 					// recipient the rcptToErrorContinue setting decides alone.
-					if (EventRegistrationTokenTable<EventHandler<SendResult>>.GetOrCreateEventRegistrationTokenTable(ref RcptToErrorTokens).InvocationList != null && index < list.Count - 1)
+					if (RcptToError != null && index < list.Count - 1)
 					{
 						SendResult result = new SendResult();
-						result.Error = text;
-						result.Rcpt = recipient.Address;
+						result.put_Error(text);
+						result.put_Rcpt(recipient.Address);
 						// The handler starts from the configured default and may change SendNext
 						// to stop or continue.
-						result.SendNext = rcptToErrorContinue;
-						EventRegistrationTokenTable<EventHandler<SendResult>>.GetOrCreateEventRegistrationTokenTable(ref RcptToErrorTokens).InvocationList.Invoke(this, result);
-						if (!result.SendNext)
+						result.put_SendNext(rcptToErrorContinue);
+						RcptToError.Invoke(this, result);
+						if (!result.get_SendNext())
 						{
 							throw error;
 						}
@@ -201,7 +201,7 @@ namespace EASendMail
 			await WriteLineAsync(lastResponse);
 			if (isClosed && currentServer.PIPELINING)
 			{
-				await SendMessageAsync(sender, recipients);
+				await SmtpEndMailAsync(recipients, sender);
 			}
 			else
 			{
@@ -276,7 +276,7 @@ namespace EASendMail
 			}
 		}
 
-		private async Task PostToQueueInternalAsync(ServerConfig server, SmtpMailMessage message, string instanceName, string userName, string password, string serverUrl)
+		private async Task PostToQueueInternalAsync(ServerConfig server, SmtpMailMessage message, string instanceName, string serverUrl, string userName, string password)
 		{
 			StringBuilder request = new StringBuilder();
 			byte[] data = BuildMessageBytes(this, server, message);
@@ -297,7 +297,7 @@ namespace EASendMail
 			data = Encoding.UTF8.GetBytes(request.ToString());
 
 			isQuitting = true;
-			string response = await SendEwsRequestWithRetryAsync(userName, password, serverUrl, AuthType.AuthLogin, data, "");
+			string response = await PostSoapRequestAsync(serverUrl, AuthType.AuthLogin, password, userName, "", data);
 			isQuitting = false;
 
 			XmlDocument document = new XmlDocument();
@@ -411,7 +411,7 @@ namespace EASendMail
 			await ReadLocalFileAsync(url);
 			await ReadLocalFileAsync("\r\n");
 
-			EventHandler<StatusEventArgs> statusHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref DisconnectingTokens).InvocationList;
+			EventHandler<StatusEventArgs> statusHandler = Disconnecting;
 			try
 			{
 				await ExchangeAuthAsync(url, currentServer.User, currentServer.Password, data, submissionUrl);

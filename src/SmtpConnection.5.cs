@@ -7,7 +7,7 @@ using System.IO;
 
 namespace EASendMail
 {    
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {       
         internal async Task<byte[]> ReadStreamAsync(Stream stream, int minBuffSize)
         {

@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace EASendMail {
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
         internal async Task<string> ExchangeAuthAsync(string url, string userName, string password, byte[] data, string destination)
         {
@@ -54,7 +54,7 @@ namespace EASendMail {
                 // Status events are raised only when a handler is registered; "Connected" fires
                 // once the request stream opens and "Authorized" right after, before any byte is
                 // written.
-                EventHandler<StatusEventArgs> statusHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref ConnectedTokens).InvocationList;
+                EventHandler<StatusEventArgs> statusHandler = Connected;
                 if (statusHandler != null)
                 {
                     statusHandler(this, new StatusEventArgs { Status = "Connected" });
@@ -65,7 +65,7 @@ namespace EASendMail {
                 int chunkSize = 8191;
                 int chunkLength = 0;
 
-                statusHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref AuthorizedTokens).InvocationList;
+                statusHandler = Authorized;
                 if (statusHandler != null)
                 {
                     statusHandler(this, new StatusEventArgs { Status = "Authorized" });
@@ -114,7 +114,7 @@ namespace EASendMail {
                     offset += chunkLength;
                     remaining -= chunkLength;
 
-                    EventHandler<ProgressEventArgs> progressHandler = EventRegistrationTokenTable<EventHandler<ProgressEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref SendingDataStreamTokens).InvocationList;
+                    EventHandler<ProgressEventArgs> progressHandler = SendingDataStream;
                     if (progressHandler != null)
                     {
                         // Progress is raised after every chunk with the running total, e.g. Sent =

@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace EASendMail
 {
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
         public async Task PostEwsMessageAsync(ServerConfig server, byte[] data)
         {
@@ -32,9 +32,9 @@ namespace EASendMail
             await ReadLocalFileAsync("Prepare PostData\r\n");
             // The empty final argument is passed as it stands; the disconnecting event below fires
             // only if this await completes without throwing.
-            await SendEwsRequestAsync(node, currentServer.User, currentServer.Password, server.AuthType, data, "");
+            await PostMimeMessageAsync(node, currentServer.Password, data);
             // Calls your delegate
-            var eventHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref DisconnectingTokens).InvocationList;
+            var eventHandler = Disconnecting;
             if (null != eventHandler)
             {
                 eventHandler(this, new StatusEventArgs() { Status = "Disconnecting ..." });
@@ -57,13 +57,13 @@ namespace EASendMail
                 // If that call fails, neither event fires.
                 Stream st = await req.GetRequestStreamAsync();
                 // Calls your delegate
-                EventHandler<StatusEventArgs> eventHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref ConnectedTokens).InvocationList;
+                EventHandler<StatusEventArgs> eventHandler = Connected;
                 if (null != eventHandler)
                 {
                     eventHandler(this, new StatusEventArgs() { Status = "Connected" });
                 }
 
-                eventHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref AuthorizedTokens).InvocationList;
+                eventHandler = Authorized;
                 if (null != eventHandler)
                 {
                     eventHandler(this, new StatusEventArgs() { Status = "Authorized" });
@@ -132,7 +132,7 @@ namespace EASendMail
                     bytesLeftToBeWritten -= toWrite;
 
                     // Calls your delegate
-                    EventHandler<ProgressEventArgs> progressHandler = EventRegistrationTokenTable<EventHandler<ProgressEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref SendingDataStreamTokens).InvocationList;
+                    EventHandler<ProgressEventArgs> progressHandler = SendingDataStream;
                     if (null != progressHandler)
                     {
                         // Sent is the running total after this chunk, so the last event always
@@ -250,13 +250,13 @@ namespace EASendMail
 
                 Stream st = await req.GetRequestStreamAsync();
                 // Calls your delegate
-                EventHandler<StatusEventArgs> eventHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref ConnectedTokens).InvocationList;
+                EventHandler<StatusEventArgs> eventHandler = Connected;
                 if (null != eventHandler)
                 {
                     eventHandler(this, new StatusEventArgs() { Status = "Connected" });
                 }
 
-                eventHandler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref AuthorizedTokens).InvocationList;
+                eventHandler = Authorized;
                 if (null != eventHandler)
                 {
                     eventHandler(this, new StatusEventArgs() { Status = "Authorized" });
@@ -312,7 +312,7 @@ namespace EASendMail
                     bytesLeftToBeWritten -= toWrite;
 
                     // Calls your delegate
-                    EventHandler<ProgressEventArgs> progressHandler = EventRegistrationTokenTable<EventHandler<ProgressEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref SendingDataStreamTokens).InvocationList;
+                    EventHandler<ProgressEventArgs> progressHandler = SendingDataStream;
                     if (null != progressHandler)
                     {
                         progressHandler(this, new ProgressEventArgs() { Sent = offset, Total = postdata.Length });

@@ -7,7 +7,7 @@ using Windows.Foundation.Collections;
 
 namespace EASendMail
 {
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
         private async Task SendDataAsync(
                     ServerConfig server,
@@ -100,12 +100,11 @@ namespace EASendMail
 
             await ReadLocalFileAsync(logEnvelope);
 
-            string response = await SendEwsRequestWithRetryAsync(url, currentServer.User, currentServer.Password, server.AuthType, bytes, senderMailbox);
+            string response = await PostSoapRequestAsync(url, server.AuthType, currentServer.Password, currentServer.User, senderMailbox, bytes);
 
             // The WinRT token table yields null when no handler is registered, so the check is
             // required before invoking.
-            EventHandler<StatusEventArgs> handler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(
-                            ref DisconnectingTokens).InvocationList;
+            EventHandler<StatusEventArgs> handler = Disconnecting;
             if (handler != null)
             {
                 handler(this, new StatusEventArgs { Status = "Disconnecting ..." });
@@ -143,7 +142,7 @@ namespace EASendMail
             }
         }
 
-        private async Task<string> GreetServerAsync(
+        private async Task<string> OpenSessionAsync(
                     ServerConfig server,
                     bool authenticate)
         {
@@ -151,7 +150,7 @@ namespace EASendMail
             // EHLO is sent when it is requested, when both user and password are set, or when
             // delivery notices are wanted. In the last two cases the extension keywords read below
             // are needed, and a HELO reply does not list them.
-            if (server.EHLO || server.User.Length > 0 && server.Password.Length > 0 || server.DeliveryNotification != DeliveryNotificationOptions.NotSet)
+            if (server.EHLO || server.User.Length > 0 && server.Password.Length > 0 || server.DeliveryNotification != DsnNotify.None)
             {
                 await WriteLineAsync(String.Format("EHLO {0}\r\n", server.HeloDomain));
             }
@@ -210,7 +209,7 @@ namespace EASendMail
                 isAuthenticated = false;
                 // A missing DSN capability is fatal only when delivery notices were requested and
                 // their errors are not ignored.
-                if (server.DeliveryNotification != DeliveryNotificationOptions.NotSet && !server.IgnoreDeliveryNotificationError)
+                if (server.DeliveryNotification != DsnNotify.None && !server.IgnoreDeliveryNotificationError)
                 {
                     SmtpProtocolException ex = new SmtpProtocolException("500", "No supported DSN marshal found - Server does not support DeliveryNotification!");
                     ex.Command = this.smtpConversation.ToString();
@@ -244,7 +243,7 @@ namespace EASendMail
                     // text.
                     if (pos == -1)
                     {
-                        if (authType == AuthType.AuthAutomatic) //AUTO
+                        if (authType == AuthType.AuthAuto) //AUTO
                         {
                             SmtpProtocolException ex = new SmtpProtocolException("500", "No supported authentication marshal found!");
                             ex.Command = smtpConversation.ToString();
@@ -266,7 +265,7 @@ namespace EASendMail
                     }
                     // The first match wins, in this order: LOGIN, CRAM-MD5, NTLM, PLAIN, MSN,
                     // XOAUTH2. Matching is by substring on the upper-cased line.
-                    if ((authType == AuthType.AuthAutomatic))
+                    if ((authType == AuthType.AuthAuto))
                     {
                         if (authLine.IndexOf("LOGIN") != -1)
                         {
@@ -306,7 +305,7 @@ namespace EASendMail
                     switch (authType)
                     {
                         case AuthType.AuthLogin:
-                            await ExecuteCommandAsync(user, password);
+                            await AuthLoginAsync(user, password);
                             break;
                         case AuthType.AuthCRAM5:
                             await LoginAsync(user, password, null);
@@ -321,12 +320,12 @@ namespace EASendMail
                             SmtpProtocolException msnException = new SmtpProtocolException("500", "No supported authentication marshal found - MSN!");
                             throw msnException;
                         case AuthType.XOAUTH2:
-                            await SendCommandAsync(user, password, null, null, null);
+                            await AuthXOAuth2Async(user, password);
                             break;
                     }
 
                     // Authorized is raised only after the chosen method returned without throwing.
-                    EventHandler<StatusEventArgs> handler = EventRegistrationTokenTable<EventHandler<StatusEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref AuthorizedTokens).InvocationList;
+                    EventHandler<StatusEventArgs> handler = Authorized;
                     if (handler != null)
                     {
                         handler(this, new StatusEventArgs { Status = "Authorized" });

@@ -10,9 +10,9 @@ namespace EASendMail
     [Windows.Foundation.Metadata.Threading(Windows.Foundation.Metadata.ThreadingModel.Both)]
     [Windows.Foundation.Metadata.Version(117964807u)]
     [Windows.Foundation.Metadata.Activatable(117964807u)]
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
-        private async Task ConnectAsync(ServerConfig server)
+        private async Task HandshakeAsync(ServerConfig server)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace EASendMail
                 sslConnection = false;
                 isSending = false;
 
-                await SendCommandLineAsync(currentServer.Server, currentServer.Port);
+                await ConnectSocketAsync(currentServer.Server, currentServer.Port);
 
                 ConnectionType connectType = currentServer.ConnectType;
                 if (connectType == ConnectionType.ConnectNormal)
@@ -54,7 +54,7 @@ namespace EASendMail
 
                 if (connectType == ConnectionType.ConnectDirectSSL)
                 {
-                    var delegateSecuring = SecuringTokens;
+                    var delegateSecuring = Securing;
                     if (delegateSecuring != null)
                     {
                         delegateSecuring(this, new StatusEventArgs() { Status = "Securing ..." });
@@ -125,7 +125,7 @@ namespace EASendMail
                                 ServerName = lastResponse
                             };
                         }
-                        var delegateSecuring = SecuringTokens;
+                        var delegateSecuring = Securing;
                         if (delegateSecuring != null)
                         {
                             delegateSecuring(this, new StatusEventArgs() { Status = "Securing ..." });
@@ -170,7 +170,7 @@ namespace EASendMail
             }
         }
 
-        private async Task SmtpEndMailAsync(RecipientList recipients, MailAddress2 from)
+        private async Task SmtpEndMailAsync(AddressCollection recipients, MailAddress2 from)
         {
             string sLineRead = "";
             char[] cSpacer = { '\n' };
@@ -304,17 +304,17 @@ namespace EASendMail
 
                             recipientsFailed.Add(badRcptWithError);
 
-                            if (RcptToErrorTokens != null)
+                            if (RcptToError != null)
                             {
                                 bool sendNext = rcptToErrorContinue;
                                 SendResult args = new SendResult();
 
-                                args.Error = errorMsg;
-                                args.Rcpt = badRcpt.Address;
+                                args.put_Error(errorMsg);
+                                args.put_Rcpt(badRcpt.Address);
 
-                                args.SendNext = sendNext;
-                                RcptToErrorTokens(this, args);
-                                sendNext = args.SendNext;
+                                args.put_SendNext(sendNext);
+                                RcptToError(this, args);
+                                sendNext = args.get_SendNext();
 
                                 if (!sendNext)
                                 {

@@ -20,7 +20,7 @@ namespace EASendMail
     /// <summary>
     /// Send email via SMTP protocol
     /// </summary>
-    internal sealed partial class SmtpConnection : ISmtpClient
+    public sealed partial class SmtpConnection : ISmtpClient
     {
 
         private Windows.Networking.Sockets.StreamSocket socket;
@@ -60,7 +60,7 @@ namespace EASendMail
         private System.Net.CookieCollection cookies;
         private byte[] pendingMail = new byte[0];
         private string lastResponse = "";
-        private RecipientList recipientsFailed = new RecipientList();
+        private AddressCollection recipientsFailed = new AddressCollection();
         private System.Threading.CancellationToken cancelToken = System.Threading.CancellationToken.None;
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace EASendMail
         /// <summary>
         /// Recipients rejected by the SMTP server
         /// </summary>
-        public RecipientList RecipientsFailed
+        public AddressCollection RecipientsFailed
         {
             get
             {
@@ -403,7 +403,7 @@ namespace EASendMail
         /// input-only for Windows Runtime callers.
         /// </summary>
         public IAsyncAction SendRawMailAsync(ServerConfig server, [ReadOnlyArray()] byte[] mail,
-            MailAddress2 from, RecipientList recipients)
+            MailAddress2 from, AddressCollection recipients)
         {
             return AsyncInfo.Run(async _ =>
             {

@@ -15,7 +15,7 @@ namespace EASendMail{
 	[Windows.Foundation.Metadata.Threading(Windows.Foundation.Metadata.ThreadingModel.Both)]
 	[Windows.Foundation.Metadata.Version(0x07080007u)]
 	[Windows.Foundation.Metadata.Activatable(typeof(ISmtpMailFactory), 0x07080007u)]
-	internal sealed class SmtpMailMessage:ISmtpMail
+	public sealed class SmtpMailMessage:ISmtpMail
 	{
         /// <summary>
         /// Headers are rebuilt by InitHeaders and filled in further by UpdatePriorityHeaders and
@@ -77,11 +77,11 @@ namespace EASendMail{
 
         private MailAddress2 replyTo=new MailAddress2(""); // ReplyTo
 
-        private RecipientList to=new RecipientList(); // To
+        private AddressCollection to=new AddressCollection(); // To
 
-        private RecipientList cc=new RecipientList(); // Cc
+        private AddressCollection cc=new AddressCollection(); // Cc
 
-        private RecipientList bcc=new RecipientList(); // Bcc
+        private AddressCollection bcc=new AddressCollection(); // Bcc
 
         private int messageIndex;
 
@@ -207,7 +207,7 @@ namespace EASendMail{
             hdr = new HeaderItem2("Date", "",true); Headers.Add(hdr);	
             if (mailStyle==QuoteStyle.OutlookStyle)
             { hdr = new HeaderItem2("Message-ID", ""); Headers.Add(hdr); }
-            if (mailStyle == QuoteStyle.DefaultStyle)
+            if (mailStyle == QuoteStyle.EASendMailStyle)
             {
                 hdr = new HeaderItem2("X-Priority", "3"); Headers.Add(hdr);
                 hdr = new HeaderItem2("X-Mailer", mailer); Headers.Add(hdr);	
@@ -251,16 +251,16 @@ namespace EASendMail{
         /// <summary>
         /// Clears the last error first so LastErrorMessage only reflects this call.
         /// </summary>
-        public IAsyncOperation<MimePart> AddAttachmentAsync(String fileName)
+        public IAsyncOperation<Attachment> AddAttachmentAsync(String fileName)
 		{
             lastErrorMessage = "";
             return AsyncInfo.Run(cancellationToken => AddAttachmentInternalAsync(fileName));
 		}
-        private async Task<MimePart> AddAttachmentInternalAsync(string fileName)
+        private async Task<Attachment> AddAttachmentInternalAsync(string fileName)
         {
             try
             {
-                MimePart pData = new MimePart();
+                Attachment pData = new Attachment();
                 pData.HeaderEncoding = attachmentHeaderEncoding;
                 pData.Charset = charset;
                 await pData.LoadAsync(fileName);
@@ -277,10 +277,10 @@ namespace EASendMail{
         /// Synchronous counterpart of AddAttachmentAsync for content that is already in memory; the
         /// part takes the current charset and attachment header encoding.
         /// </summary>
-        public MimePart AddAttachment(String fileName,
+        public Attachment AddAttachment(String fileName,
             [ReadOnlyArray] byte[] content)
 		{
-            MimePart pData = new MimePart();
+            Attachment pData = new Attachment();
             pData.HeaderEncoding = attachmentHeaderEncoding;
             pData.Charset = charset;
             pData.Load(fileName, content);
@@ -329,9 +329,9 @@ namespace EASendMail{
         /// unless at least one block became an attachment; on false the caller falls back to MIME
         /// parsing.
         /// </summary>
-        private global::MimePart ParseUuencoded(ByteCursor source,Exception error,ref bool found)
+        private MimePart2 ParseUuencoded(ByteCursor source,Exception error,ref bool found)
 		{
-			global::MimePart pMime=new global::MimePart();
+			MimePart2 pMime=new MimePart2();
 			int vln;
 			ByteCursor pStart,pEnd,pBegin;
 			ByteCursor p,ptmp;
@@ -354,7 +354,7 @@ namespace EASendMail{
 			{
 				pBlockEnd+="\r\n".Length;
 				p+="\r\nbegin".Length;
-				MimePart pAttach=new MimePart();
+				Attachment pAttach=new Attachment();
 				while(p.CurrentByte==32) p++;
 				ptmp=p.FindString(" \t\n");
 				if(ptmp!=null)
@@ -395,7 +395,7 @@ namespace EASendMail{
                 byte[] copybuf = new byte[vln];
                 Buffer.BlockCopy(source.Buffer, pEnd.Position, copybuf, 0, vln);
 
-                global::MimePart bodyMime = new global::MimePart();
+                MimePart2 bodyMime = new MimePart2();
                 bodyMime.UnencodeContent = copybuf;
                 bodyMime.Headers.ReplaceHeader("Content-Type", "text/plain");
                 pMime.MimeParts.Insert(0, bodyMime);
@@ -762,7 +762,7 @@ namespace EASendMail{
                 list.Append(value);
                 list.Append(",");
             }
-            to = new RecipientList(list.ToString(), true);
+            to = new AddressCollection(list.ToString(), true);
 
             list.Remove(0, list.Length);
             cursor = source.Clone();
@@ -774,7 +774,7 @@ namespace EASendMail{
                 list.Append(value);
                 list.Append(",");
             }
-            cc = new RecipientList(list.ToString(), true);
+            cc = new AddressCollection(list.ToString(), true);
 
             list.Remove(0, list.Length);
             cursor = source.Clone();
@@ -786,7 +786,7 @@ namespace EASendMail{
                 list.Append(value);
                 list.Append(",");
             }
-            bcc = new RecipientList(list.ToString(), true);
+            bcc = new AddressCollection(list.ToString(), true);
 
             // Display names may hold encoded words; they are decoded with the current charset,
             // which may have been changed by a body part's charset.
@@ -973,9 +973,9 @@ namespace EASendMail{
         /// Builds a body part from the bytes between start and end; end null means the rest of the
         /// buffer.
         /// </summary>
-        private global::MimePart ParseBodyPart(ByteCursor start, ByteCursor end, string contentType)
+        private MimePart2 ParseBodyPart(ByteCursor start, ByteCursor end, string contentType)
         {
-            global::MimePart part = new global::MimePart();
+            MimePart2 part = new MimePart2();
             string value = contentType;
             if (end == null)
                 end = start.Skip(start.Remaining);
@@ -1007,14 +1007,14 @@ namespace EASendMail{
                 {
                     content = new byte[length];
                     Buffer.BlockCopy(body.Buffer, body.Position, content, 0, length);
-                    part.m = content;
+                    part.EncodedBuffer = content;
                 }
             }
             else
             {
                 content = new byte[length];
                 Buffer.BlockCopy(start.Buffer, start.Position, content, 0, length);
-                part.m = content;
+                part.EncodedBuffer = content;
             }
             return part;
         }
@@ -1025,7 +1025,7 @@ namespace EASendMail{
         /// </summary>
         private IMimePartPtr ParseAttachmentPart(ByteCursor start, ByteCursor end, string contentType, object tag)
         {
-            MimePart part = new MimePart();
+            Attachment part = new Attachment();
             string value = contentType;
             if (end == null)
                 end = start.Skip(start.Remaining);
@@ -1122,7 +1122,7 @@ namespace EASendMail{
         /// </summary>
         private IMimePartPtr ParseMimePart(ByteCursor source, ref int boundaryIndex)
         {
-            IMimePartPtr root = new global::MimePart();
+            IMimePartPtr root = new MimePart2();
             ByteCursor cursor = source.Clone();
             string contentType = "";
             int valueStart = 0;
@@ -1272,7 +1272,7 @@ namespace EASendMail{
 			StringBuilder sb=new StringBuilder();
 			string FileName=Base64Helper.o("",QuoteStyle.EASendMailStyle,DateTime.Now.Ticks,0);
 			FileName=FileName.Substring(1);
-			if(style==QuoteStyle.DefaultStyle)
+			if(style==QuoteStyle.EASendMailStyle)
 			{					
 				int pos=FileName.LastIndexOf('@');
 				if(pos!=-1)
@@ -1542,11 +1542,11 @@ namespace EASendMail{
         /// <summary>
         /// Returns a new list each time; adding to it does not change To, Cc or Bcc.
         /// </summary>
-        public RecipientList Recipients
+        public AddressCollection Recipients
 		{
 			get
 			{
-			RecipientList recipients = new RecipientList();
+			AddressCollection recipients = new AddressCollection();
 			recipients.AddRange(To);
 			recipients.AddRange(Cc);
 			recipients.AddRange(Bcc);
@@ -1723,7 +1723,7 @@ namespace EASendMail{
             string r = strImg;
             string httpScheme = "http";
 
-            MimePart att = null;
+            Attachment att = null;
             // data: URIs count as local pictures; only base64 payloads are embedded.
             if (String.Compare(r, 0, "data:", 0, "data:".Length, StringComparison.OrdinalIgnoreCase) == 0)
             {
@@ -1738,7 +1738,7 @@ namespace EASendMail{
                     if (String.Compare(base64, 0, "base64,", 0, "base64,".Length, StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         base64 = base64.Substring("base64,".Length).Trim();
-                        att = new MimePart();
+                        att = new Attachment();
                         att.HeaderEncoding = attachmentHeaderEncoding;
                         att.Charset = charset;
                         att.Headers.ReplaceHeader("Content-Type", mimeType);
@@ -1839,7 +1839,7 @@ namespace EASendMail{
             vCols = MimeParts.ExistSource(strName);
             if (vCols == -1)
             {
-                att = new MimePart();
+                att = new Attachment();
                 att.HeaderEncoding = attachmentHeaderEncoding;
                 att.Charset = charset;
 
@@ -1884,7 +1884,7 @@ namespace EASendMail{
             }
             else
             {
-                att = MimeParts[vCols] as MimePart;
+                att = MimeParts[vCols] as Attachment;
             }
             // A part without an ID gets a new GUID and inline disposition, so BuildMimeTree puts
             // it in the related group.
@@ -2395,8 +2395,8 @@ namespace EASendMail{
 				return null;
 			
             Encoding enc = Encoding.GetEncoding(charset);
-			IMimePartPtr pRelated=new global::MimePart();
-			IMimePartPtr pPre=new global::MimePart();
+			IMimePartPtr pRelated=new MimePart2();
+			IMimePartPtr pPre=new MimePart2();
 			string strTextType = String.Format("text/plain;{0}charset=\"{1}\"", Base64Helper.js, charset);
 			string strHtmlType= String.Format("text/html;{0}charset=\"{1}\"", Base64Helper.js, charset);
 
@@ -2466,14 +2466,14 @@ namespace EASendMail{
 
 			if(textBody.Length>0 && htmlBody.Length>0)
 			{
-				global::MimePart pBody1=new global::MimePart();
+				MimePart2 pBody1=new MimePart2();
 				pBody1.TransferEncoding=TransferEncoding;
 				pBody1.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strTextType));
 				pBody1.UnencodeContent=enc.GetBytes(textBody);
 				pBody1.Charset=charset;
                 pPre.MimeParts.Add(pBody1);
 
-				global::MimePart pBody2=new global::MimePart();
+				MimePart2 pBody2=new MimePart2();
 				pBody2.TransferEncoding=TransferEncoding;
 				pBody2.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strHtmlType));
 				pBody2.UnencodeContent=enc.GetBytes(htmlBody);
@@ -2482,7 +2482,7 @@ namespace EASendMail{
 
 				if(pCalendar!=null)
 				{
-                    global::MimePart pBody3 = new global::MimePart();
+                    MimePart2 pBody3 = new MimePart2();
 					pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
 					pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
 					pBody3.UnencodeContent=pCalendar.UnencodeContent;
@@ -2502,13 +2502,13 @@ namespace EASendMail{
 
 				if(pCalendar!=null)
 				{
-					global::MimePart pBody3=new global::MimePart();
+					MimePart2 pBody3=new MimePart2();
 					pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
 					pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
 					pBody3.UnencodeContent=pCalendar.UnencodeContent;
 					pBody3.Charset=charset;
                     IMimePartPtr pTmp = pPre;
-                    pPre = new global::MimePart();
+                    pPre = new MimePart2();
                     pPre.MimeParts.Add(pTmp);
 					pPre.MimeParts.Add(pBody3);
                     pPre.Boundary = String.Format(mimeSplitor, "0"); 
@@ -2529,13 +2529,13 @@ namespace EASendMail{
 
 				if(pCalendar!=null && bHtml)
 				{
-					global::MimePart pBody3=new global::MimePart();
+					MimePart2 pBody3=new MimePart2();
 					pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
 					pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
 					pBody3.UnencodeContent=pCalendar.UnencodeContent;
 					pBody3.Charset=charset;
                     IMimePartPtr pTmp = pPre;
-                    pPre = new global::MimePart();
+                    pPre = new MimePart2();
                     pPre.MimeParts.Add(pTmp);
 					pPre.MimeParts.Add(pBody3);
                     pPre.Boundary = String.Format(mimeSplitor, "0"); 
@@ -2546,7 +2546,7 @@ namespace EASendMail{
 			{
 				if(bHtml)
 				{
-					IMimePartPtr pAlt=new global::MimePart();
+					IMimePartPtr pAlt=new MimePart2();
 					pAlt.MimeParts.Add(pPre);
 					for(int i=0,j=MimeParts.Count;i<j;i++)
 					{
@@ -2592,7 +2592,7 @@ namespace EASendMail{
 			if(pCalendar!=null && !bHtml)
 			{
 				pRelated.MimeParts.RemoveAt(0);
-				IMimePartPtr pBody3=new global::MimePart();
+				IMimePartPtr pBody3=new MimePart2();
 				pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
 				pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
 				pBody3.UnencodeContent=pCalendar.UnencodeContent;
@@ -2683,7 +2683,7 @@ namespace EASendMail{
 			}
 		}
 
-        public RecipientList To
+        public AddressCollection To
 		{
 			get { return to; }
 			set
@@ -2696,7 +2696,7 @@ namespace EASendMail{
 			}
 		}
 
-        public RecipientList Cc
+        public AddressCollection Cc
 		{
 			get { return cc; }
 			set
@@ -2709,7 +2709,7 @@ namespace EASendMail{
 			}
 		}
 
-        public RecipientList Bcc
+        public AddressCollection Bcc
 		{
 			get { return bcc; }
 			set

@@ -3,7 +3,7 @@ namespace EASendMail
 	/// <summary>
 	/// Holds one status text as given, with no checks.
 	/// </summary>
-	internal sealed class StatusEventArgs : IStatusInfo
+	public sealed class StatusEventArgs : IStatusInfo
 	{
 		private string status;
 
