@@ -111,7 +111,7 @@ namespace EASendMail
                 // session are skipped for them.
                 if (protocol == SendProtocol.ExchangeEWS)
                 {
-                    await UploadMessageAsync(server, content);
+                    await SendDataAsync(server, content);
                     return;
                 }
 
@@ -123,7 +123,7 @@ namespace EASendMail
 
                 if (protocol == SendProtocol.ExchangeWebDav)
                 {
-                    await SendDataAsync(server, content);
+                    await UploadMessageAsync(server, content);
                     return;
                 }
 
@@ -221,7 +221,7 @@ namespace EASendMail
                     // For non-SMTP protocols the server name is not checked before sending.
                     if (server.Protocol == SendProtocol.ExchangeEWS)
                     {
-                        await UploadMessageAsync(server, message.u_EncodedContent(SendProtocol.ExchangeEWS));
+                        await SendDataAsync(server, message.u_EncodedContent(SendProtocol.ExchangeEWS));
                         return;
                     }
 
@@ -233,7 +233,7 @@ namespace EASendMail
 
                     if (server.Protocol == SendProtocol.ExchangeWebDav)
                     {
-                        await SendDataAsync(server, message.u_EncodedContent(SendProtocol.ExchangeWebDav));
+                        await UploadMessageAsync(server, message.u_EncodedContent(SendProtocol.ExchangeWebDav));
                         return;
                     }
                 }

@@ -115,6 +115,7 @@ namespace EASendMail
                 }
                 String destination = webMailUrl.Substring(0, webMailUrl.IndexOf("/", 8)) + "/exchange/" + alias;                
                 HttpWebRequest request = WebRequest.Create(fbaUrl) as HttpWebRequest;
+                request.Timeout = TimeoutSeconds * 1000;
                 string user = server.User;
                 string pass = server.Password;
 

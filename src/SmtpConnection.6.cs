@@ -15,6 +15,7 @@ namespace EASendMail {
             try
             {
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
+                request.Timeout = TimeoutSeconds * 1000;
                 string host = url.Substring(0, url.IndexOf("/", 8));
                 if (cookies != null)
                 {
@@ -156,6 +157,7 @@ namespace EASendMail {
                     // Each WebDAV step is a separate HTTP request, so credentials and cookies are
                     // rebuilt for the PROPPATCH and again for the MOVE.
                     patchRequest = WebRequest.Create(url) as HttpWebRequest;
+                    patchRequest.Timeout = TimeoutSeconds * 1000;
                     if (domain.Length == 0)
                     {
                         patchRequest.Credentials = new NetworkCredential(loginName, secret);
@@ -238,6 +240,7 @@ namespace EASendMail {
                 // PROPPATCH, since moving the item to the submission folder hands it over for
                 // sending.
                 patchRequest = WebRequest.Create(url) as HttpWebRequest;
+                patchRequest.Timeout = TimeoutSeconds * 1000;
                 if (domain.Length == 0)
                 {
                     patchRequest.Credentials = new NetworkCredential(loginName, secret);

@@ -45,6 +45,7 @@ namespace EASendMail
         {
             string responseString = null;
             HttpWebRequest req = System.Net.WebRequest.Create(node) as HttpWebRequest;
+            req.Timeout = TimeoutSeconds * 1000;
             req.Headers["Authorization"] = String.Format("Bearer {0}", accesstoken);
             req.Method = "POST";
             req.ContentType = "message/rfc822";
@@ -203,6 +204,7 @@ namespace EASendMail
         {
             string responseString = null;
             HttpWebRequest req = System.Net.WebRequest.Create(node) as HttpWebRequest;
+            req.Timeout = TimeoutSeconds * 1000;
             // XOAUTH2 sends the token as a bearer header. Every other auth type treats the token
             // argument as a password for network credentials.
             if (authType == AuthType.XOAUTH2)

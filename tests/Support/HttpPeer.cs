@@ -35,6 +35,7 @@ namespace MailLibrary.Tests
         public string ContentType = "text/plain";
         public byte[] Body = new byte[0];
         public List<Cookie> Cookies = new List<Cookie>();
+        public string Authenticate;
 
         public static HttpPeerResponse Text(string body, int status = 200, string contentType = "text/xml")
         {
@@ -104,6 +105,10 @@ namespace MailLibrary.Tests
                 }
                 context.Response.StatusCode = response.Status;
                 context.Response.ContentType = response.ContentType;
+                if (response.Authenticate != null)
+                {
+                    context.Response.AddHeader("WWW-Authenticate", response.Authenticate);
+                }
                 foreach (Cookie cookie in response.Cookies)
                 {
                     context.Response.AppendCookie(cookie);
