@@ -173,14 +173,17 @@ namespace EASendMail
                 {
                     HttpWebResponse resp = (HttpWebResponse)ex.Response;
                     Stream st = resp.GetResponseStream();
-                    // Length is read to skip empty error bodies, which assumes the response stream
-                    // reports its length.
-                    if (st != null && st.Length > 0)
+                    // The body is read before empty error bodies are skipped, since the response
+                    // stream need not report its length.
+                    if (st != null)
                     {
                         StreamReader sr = new StreamReader(st, Encoding.UTF8);
                         string content = sr.ReadToEnd();
                         st.Dispose();
-                        throw new SmtpProtocolException(resp.StatusCode.ToString(), content);
+                        if (content.Length > 0)
+                        {
+                            throw new SmtpProtocolException(resp.StatusCode.ToString(), content);
+                        }
                     }
                 }
 

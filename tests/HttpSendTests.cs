@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using EASendMail;
 using Xunit;
@@ -53,6 +54,11 @@ namespace MailLibrary.Tests
             return r => r.Headers["Authorization"] == null
                 ? new HttpPeerResponse { Status = 401, Authenticate = "Basic realm=\"mail\"" }
                 : HttpPeerResponse.Text(body ?? string.Format(EwsOk, "NoError", ""));
+        }
+
+        public static string Basic(string userAndPassword)
+        {
+            return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(userAndPassword));
         }
 
         public static List<HttpPeerRequest> Authorized(HttpPeer peer)
