@@ -112,7 +112,7 @@ namespace EASendMail
                     {
                         string sCmdText = "";
                         string sLineRead = "";
-                        await WriteLineAsync("");
+                        await WriteLineAsync("STARTTLS\r\n");
                         SmtpReply reply = await ReadReplyAsync();
                         sCmdText = reply.Code;
                         sLineRead = reply.Text;
