@@ -353,12 +353,12 @@ namespace EASendMail
                 byte[] data = await ReadDataAsync();
                 string text = Encoding.UTF8.GetString(data, 0, data.Length);
                 accumulated.Append(text);
-                // Only the latest chunk is checked for the terminator, so a terminator split
-                // across two reads is only found once a later chunk ends with it. The strict '>'
-                // also means a chunk made up of just the terminator does not end the read.
-                if (text.Length > terminator.Length && string.Compare(text.Substring(text.Length - terminator.Length), terminator) == 0)
+                // All text read so far is checked for the terminator, so a terminator that
+                // arrives in a later read (even alone) ends the read.
+                string all = accumulated.ToString();
+                if (all.Length >= terminator.Length && string.Compare(all.Substring(all.Length - terminator.Length), terminator) == 0)
                 {
-                    return accumulated.ToString();
+                    return all;
                 }
             }
         }

@@ -342,6 +342,14 @@ namespace MailLibrary.Tests
         }
 
         [Fact]
+        public async Task ReplyWhoseLineEndArrivesInALaterReadIsRead()
+        {
+            using SmtpPeer peer = new SmtpPeer { SplitLineEnds = true };
+            await Smtp.Connection(1).SendMailAsync(Smtp.Server(peer), Smtp.Mail());
+            Assert.Single(peer.Data);
+        }
+
+        [Fact]
         public async Task SendWithoutAServerFails()
         {
             SmtpConnection conn = Smtp.Connection();

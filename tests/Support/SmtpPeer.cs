@@ -43,6 +43,7 @@ namespace MailLibrary.Tests
         public Func<string, string> Reply = line => null;
         public bool DirectTls;
         public bool Secured;
+        public bool SplitLineEnds;
 
         public SmtpPeer(int port = 0)
         {
@@ -169,11 +170,20 @@ namespace MailLibrary.Tests
             return ssl;
         }
 
-        private static async Task Write(Stream stream, string text)
+        /// <summary>
+        /// With SplitLineEnds, the final LF goes out on its own after a pause.
+        /// </summary>
+        private async Task Write(Stream stream, string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text + "\r\n");
-            await stream.WriteAsync(bytes, 0, bytes.Length);
+            int split = SplitLineEnds ? bytes.Length - 1 : bytes.Length;
+            await stream.WriteAsync(bytes, 0, split);
             await stream.FlushAsync();
+            if (split < bytes.Length)
+            {
+                await Task.Delay(50);
+                await stream.WriteAsync(bytes, split, 1);
+            }
         }
 
         /// <summary>
