@@ -87,7 +87,9 @@ namespace MailLibrary.Tests
             Assert.Equal(new[] { "Connected", "Disconnecting" }, events);
             Assert.NotEmpty(progress);
             Assert.Equal(progress.Last()[1], progress.Last()[0]);
-            Assert.Contains("250 queued", conn.SmtpConversation);
+            Assert.Contains("MAIL FROM:<from@example.com>\r\n250 ok\r\n", conn.SmtpConversation);
+            Assert.Contains("DATA\r\n354 go ahead\r\n", conn.SmtpConversation);
+            Assert.Contains("\r\n.\r\n250 queued\r\n", conn.SmtpConversation);
         }
 
         [Fact]
