@@ -25,8 +25,12 @@ namespace EASendMail
                 return;
             }
 
-            await WriteLineAsync("\r\n");
-            reply = await ReadReplyAsync();
+            // A 3xx challenge carries the error; the empty answer gets the final reply.
+            if (reply.Code[0] == '3')
+            {
+                await WriteLineAsync("\r\n");
+                reply = await ReadReplyAsync();
+            }
             throw new SmtpProtocolException(reply.Code, reply.Text)
             {
                 Command = smtpConversation.ToString(),

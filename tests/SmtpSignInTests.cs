@@ -125,6 +125,18 @@ namespace MailLibrary.Tests
         }
 
         [Theory]
+        [InlineData("334 eyJzdGF0dXMiOiI0MDEifQ==")]
+        [InlineData("535 token refused")]
+        public async Task RejectedXOAuth2TokenFailsWithTheServersCode(string answer)
+        {
+            var result = await SignIn(AuthType.XOAUTH2, line => line.StartsWith("AUTH") ? answer : line == "" ? "535 token refused" : null);
+            SmtpProtocolException ex = Assert.IsType<SmtpProtocolException>(result.Error);
+            Assert.Equal("535", ex.ErrorCode);
+            Assert.Equal(answer.StartsWith("334") ? 2 : 1, result.Lines.Count);
+            Assert.Equal(0, result.Authorized);
+        }
+
+        [Theory]
         [InlineData(AuthType.AuthAuto, "SIZE 1000", "No supported authentication marshal found!")]
         [InlineData(AuthType.AuthAuto, "AUTH NTLM PLAIN", "No supported authentication marshal found - NTLM!")]
         [InlineData(AuthType.AuthNTLM, "AUTH LOGIN", "No supported authentication marshal found - NTLM!")]
