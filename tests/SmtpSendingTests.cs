@@ -75,6 +75,7 @@ namespace MailLibrary.Tests
             SmtpMailMessage mail = Smtp.Mail();
             mail.Cc = new AddressCollection("cc@example.com");
             mail.Bcc = new AddressCollection("hidden@example.com");
+            mail.TextBody = "Body text. " + new string('x', 20000);
 
             await conn.SendMailAsync(Smtp.Server(peer), mail);
 
@@ -85,8 +86,10 @@ namespace MailLibrary.Tests
             Assert.Contains("Body text.", data);
             Assert.DoesNotContain("hidden@example.com", data);
             Assert.Equal(new[] { "Connected", "Disconnecting" }, events);
-            Assert.NotEmpty(progress);
+            Assert.True(progress.Count > 2);
+            Assert.All(progress.Skip(1).Zip(progress), p => Assert.True(p.First[0] > p.Second[0]));
             Assert.Equal(progress.Last()[1], progress.Last()[0]);
+            Assert.Equal(data.Length - 2, progress.Last()[1]);
             Assert.Contains("MAIL FROM:<from@example.com>\r\n250 ok\r\n", conn.SmtpConversation);
             Assert.Contains("DATA\r\n354 go ahead\r\n", conn.SmtpConversation);
             Assert.Contains("\r\n.\r\n250 queued\r\n", conn.SmtpConversation);
