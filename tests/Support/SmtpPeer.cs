@@ -16,8 +16,9 @@ namespace MailLibrary.Tests
     /// <summary>
     /// A scripted SMTP server on 127.0.0.1. It records each line the client sends (Lines) and the
     /// message of each DATA (Data), and answers like a plain server unless Reply gives an answer
-    /// for the line: "" stays silent, "<close>" closes the connection. STARTTLS (or DirectTls)
-    /// switches to TLS with a certificate made here, noted as "<tls>" in Lines.
+    /// for the line ("<data>" stands for the end of a message): "" stays silent, "<close>" closes
+    /// the connection. A null Greeting is never sent. STARTTLS (or DirectTls) switches to TLS with
+    /// a certificate made here, noted as "<tls>" in Lines.
     /// </summary>
     internal sealed class SmtpPeer : IDisposable
     {
@@ -42,7 +43,7 @@ namespace MailLibrary.Tests
         public string[] Capabilities = { "PIPELINING", "DSN", "AUTH LOGIN PLAIN CRAM-MD5 XOAUTH2" };
         public Func<string, string> Reply = line => null;
         public bool DirectTls;
-        public bool Secured;
+        private bool secured;
         public bool SplitLineEnds;
 
         public SmtpPeer(int port = 0)
@@ -144,7 +145,7 @@ namespace MailLibrary.Tests
         {
             if (command.StartsWith("EHLO"))
             {
-                string[] lines = (Secured ? Capabilities : Capabilities.Prepend("STARTTLS")).Prepend("peer").ToArray();
+                string[] lines = (secured ? Capabilities : Capabilities.Prepend("STARTTLS")).Prepend("peer").ToArray();
                 return string.Join("\r\n", lines.Select((l, i) => (i < lines.Length - 1 ? "250-" : "250 ") + l));
             }
             if (command == "DATA")
@@ -162,7 +163,7 @@ namespace MailLibrary.Tests
         {
             SslStream ssl = new SslStream(stream, false);
             await ssl.AuthenticateAsServerAsync(certificate.Value, false, SslProtocols.Tls12, false);
-            Secured = true;
+            secured = true;
             lock (Lines)
             {
                 Lines.Add("<tls>");
