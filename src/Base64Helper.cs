@@ -192,7 +192,7 @@ namespace EASendMail
                 }
                 string line = lines[i];
                 int cut;
-                while (line.Length > lineLength && (cut = line.LastIndexOfAny(" \t".ToCharArray(), lineLength)) > 0)
+                while (line.Length > lineLength && (cut = line.LastIndexOfAny(" \t".ToCharArray(), lineLength - 1)) > 0)
                 {
                     result.Append(line, 0, cut + 1).Append(lineBreak);
                     line = line.Substring(cut + 1);
@@ -656,14 +656,15 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// A new message-id "&lt;...@domain&gt;". The part before '@' holds only hex digits and
-        /// dots, so that it serves in a MIME boundary and a URL path too: two blocks of eight
-        /// from ticks, then the index and a random number, then one closing character.
+        /// A new message-id "&lt;...@domain&gt;" (given an address, its domain). The part before
+        /// '@' holds only hex digits and dots, so that it serves in a MIME boundary and a URL path
+        /// too: two blocks of eight from ticks, then the index and a random number, then one
+        /// closing character.
         /// </summary>
         public static string o(string domain, QuoteStyle style, long ticks, int index)
         {
             return string.Format("<{0:x8}.{1:x8}.{2:x4}{3:x8}0@{4}>",
-                (uint)(ticks >> 32), (uint)ticks, index & 0xffff, Random.Shared.Next(), domain);
+                (uint)(ticks >> 32), (uint)ticks, index & 0xffff, Random.Shared.Next(), domain.Substring(domain.LastIndexOf('@') + 1));
         }
 
         /// <summary>

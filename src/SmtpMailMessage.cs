@@ -361,7 +361,7 @@ namespace EASendMail{
 				{
 					// Only steps past the field when the found delimiter is not part of the line
 					// break, so a line holding only a name still works.
-					if(ptmp.CurrentByte!=(int)'n') p=ptmp.Clone();
+					if(ptmp.CurrentByte!=(int)'\n') p=ptmp.Clone();
 				}
 				ptmp=p.FindByte(10);
 				if(ptmp==null) return pMime;
@@ -597,12 +597,12 @@ namespace EASendMail{
 				}
 				else if(ByteCursor.CompareStringPrefixIgnoreCase(sec,"CDT","CDT".Length)==0)
 				{	
-					dt=dt.AddHours(-5);
+					dt=dt.AddHours(5);
 					offset=-300;		
 				}
 				else if(ByteCursor.CompareStringPrefixIgnoreCase(sec,"CST","CST".Length)==0)
 				{
-					dt=dt.AddHours(-6);
+					dt=dt.AddHours(6);
 					offset=-360;										
 				}
                 else
@@ -2095,9 +2095,10 @@ namespace EASendMail{
 			IMimePartPtr pMime=part;
 
 			int iContentType=-1;
+			HeaderCollection2 hdr=null;
 			if(isRoot)
 			{
-				HeaderCollection2 hdr=BuildHeaders();
+				hdr=BuildHeaders();
 				iContentType=hdr.SearchKey("Content-Type");
 				if(iContentType==-1)
 				{
@@ -2143,7 +2144,7 @@ namespace EASendMail{
 
 			if(iContentType!=-1)
 			{
-                body = enc.GetBytes(Headers.ToString(iContentType + 1, Headers.Count));
+                body = enc.GetBytes(hdr.ToString(iContentType + 1, hdr.Count));
 				if(body.Length+length>data.Length)
 				{
 					buffer=new byte[body.Length+length];
@@ -2333,9 +2334,10 @@ namespace EASendMail{
 
 			int nSize=0;
 			int iContentType=-1;
+			HeaderCollection2 hdr=null;
 			if(isRoot)
 			{
-				HeaderCollection2 hdr=BuildHeaders();
+				hdr=BuildHeaders();
 				iContentType=hdr.SearchKey("Content-Type");
 				if(iContentType==-1)
 				{
@@ -2350,7 +2352,7 @@ namespace EASendMail{
 			nSize+=pMime.Headers.ToString().Length;
 			if(iContentType!=-1)
 			{
-				nSize+=Headers.ToString(iContentType+1,Headers.Count).Length;
+				nSize+=hdr.ToString(iContentType+1,hdr.Count).Length;
 			}			
 			nSize+=Base64Helper.jr.Length;
 
