@@ -658,13 +658,15 @@ namespace EASendMail
         /// <summary>
         /// A new message-id "&lt;...@domain&gt;" (given an address, its domain). The part before
         /// '@' holds only hex digits and dots, so that it serves in a MIME boundary and a URL path
-        /// too: two blocks of eight from ticks, then the index and a random number, then one
-        /// closing character.
+        /// too: two blocks of eight from ticks, then the index and a random number drawn once per
+        /// process (the same ticks and index give the same id), then one closing character.
         /// </summary>
+        private static readonly int idSalt = Random.Shared.Next();
+
         public static string o(string domain, QuoteStyle style, long ticks, int index)
         {
             return string.Format("<{0:x8}.{1:x8}.{2:x4}{3:x8}0@{4}>",
-                (uint)(ticks >> 32), (uint)ticks, index & 0xffff, Random.Shared.Next(), domain.Substring(domain.LastIndexOf('@') + 1));
+                (uint)(ticks >> 32), (uint)ticks, index & 0xffff, idSalt, domain.Substring(domain.LastIndexOf('@') + 1));
         }
 
         /// <summary>
