@@ -251,7 +251,6 @@ namespace EASendMail
                 m_sContentID = value;
 				string sContentID = string.Format("<{0}>", value);
 				Headers.ReplaceHeader(new HeaderItem2("Content-ID", sContentID));
-				Headers.RemoveKey("Content-Disposition");
 				Headers.ReplaceHeader(new HeaderItem2("Content-Disposition", "inline"));
 			}
 		}
