@@ -2801,7 +2801,7 @@ namespace EASendMail{
                 if (pos > 0 && fileName[pos - 1] == '/')
                     pos = -1;
                 if (pos == -1)
-                    path = fileName;
+                    path = String.Compare(fileName, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) == 0 ? fileName : "";
                 else
                     path = fileName.Substring(0, pos);
                 

@@ -119,6 +119,14 @@ namespace MailLibrary.Tests
             Assert.Contains(" Grüße", mail.HtmlBody);
             Assert.Equal(Png, Referenced(mail, 0));
 
+            string page = dir + ".html";
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, page), "<img src=\"" + dir + "/a.png\">");
+            File.WriteAllBytes(Path.Combine(appDir, "a.png"), Gif);
+            mail = new SmtpMailMessage(TrialKey.Value);
+            await mail.ImportHtmlBodyAsync(page, all);
+            File.Delete(Path.Combine(AppContext.BaseDirectory, page));
+            Assert.Equal(Gif, Referenced(mail, 0));
+
             using HttpPeer peer = Server();
             mail = new SmtpMailMessage(TrialKey.Value);
             await mail.ImportHtmlBodyAsync(peer.Url + "docs/page.html", all);
