@@ -27,7 +27,7 @@ namespace MailLibrary.Tests
             Assert.Equal("text/plain; name=\"Notes.TXT\"", MimeText.Header(part.ToString(), "Content-Type"));
             Assert.Equal("attachment; filename=\"Notes.TXT\"", MimeText.Header(part.ToString(), "Content-Disposition"));
 
-            string name = "t" + Guid.NewGuid().ToString("N") + ".jpg";
+            string name = MessageAttachmentTests.Unique(".jpg");
             string path = Path.Combine(ApplicationData.Current.LocalFolder.Path, name);
             File.WriteAllBytes(path, Sample(100));
             try
@@ -104,7 +104,7 @@ namespace MailLibrary.Tests
             mail.LoadMessage(MessageLoadTests.Bytes("MIME-Version: 1.0", "Content-Type: multipart/mixed; boundary=b", "", "--b",
                 "Content-Type: text/plain", "", "body", "--b",
                 "Content-Type: application/octet-stream; name=x.bin", "Content-Transfer-Encoding: quoted-printable", "", "A=00=FFB=", "C", "--b--", ""));
-            string path = Path.Combine(ApplicationData.Current.TemporaryFolder.Path, "t" + Guid.NewGuid().ToString("N") + ".bin");
+            string path = Path.Combine(ApplicationData.Current.TemporaryFolder.Path, MessageAttachmentTests.Unique(".bin"));
             Attachment part = (Attachment)mail.MimeParts[0];
             try
             {

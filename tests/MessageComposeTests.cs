@@ -1,9 +1,6 @@
 using System;
-using System.IO;
 using System.Text;
-using System.Threading.Tasks;
 using EASendMail;
-using Windows.Storage;
 using Xunit;
 
 namespace MailLibrary.Tests
@@ -101,7 +98,6 @@ namespace MailLibrary.Tests
             mail.ReadReceipt = true;
             Assert.EndsWith("<joerg@example.com>", MimeText.Header(MimeText.Of(mail), "Disposition-Notification-To"));
         }
-    
 
         [Fact]
         public void TextOnlyGivesOneTextPlainPart()

@@ -102,7 +102,7 @@ namespace MailLibrary.Tests
         [Fact]
         public async Task LoadMessageAsyncReadsAFileOfTheLocalFolder()
         {
-            string name = "t" + Guid.NewGuid().ToString("N") + ".eml";
+            string name = MessageAttachmentTests.Unique(".eml");
             string path = Path.Combine(ApplicationData.Current.LocalFolder.Path, name);
             File.WriteAllBytes(path, Multipart());
             try

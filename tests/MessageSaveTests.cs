@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using EASendMail;
@@ -28,7 +27,7 @@ namespace MailLibrary.Tests
         [InlineData("ms-appdata:///temp/", "temp")]
         public async Task SaveAsWritesTheMessageWithItsBcc(string prefix, string folder)
         {
-            string name = "t" + Guid.NewGuid().ToString("N") + ".eml";
+            string name = MessageAttachmentTests.Unique(".eml");
             string root = folder == null ? AppContext.BaseDirectory
                 : folder == "local" ? ApplicationData.Current.LocalFolder.Path : ApplicationData.Current.TemporaryFolder.Path;
             string path = Path.Combine(root, name);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using EASendMail;
@@ -64,22 +65,20 @@ namespace MailLibrary.Tests
         public static byte[] Qp(string text)
         {
             text = text.Replace("=\r\n", "");
-            byte[] output = new byte[text.Length];
-            int n = 0;
+            List<byte> output = new List<byte>();
             for (int i = 0; i < text.Length; i++)
             {
                 if (text[i] == '=' && i + 2 < text.Length)
                 {
-                    output[n++] = Convert.ToByte(text.Substring(i + 1, 2), 16);
+                    output.Add(Convert.ToByte(text.Substring(i + 1, 2), 16));
                     i += 2;
                 }
                 else
                 {
-                    output[n++] = (byte)text[i];
+                    output.Add((byte)text[i]);
                 }
             }
-            Array.Resize(ref output, n);
-            return output;
+            return output.ToArray();
         }
     }
 }
