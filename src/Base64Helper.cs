@@ -656,13 +656,16 @@ namespace EASendMail
         }
 
         /// <summary>
+        /// Drawn once per process, so that a message-id is the same each time it is read.
+        /// </summary>
+        private static readonly int idSalt = Random.Shared.Next();
+
+        /// <summary>
         /// A new message-id "&lt;...@domain&gt;" (given an address, its domain). The part before
         /// '@' holds only hex digits and dots, so that it serves in a MIME boundary and a URL path
         /// too: two blocks of eight from ticks, then the index and a random number drawn once per
         /// process (the same ticks and index give the same id), then one closing character.
         /// </summary>
-        private static readonly int idSalt = Random.Shared.Next();
-
         public static string o(string domain, QuoteStyle style, long ticks, int index)
         {
             return string.Format("<{0:x8}.{1:x8}.{2:x4}{3:x8}0@{4}>",
