@@ -308,6 +308,15 @@ namespace MailLibrary.Tests
         }
 
         [Fact]
+        public async Task SendRawMailDoublesADotThatBeginsALine()
+        {
+            using SmtpPeer peer = new SmtpPeer();
+            await Smtp.Connection().SendRawMailAsync(Smtp.Server(peer), System.Text.Encoding.ASCII.GetBytes(
+                Raw + ".leading\r\n..two\r\n.\r\nafter a.b\r\n"), null, null);
+            Assert.Equal(Raw + "..leading\r\n...two\r\n..\r\nafter a.b\r\n\r\n", Assert.Single(peer.Data));
+        }
+
+        [Fact]
         public async Task TestRecipientsRunsTheEnvelopeWithoutData()
         {
             using SmtpPeer peer = new SmtpPeer();
