@@ -700,9 +700,9 @@ namespace EASendMail
                 header.Append("<t:ExchangeImpersonation>");
                 header.Append("<t:ConnectingSID>");
                 // Angle brackets are trimmed so that an address given as "<user@host>" is still
-                // accepted as a principal name.
-                header.Append(String.Format("<t:PrincipalName>{0}</t:PrincipalName>",
-                    impersonatedUser.Trim(" \t<>".ToCharArray())));
+                // accepted as a principal name; the trimmed name is the one handed back.
+                impersonatedUser = impersonatedUser.Trim(" \t<>".ToCharArray());
+                header.Append(String.Format("<t:PrincipalName>{0}</t:PrincipalName>", impersonatedUser));
                 header.Append("</t:ConnectingSID>");
                 header.Append("</t:ExchangeImpersonation>");
             }

@@ -45,6 +45,7 @@ namespace MailLibrary.Tests
         [Theory]
         [InlineData(false, AuthType.AuthLogin, "", null, null)]
         [InlineData(true, AuthType.AuthLogin, "boss@example.com", null, "boss@example.com")]
+        [InlineData(true, AuthType.AuthLogin, "<boss@example.com>", null, "boss@example.com")]
         [InlineData(true, AuthType.XOAUTH2, "", "{\"aud\":\"mail\"}", "user@example.com")]
         [InlineData(true, AuthType.XOAUTH2, "", "not a token", "user@example.com")]
         [InlineData(true, AuthType.XOAUTH2, "", "{\"upn\":\"me@example.com\"}", null)]
@@ -63,6 +64,7 @@ namespace MailLibrary.Tests
                     s.Password = token;
                 });
 
+                System.Xml.Linq.XDocument.Parse(request.BodyText);
                 Assert.Equal(auth == AuthType.XOAUTH2 ? "Bearer " + token : HttpJobs.Basic("user@example.com:secret"), request.Headers["Authorization"]);
                 Assert.Contains(saveCopy ? "MessageDisposition=\"SendAndSaveCopy\"" : "MessageDisposition=\"SendOnly\"", request.BodyText);
                 Assert.Equal(saveCopy, request.BodyText.Contains("sentitems"));
