@@ -222,14 +222,14 @@ namespace EASendMail
 
 			// A "." that begins a line (the first byte, or one after CRLF) is doubled, so that the
 			// receiver, which removes it again, does not take the line as the end of the data.
-			System.IO.MemoryStream stuffed = new System.IO.MemoryStream(data.Length);
+			ByteStringBuilder stuffed = new ByteStringBuilder(data.Length);
 			for (int i = 0; i < data.Length; i++)
 			{
 				if (data[i] == 46 && (i == 0 || (i > 1 && data[i - 2] == 13 && data[i - 1] == 10)))
 				{
-					stuffed.WriteByte(46);
+					stuffed.WriteByte2(46);
 				}
-				stuffed.WriteByte(data[i]);
+				stuffed.WriteByte2(data[i]);
 			}
 			data = stuffed.ToArray();
 
