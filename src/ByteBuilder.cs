@@ -173,8 +173,8 @@ namespace EASendMail
 
         public void Invalidate()
         {
-            // we preset a byte to avoid return null array
-            length = 1; //end pointer
+            // keep a small buffer so Bytes is never null
+            length = 0; //end pointer
             Bytes = null;
             Bytes = new byte[2];
         }

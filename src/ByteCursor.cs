@@ -175,8 +175,7 @@ namespace EASendMail
 
         public static ByteCursor operator +(ByteCursor ptr, int offset)
         {
-            ptr.Offset = ptr.Offset + offset;
-            return ptr;
+            return ptr.Skip(offset);
         }
 
         public static ByteCursor operator --(ByteCursor ptr)

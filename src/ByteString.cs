@@ -342,7 +342,7 @@ namespace EASendMail
 
         private static bool IsWhiteSpace(byte value)
         {
-            return value == 32 || (value >= 9 && value <= 13) || value == 160 || value == 133;
+            return value == 32 || (value >= 9 && value <= 13);
         }
 
         public static ByteString Concat(ByteString first, ByteString second)
@@ -372,10 +372,8 @@ namespace EASendMail
 
         public static ByteString operator +(ByteString first, ByteString second)
         {
-            if (first == null || second == null)
-            {
-                return new ByteString();
-            }
+            first = first ?? Empty;
+            second = second ?? Empty;
             byte[] combined = new byte[first.Length + second.Length];
             Buffer.BlockCopy(first.bytes, 0, combined, 0, first.Length);
             Buffer.BlockCopy(second.bytes, 0, combined, first.Length, second.Length);

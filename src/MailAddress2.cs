@@ -39,7 +39,10 @@ namespace EASendMail
                 addressPart = mailbox.Substring(index + 1);
                 namePart = mailbox.Substring(0, index);
             }
-            Name = namePart;
+            // A quoted display name loses the backslashes of its quoted pairs.
+            Name = namePart.Trim().StartsWith("\"")
+                ? System.Text.RegularExpressions.Regex.Replace(namePart, @"\\(.)", "$1")
+                : namePart;
             // The trailing ">" is removed from the address by the trim in the Address setter.
             Address = addressPart;
         }
@@ -98,7 +101,9 @@ namespace EASendMail
                 if (value == null)
                     throw new ArgumentNullException("Name");
                 // Extra text is placed after the address in the recipient command; an empty value
-                // leaves it out.
+                // leaves it out. A line break inside would end that command early.
+                if (value.Trim().IndexOfAny(LineBreakChars) != -1)
+                    throw new ArgumentException("Line breaks are not allowed.", "Additional");
                 this.additional = value.Trim();
             }
         }
@@ -132,7 +137,10 @@ namespace EASendMail
                     throw new ArgumentNullException("Address");
 
                 // The trimmed address is always passed through f.a before it is stored, and
-                // UnicodeAddress passes it through f.b on every read.
+                // UnicodeAddress passes it through f.b on every read. A line break inside would
+                // end the command that carries it early.
+                if (value.Trim(AddressTrimChars).IndexOfAny(LineBreakChars) != -1)
+                    throw new ArgumentException("Line breaks are not allowed.", "Address");
                 this.address = EASendMail.f.a(value.Trim(AddressTrimChars));
             }
         }
@@ -212,11 +220,12 @@ namespace EASendMail
                 return displayName;
 
             // Quotes only when a special character is present; the double quote is not among them,
-            // but the Name setter already trims quotes from the ends.
+            // but the Name setter already trims quotes from the ends. Inside the quotes, a
+            // backslash or double quote is escaped with a backslash.
             if (displayName.IndexOfAny("()<>[]:;@\\,.".ToCharArray()) == -1)
                 return displayName;
             else
-                return string.Format("\"{0}\"", displayName);
+                return string.Format("\"{0}\"", displayName.Replace("\\", "\\\\").Replace("\"", "\\\""));
         }
 
         public string ToEncodedString(TransferEncoding encodingType, string charset)
@@ -228,6 +237,7 @@ namespace EASendMail
         }
 
         private static char[] NameTrimChars = new char[] { '<', '>', '\'', '"', ' ', '\t', '\r', '\n' };
+        private static char[] LineBreakChars = new char[] { '\r', '\n' };
         private static char[] AddressTrimChars = new char[] { '<', '>', ' ', '\t', '\r', '\n' };
     }
 }

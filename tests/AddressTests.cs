@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using EASendMail;
 using Windows.Foundation.Collections;
@@ -63,6 +64,7 @@ namespace MailLibrary.Tests
         [InlineData("john@x.com", "", "john@x.com", "<john@x.com>")]
         [InlineData("John Smith <john@x.com>", "John Smith", "john@x.com", "John Smith <john@x.com>")]
         [InlineData("\"Smith, John\" <john@x.com>", "Smith, John", "john@x.com", "\"Smith, John\" <john@x.com>")]
+        [InlineData("\"Doe, \\\"JD\\\" John\" <j@x.com>", "Doe, \"JD\" John", "j@x.com", "\"Doe, \\\"JD\\\" John\" <j@x.com>")]
         [InlineData("'J. Smith' < john@x.com >", "J. Smith", "john@x.com", "\"J. Smith\" <john@x.com>")]
         [InlineData("Ops <ops@bücher.example>", "Ops", "ops@xn--bcher-kva.example", "Ops <ops@xn--bcher-kva.example>")]
         public void MailAddressParsesNameAndAddressAndQuotesSpecials(string mailbox, string name, string address, string text)
@@ -82,6 +84,8 @@ namespace MailLibrary.Tests
             Assert.Equal("RCPT TO:<ops@xn--bcher-kva.example> NOTIFY=SUCCESS\r\n", mail.ToRcptToString());
             Assert.Equal("ops@bücher.example", mail.UnicodeAddress);
             Assert.Equal("xn--bcher-kva.example", mail.GetAddressDomain());
+            Assert.Throws<ArgumentException>(() => mail.Additional = "NOTIFY=SUCCESS\r\nRSET");
+            Assert.Throws<ArgumentException>(() => new MailAddress2("Ops", "ops@x.com\r\nRSET"));
         }
     }
 }

@@ -52,6 +52,7 @@ namespace MailLibrary.Tests
             Assert.Equal("iso-8859-1", item.SubValue("charset"));
             Assert.Equal("a; b.txt", item.SubValue("NAME"));
             Assert.Equal("", item.SubValue("filename"));
+            Assert.Equal("voilà", new HeaderItem2("Content-Type", "text/plain; name=voilà").SubValue("name"));
             Assert.Equal("attachment", new HeaderItem2("Content-Disposition", "\"attachment\"").SubValue(null));
         }
 
