@@ -37,13 +37,15 @@ namespace EASendMail
             else
             {
                 addressPart = mailbox.Substring(index + 1);
+                // Text after the closing ">", such as a comment, is not part of the address.
+                if (addressPart.IndexOf('>') != -1)
+                    addressPart = addressPart.Substring(0, addressPart.IndexOf('>'));
                 namePart = mailbox.Substring(0, index);
             }
             // A quoted display name loses the backslashes of its quoted pairs.
             Name = namePart.Trim().StartsWith("\"")
                 ? System.Text.RegularExpressions.Regex.Replace(namePart, @"\\(.)", "$1")
                 : namePart;
-            // The trailing ">" is removed from the address by the trim in the Address setter.
             Address = addressPart;
         }
 

@@ -360,9 +360,11 @@ namespace EASendMail
 
 				string strKey = Base64Helper.s(value);
 
+				// An encoded form already cached is decoded by the old encoding and dropped, so
+				// the next read encodes the content with the new one.
+				content = UnencodeContent;
+				EncodedBuffer = null;
 				Headers.ReplaceHeader(new HeaderItem2("Content-Transfer-Encoding", strKey));
-				// EncodedBuffer is not cleared, so an encoded form already cached keeps the
-				// previous encoding until the content is set again.
 				transferEncoding = value;
 			}
 		}

@@ -56,6 +56,7 @@ namespace EASendMail{
         private string reportType=""; // Report-Type
 
         private bool autoTextBody=true; // AutoTextBody
+        private bool textBodyFromHtml=false; // textBody was made from htmlBody by AutoTextBody
 
         private string licenseKey="";
  
@@ -1644,6 +1645,9 @@ namespace EASendMail{
 							break;
 						}
 					}
+					// A longer name that starts with this one, such as srcset for src, is passed over.
+					if(ll==0)
+						continue;
 					if(ll!=0)
 					{
 						if(text.Substring(l,ll).Trim("\r\n \t".ToCharArray()).Length!=1)
@@ -1662,6 +1666,9 @@ namespace EASendMail{
 						{
 							ll=text.IndexOfAny(" \t\n>".ToCharArray(),l);
 						}
+						// A value whose end is not found counts as no value.
+						if(ll<l)
+							break;
 						end=ll;
 						r=true;
 						value=text.Substring(l,ll-l);
@@ -2076,6 +2083,7 @@ namespace EASendMail{
 			}
 			catch(Exception se)
 			{
+				Headers.ReplaceHeader("Bcc","");
 				lastErrorMessage=se.Message;
 				throw se;
 			}
@@ -2403,10 +2411,13 @@ namespace EASendMail{
 			string strHtmlType= String.Format("text/html;{0}charset=\"{1}\"", Base64Helper.js, charset);
 
 			// AutoTextBody adds a plain text version made from the HTML when no text body was
-			// given.
+			// given; one made before is made again from the current HTML.
+			if(textBodyFromHtml)
+				textBody="";
 			if(htmlBody.Length>0 && textBody.Length==0 && autoTextBody==true)
 			{
 				textBody=HtmlToText(htmlBody);
+				textBodyFromHtml=true;
 			}
 
             // Line endings are normalised, except for base64, which encodes the bytes as they are;
@@ -2760,6 +2771,7 @@ namespace EASendMail{
 					throw new ArgumentNullException("TextBody");
 				}
 				textBody=value;
+				textBodyFromHtml=false;
 			}
 		}
 
@@ -2773,6 +2785,7 @@ namespace EASendMail{
             try
             {
                 textBody = await Base64Helper.n(fileName, Encoding.GetEncoding(charset));
+                textBodyFromHtml = false;
                 if ((options & HtmlConvertOptions.ConvertHtmlToText) == HtmlConvertOptions.ConvertHtmlToText)
                 {
                     textBody = HtmlToText(textBody);

@@ -121,6 +121,8 @@ namespace MailLibrary.Tests
             Assert.StartsWith("multipart/alternative", MimeText.Header(text, "Content-Type"));
             Assert.Equal("Hello World", MimeText.Body(text, "text/plain").Trim());
             Assert.Contains("<b>World</b>", MimeText.Body(text, "text/html"));
+            mail.HtmlBody = "<p>Goodbye</p>";
+            Assert.Equal("Goodbye", MimeText.Body(MimeText.Of(mail), "text/plain").Trim());
 
             mail = NewMail();
             mail.AutoTextBody = false;

@@ -54,6 +54,25 @@ namespace MailLibrary.Tests
         }
 
         [Fact]
+        public async Task AFailedSaveLeavesNoBccHeaderForSending()
+        {
+            // A file of the program folder that links to a full disk.
+            string name = MessageAttachmentTests.Unique(".eml");
+            string path = Path.Combine(AppContext.BaseDirectory, name);
+            File.CreateSymbolicLink(path, "/dev/full");
+            try
+            {
+                SmtpMailMessage mail = NewMail();
+                await Assert.ThrowsAnyAsync<IOException>(async () => await mail.SaveAsAsync(name, true));
+                Assert.Null(MimeText.Header(MimeText.Of(mail), "Bcc"));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void ResetClearsTheMessageAndGivesANewIdOfTheFromDomain()
         {
             SmtpMailMessage mail = NewMail();

@@ -34,6 +34,8 @@ namespace MailLibrary.Tests
             part.TransferEncoding = BodyEncoding.EncodingQuotedPrintable;
             Assert.Equal("Gr=FC=DFe", Encoding.ASCII.GetString(part.EncodedContent));
             Assert.Equal(9, part.EncodedLength);
+            part.TransferEncoding = BodyEncoding.EncodingBase64;
+            Assert.Equal("R3L832U=", Encoding.ASCII.GetString(part.EncodedContent).Trim());
         }
     }
 }
