@@ -832,11 +832,16 @@ namespace EASendMail
             StorageFolder saveLocal = await StorageFolder.GetFolderFromPathAsync(sFolderPath);
             StorageFile file = await saveLocal.CreateFileAsync(name, (b == true) ? CreationCollisionOption.ReplaceExisting : CreationCollisionOption.FailIfExists);
             Stream writer = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(file);
-            // The decoded bytes are written, not the transfer-encoded form.
-            byte[] output = this.UnencodeContent;
-            writer.Write(output, 0, output.Length);
-
-            writer.Dispose();
+            try
+            {
+                // The decoded bytes are written, not the transfer-encoded form.
+                byte[] output = this.UnencodeContent;
+                writer.Write(output, 0, output.Length);
+            }
+            finally
+            {
+                writer.Dispose();
+            }
         }
 
 

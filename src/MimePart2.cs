@@ -279,10 +279,16 @@ namespace EASendMail
 			// With bOverwrite false, an existing file makes creation fail.
 			Windows.Storage.StorageFile file = await folder.CreateFileAsync((fileName), bOverwrite ? Windows.Storage.CreationCollisionOption.ReplaceExisting : Windows.Storage.CreationCollisionOption.FailIfExists);
 			System.IO.Stream output = await file.OpenStreamForWriteAsync();
-			// Content is decoded from EncodedBuffer first when needed.
-			byte[] _data = UnencodeContent;
-			output.Write(_data, 0, _data.Length);
-			output.Dispose();
+			try
+			{
+				// Content is decoded from EncodedBuffer first when needed.
+				byte[] _data = UnencodeContent;
+				output.Write(_data, 0, _data.Length);
+			}
+			finally
+			{
+				output.Dispose();
+			}
 		}
 
 		public byte[] EncodedContent

@@ -160,8 +160,9 @@ namespace EASendMail
             System.Buffer.BlockCopy(pass, 0, cat, 1 + user.Length + 1, pass.Length);
             string encoded;
             encoded = Convert.ToBase64String(cat);
-            lastResponse = string.Format("{0}\r\n", encoded);
-            await WriteLineAsync(lastResponse);
+            // The credentials line is not kept in lastResponse, so a failure carries "AUTH PLAIN"
+            // as ServerName, not the password.
+            await WriteLineAsync(string.Format("{0}\r\n", encoded));
             reply = await ReadReplyAsync();
             a = reply.Code;
             b = reply.Text;

@@ -16,8 +16,9 @@ namespace EASendMail
             string separator = Convert.ToChar(1).ToString();
             text = string.Concat(new string[] { text, separator, "auth=Bearer ", accessToken, separator, separator });
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            lastResponse = string.Format("AUTH XOAUTH2 {0}\r\n", Convert.ToBase64String(bytes));
-            await WriteLineAsync(lastResponse);
+            // The token is left out of lastResponse, so a failure does not carry it as ServerName.
+            lastResponse = "AUTH XOAUTH2\r\n";
+            await WriteLineAsync(string.Format("AUTH XOAUTH2 {0}\r\n", Convert.ToBase64String(bytes)));
 
             SmtpReply reply = await ReadReplyAsync();
             if (reply.Code[0] == '2')
@@ -74,10 +75,9 @@ namespace EASendMail
                 };
             }
 
-            // The password line is kept in lastResponse, so a failure reported after this point
-            // carries it as ServerName.
-            lastResponse = string.Format("{0}\r\n", Convert.ToBase64String(passwordBytes));
-            await WriteLineAsync(lastResponse);
+            // The password line is not kept in lastResponse, so a failure reported after this
+            // point carries "AUTH LOGIN" as ServerName, not the password.
+            await WriteLineAsync(string.Format("{0}\r\n", Convert.ToBase64String(passwordBytes)));
 
             reply = await ReadReplyAsync();
             if (reply.Code[0] != '3' && reply.Code[0] != '2')

@@ -144,9 +144,8 @@ namespace EASendMail
 					error.Session = currentServer.Copy();
 					error.ServerName = lastResponse;
 					failed.Tag = error;
-					// The original recipient is recorded, not the copy carrying the exception in
-					// Tag.
-					recipientsFailed.Add(recipient);
+					// The copy carrying the exception in Tag is recorded.
+					recipientsFailed.Add(failed);
 
 					// The handler is asked only when more recipients remain; for the last
 					// recipient the rcptToErrorContinue setting decides alone.

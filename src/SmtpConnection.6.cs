@@ -147,9 +147,8 @@ namespace EASendMail {
                 // uploaded header alone; without a Bcc header no PROPPATCH is sent.
                 if (Base64Helper.TryGetHeader((ByteCursor)data, "Bcc", ref bcc, ref start, ref end))
                 {
-                    // The header value is concatenated into the XML as it stands, with no
-                    // escaping.
-                    string xml = string.Concat("<?xml version=\"1.0\" encoding=\"UTF-8\"?><d:propertyupdate xmlns:d=\"DAV:\" xmlns:header=\"urn:schemas:mailheader:\" ><d:set><d:prop><header:bcc>", bcc, "</header:bcc></d:prop></d:set></d:propertyupdate>");
+                    // The header value is escaped as XML text before it goes into the XML.
+                    string xml = string.Concat("<?xml version=\"1.0\" encoding=\"UTF-8\"?><d:propertyupdate xmlns:d=\"DAV:\" xmlns:header=\"urn:schemas:mailheader:\" ><d:set><d:prop><header:bcc>", System.Security.SecurityElement.Escape(bcc), "</header:bcc></d:prop></d:set></d:propertyupdate>");
                     byte[] bccPayload = Encoding.UTF8.GetBytes(xml);
                     smtpConversation.Append("Add Bcc\r\n");
                     await ReadLocalFileAsync("Add Bcc\r\n");

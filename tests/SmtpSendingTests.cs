@@ -239,6 +239,7 @@ namespace MailLibrary.Tests
             Assert.Equal(new[] { "b@example.com 550 no such user" }, raised);
             Assert.Equal(1, conn.RecipientsFailed.Count);
             Assert.Equal("b@example.com", conn.RecipientsFailed[0].Address);
+            Assert.Equal("550", Assert.IsType<SmtpProtocolException>(conn.RecipientsFailed[0].Tag).ErrorCode);
             Assert.Contains("RCPT TO:<c@example.com>", peer.Lines);
             Assert.Single(peer.Data);
         }

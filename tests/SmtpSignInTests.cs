@@ -121,6 +121,7 @@ namespace MailLibrary.Tests
             SmtpProtocolException ex = Assert.IsType<SmtpProtocolException>(result.Error);
             Assert.Equal("535", ex.ErrorCode);
             Assert.Contains("bad credentials", ex.Message);
+            Assert.Equal("AUTH LOGIN\r\n", ex.ServerName);
             Assert.Equal(0, result.Authorized);
         }
 
@@ -133,6 +134,7 @@ namespace MailLibrary.Tests
             SmtpProtocolException ex = Assert.IsType<SmtpProtocolException>(result.Error);
             Assert.Equal("535", ex.ErrorCode);
             Assert.Equal(answer.StartsWith("334") ? 2 : 1, result.Lines.Count);
+            Assert.Equal("AUTH XOAUTH2\r\n", ex.ServerName);
             Assert.Equal(0, result.Authorized);
         }
 

@@ -46,6 +46,7 @@ namespace MailLibrary.Tests
 
         [Theory]
         [InlineData("hidden@example.com", "PUT PROPPATCH MOVE")]
+        [InlineData("r&d@example.com", "PUT PROPPATCH MOVE")]
         [InlineData("", "PUT MOVE")]
         public async Task PutsTheMessagePatchesBccAndMovesItToSubmission(string bcc, string methods)
         {
@@ -62,7 +63,7 @@ namespace MailLibrary.Tests
                 Assert.Contains("Subject: Http job\r\n", requests[0].BodyText);
                 if (bcc.Length > 0)
                 {
-                    Assert.Contains("<header:bcc>" + bcc + "</header:bcc>", requests[1].BodyText);
+                    Assert.Contains("<header:bcc>" + bcc.Replace("&", "&amp;") + "</header:bcc>", requests[1].BodyText);
                 }
                 Assert.Equal(peer.Url + "exchange/user/##DavMailSubmissionURI##/", requests.Last().Headers["Destination"]);
             }
