@@ -38,8 +38,9 @@ namespace EASendMail
             {
                 addressPart = mailbox.Substring(index + 1);
                 // Text after the closing ">", such as a comment, is not part of the address.
-                if (addressPart.IndexOf('>') != -1)
-                    addressPart = addressPart.Substring(0, addressPart.IndexOf('>'));
+                int close = addressPart.IndexOf('>');
+                if (close != -1)
+                    addressPart = addressPart.Substring(0, close);
                 namePart = mailbox.Substring(0, index);
             }
             // A quoted display name loses the backslashes of its quoted pairs.

@@ -1645,9 +1645,6 @@ namespace EASendMail{
 							break;
 						}
 					}
-					// A longer name that starts with this one, such as srcset for src, is passed over.
-					if(ll==0)
-						continue;
 					if(ll!=0)
 					{
 						if(text.Substring(l,ll).Trim("\r\n \t".ToCharArray()).Length!=1)
@@ -1673,6 +1670,9 @@ namespace EASendMail{
 						r=true;
 						value=text.Substring(l,ll-l);
 					}
+					// A longer name that starts with this one, such as srcset for src, is passed over.
+					else
+						continue;
 					break;					
 				}
 			}	
