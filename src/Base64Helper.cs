@@ -16,17 +16,17 @@ namespace EASendMail
         /// <summary>
         /// Line break of MIME text.
         /// </summary>
-        public const string jr = "\r\n";
+        public const string LineBreak = "\r\n";
 
         /// <summary>
         /// Line length of encoded bodies.
         /// </summary>
-        public const int jq = 76;
+        public const int LineLength = 76;
 
         /// <summary>
         /// Folding gap between ';' and the next parameter of a header.
         /// </summary>
-        public const string js = "\r\n\t";
+        public const string HeaderFold = "\r\n\t";
 
         private const string QSpecials = "=?_\"()<>[]:;@\\,.";
 
@@ -55,7 +55,7 @@ namespace EASendMail
         /// <summary>
         /// Default charset of messages and parts.
         /// </summary>
-        public static string aj()
+        public static string DefaultCharset()
         {
             return "utf-8";
         }
@@ -63,7 +63,7 @@ namespace EASendMail
         /// <summary>
         /// Default HELO/EHLO argument: this machine's host name.
         /// </summary>
-        public static string p()
+        public static string LocalHostName()
         {
             try
             {
@@ -78,7 +78,7 @@ namespace EASendMail
         /// <summary>
         /// MIME type from the file name's extension.
         /// </summary>
-        public static string ac(string fileName)
+        public static string GetContentType(string fileName)
         {
             int dot = fileName.LastIndexOf('.');
             if (dot != -1)
@@ -98,7 +98,7 @@ namespace EASendMail
         /// <summary>
         /// Content-Transfer-Encoding token of a body encoding.
         /// </summary>
-        public static string s(BodyEncoding encoding)
+        public static string TransferEncodingName(BodyEncoding encoding)
         {
             switch (encoding)
             {
@@ -116,7 +116,7 @@ namespace EASendMail
         /// <summary>
         /// Base64 of data in lines of lineLength characters.
         /// </summary>
-        public static byte[] z(byte[] data, int lineLength, string lineBreak)
+        public static byte[] EncodeBase64(byte[] data, int lineLength, string lineBreak)
         {
             string text = Convert.ToBase64String(data);
             StringBuilder lines = new StringBuilder(text.Length + (text.Length / lineLength + 1) * lineBreak.Length);
@@ -135,7 +135,7 @@ namespace EASendMail
         /// Quoted-printable. In text mode CRLF stays a hard line break; soft breaks ("=" and the
         /// line break) keep every line within lineLength.
         /// </summary>
-        public static string ai(byte[] data, int lineLength, string lineBreak, EncodingKind kind)
+        public static string EncodeQuotedPrintable(byte[] data, int lineLength, string lineBreak, EncodingKind kind)
         {
             bool text = kind == EncodingKind.EncodingText;
             StringBuilder result = new StringBuilder(data.Length + data.Length / 3);
@@ -180,7 +180,7 @@ namespace EASendMail
         /// <summary>
         /// 7bit/8bit text with every line longer than lineLength broken after a space or tab.
         /// </summary>
-        public static string x(string text, int lineLength, string lineBreak)
+        public static string WrapLines(string text, int lineLength, string lineBreak)
         {
             string[] lines = text.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             StringBuilder result = new StringBuilder(text.Length);
@@ -224,7 +224,7 @@ namespace EASendMail
         /// Base64 decoding, skipping line breaks and other characters outside the alphabet. With a
         /// null output only the decoded length is returned; otherwise output is filled.
         /// </summary>
-        public static int h(byte[] encoded, ref byte[] output)
+        public static int DecodeBase64(byte[] encoded, ref byte[] output)
         {
             int bits = 0;
             int value = 0;
@@ -254,9 +254,9 @@ namespace EASendMail
 
         /// <summary>
         /// Quoted-printable decoding: "=XX" gives the byte, "=" before a line break (a soft
-        /// break) is dropped, everything else is kept. Two passes as in h.
+        /// break) is dropped, everything else is kept. Two passes as in DecodeBase64.
         /// </summary>
-        public static int k(byte[] encoded, ref byte[] output)
+        public static int DecodeQuotedPrintable(byte[] encoded, ref byte[] output)
         {
             int count = 0;
             for (int i = 0; i < encoded.Length; i++)
@@ -295,9 +295,9 @@ namespace EASendMail
 
         /// <summary>
         /// Uudecoding of count bytes at offset: each line starts with its length character; a
-        /// line of length 0 ends the data. Two passes as in h.
+        /// line of length 0 ends the data. Two passes as in DecodeBase64.
         /// </summary>
-        public static int g(byte[] buf, int offset, int count, ref byte[] output)
+        public static int DecodeUuencode(byte[] buf, int offset, int count, ref byte[] output)
         {
             int total = 0;
             int end = Math.Min(offset + count, buf.Length);
@@ -349,7 +349,7 @@ namespace EASendMail
         /// in base64 words; quoted-printable and base64 always encode; None writes the text raw.
         /// Each word stays within 75 characters.
         /// </summary>
-        public static string u(string text, string charset, TransferEncoding encodingType)
+        public static string EncodeHeaderText(string text, string charset, TransferEncoding encodingType)
         {
             if (encodingType == TransferEncoding.EncodingNone || text.Length == 0)
             {
@@ -419,7 +419,7 @@ namespace EASendMail
         /// Decodes the RFC 2047 encoded words in text; white space between two words goes, the
         /// text around them stays. charset serves a word whose own charset is unknown.
         /// </summary>
-        public static string e(ByteCursor text, string charset)
+        public static string DecodeHeaderText(ByteCursor text, string charset)
         {
             string value = text.ToString();
             if (value.IndexOf("=?") == -1)
@@ -433,14 +433,14 @@ namespace EASendMail
                 byte[] decoded = null;
                 if (string.Compare(match.Groups[2].Value, "B", StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    decoded = new byte[h(data, ref decoded)];
-                    h(data, ref decoded);
+                    decoded = new byte[DecodeBase64(data, ref decoded)];
+                    DecodeBase64(data, ref decoded);
                 }
                 else
                 {
                     data = Encoding.ASCII.GetBytes(match.Groups[3].Value.Replace('_', ' '));
-                    decoded = new byte[k(data, ref decoded)];
-                    k(data, ref decoded);
+                    decoded = new byte[DecodeQuotedPrintable(data, ref decoded)];
+                    DecodeQuotedPrintable(data, ref decoded);
                 }
                 return encoding.GetString(decoded, 0, decoded.Length);
             });
@@ -469,7 +469,7 @@ namespace EASendMail
         /// passed over. value is the field's unfolded, trimmed value ("" when absent); start and
         /// end, relative to src, are where the value starts and where the field ends.
         /// </summary>
-        public static bool ah(ByteCursor src, string name, ref string value, ref int start, ref int end)
+        public static bool TryGetHeader(ByteCursor src, string name, ref string value, ref int start, ref int end)
         {
             value = "";
             byte[] data = src.Buffer;
@@ -560,26 +560,10 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Same as ah, for the headers of a raw message.
-        /// </summary>
-        public static bool GetHeaderAttFromEmail(ByteCursor src, string name, ref string value, ref int start, ref int end)
-        {
-            return ah(src, name, ref value, ref start, ref end);
-        }
-
-        /// <summary>
-        /// Same as ah.
-        /// </summary>
-        public static bool TryGetHeader(ByteCursor src, string name, ref string value, ref int start, ref int end)
-        {
-            return ah(src, name, ref value, ref start, ref end);
-        }
-
-        /// <summary>
         /// The parameter key of a header value (charset=, name=, boundary=...): the name matches
         /// whole, ignoring case; quotes are removed; value is "" when the parameter is absent.
         /// </summary>
-        public static bool af(ByteCursor headerValue, string key, ref string value)
+        public static bool TryGetParameter(ByteCursor headerValue, string key, ref string value)
         {
             value = "";
             ByteString[] parts = new ByteString(headerValue.ReadRemaining()).SplitByByteIgnoringQuoted((byte)';', true);
@@ -600,7 +584,7 @@ namespace EASendMail
         /// The main value of a header value: the text before the first ';' outside quotes,
         /// trimmed and unquoted.
         /// </summary>
-        public static bool ae(ByteCursor headerValue, ref string value)
+        public static bool TryGetMainValue(ByteCursor headerValue, ref string value)
         {
             value = "";
             ByteString[] parts = new ByteString(headerValue.ReadRemaining()).SplitByByteIgnoringQuoted((byte)';', false);
@@ -614,7 +598,7 @@ namespace EASendMail
         /// <summary>
         /// Text of a file or http(s) URL, in the path forms Attachment.LoadAsync takes.
         /// </summary>
-        public static async Task<string> n(string path, Encoding encoding)
+        public static async Task<string> ReadTextAsync(string path, Encoding encoding)
         {
             Attachment file = new Attachment();
             await file.LoadAsync(path);
@@ -625,7 +609,7 @@ namespace EASendMail
         /// <summary>
         /// src resolved against the folder or URL basePath; an absolute src stays as it is.
         /// </summary>
-        public static string r(string src, string basePath)
+        public static string ResolvePath(string src, string basePath)
         {
             if (basePath.Length == 0 || src.IndexOf(':') != -1)
             {
@@ -645,7 +629,7 @@ namespace EASendMail
         /// <summary>
         /// The file name part of a path or URL (a URL without its query).
         /// </summary>
-        public static string y(string src)
+        public static string GetFileName(string src)
         {
             string path = src;
             if (path.IndexOf("://") != -1 && path.IndexOfAny("?#".ToCharArray()) != -1)
@@ -666,7 +650,7 @@ namespace EASendMail
         /// too: two blocks of eight from ticks, then the index and a random number drawn once per
         /// process (the same ticks and index give the same id), then one closing character.
         /// </summary>
-        public static string o(string domain, QuoteStyle style, long ticks, int index)
+        public static string NewMessageId(string domain, QuoteStyle style, long ticks, int index)
         {
             return string.Format("<{0:x8}.{1:x8}.{2:x4}{3:x8}0@{4}>",
                 (uint)(ticks >> 32), (uint)ticks, index & 0xffff, idSalt, domain.Substring(domain.LastIndexOf('@') + 1));

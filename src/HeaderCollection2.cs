@@ -122,8 +122,8 @@ namespace EASendMail
                 if (d.HeaderValue.Length > 0 || d.ShowAnyway == true) // only output the header item if the value is non-empty
                 {
                     ret.Append(d.ToString());
-                    // Each written header is followed by the line terminator from Base64Helper.jr.
-                    ret.Append(Base64Helper.jr);
+                    // Each written header is followed by the line terminator from Base64Helper.LineBreak.
+                    ret.Append(Base64Helper.LineBreak);
                 }
             }
             return ret.ToString();
@@ -142,7 +142,7 @@ namespace EASendMail
                 if (d.HeaderValue.Length > 0 || d.ShowAnyway == true) // only output the header item if the value is non-empty
                 {
                     ret.Append(d.ToString());
-                    ret.Append(Base64Helper.jr);
+                    ret.Append(Base64Helper.LineBreak);
                 }
             }
             return ret.ToString();

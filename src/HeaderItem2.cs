@@ -127,13 +127,13 @@ namespace EASendMail
             string ret = "";
             if (subKey == null)
             {
-                // With no sub key the whole value is handed to Base64Helper.ae; otherwise
-                // Base64Helper.af is given the sub key.
-                Base64Helper.ae((ByteCursor)this.headerValue, ref ret);
+                // With no sub key the whole value is handed to Base64Helper.TryGetMainValue; otherwise
+                // Base64Helper.TryGetParameter is given the sub key.
+                Base64Helper.TryGetMainValue((ByteCursor)this.headerValue, ref ret);
             }
             else
             {
-                Base64Helper.af((ByteCursor)this.headerValue, subKey, ref ret);
+                Base64Helper.TryGetParameter((ByteCursor)this.headerValue, subKey, ref ret);
             }
             return ret;
         }

@@ -6,7 +6,7 @@ namespace EASendMail
     /// <summary>
     /// Converts the domain of an address between Unicode and its ASCII (IDN) form.
     /// </summary>
-    internal static class f
+    internal static class IdnDomain
     {
         private static readonly IdnMapping idn = new IdnMapping();
 
@@ -14,12 +14,12 @@ namespace EASendMail
         /// The domain after the last '@' in ASCII form; an address without a domain, or one that
         /// cannot be converted, is returned as given.
         /// </summary>
-        public static string a(string address)
+        public static string ToAscii(string address)
         {
             return Convert(address, true);
         }
 
-        public static string b(string address)
+        public static string ToUnicode(string address)
         {
             return Convert(address, false);
         }

@@ -36,5 +36,5 @@ namespace EASendMail
     internal interface IMimePartCollection { }
     internal interface IStatusInfo { }
     internal interface IProgressInfo { }
-    internal interface aa { }
+    internal interface ISendResult { }
 }

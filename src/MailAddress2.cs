@@ -139,12 +139,12 @@ namespace EASendMail
                 if (value == null)
                     throw new ArgumentNullException("Address");
 
-                // The trimmed address is always passed through f.a before it is stored, and
-                // UnicodeAddress passes it through f.b on every read. A line break inside would
+                // The trimmed address is always passed through IdnDomain.ToAscii before it is stored, and
+                // UnicodeAddress passes it through IdnDomain.ToUnicode on every read. A line break inside would
                 // end the command that carries it early.
                 if (value.Trim(AddressTrimChars).IndexOfAny(LineBreakChars) != -1)
                     throw new ArgumentException("Line breaks are not allowed.", "Address");
-                this.address = EASendMail.f.a(value.Trim(AddressTrimChars));
+                this.address = IdnDomain.ToAscii(value.Trim(AddressTrimChars));
             }
         }
 
@@ -152,7 +152,7 @@ namespace EASendMail
         {
             get
             {
-                return EASendMail.f.b(this.address);
+                return IdnDomain.ToUnicode(this.address);
             }
         }
 
@@ -234,7 +234,7 @@ namespace EASendMail
         public string ToEncodedString(TransferEncoding encodingType, string charset)
         {
             if (name.Length != 0)
-                return string.Format("{0} <{1}>", QuoteDisplayName(Base64Helper.u(name, charset, encodingType)), this.address);
+                return string.Format("{0} <{1}>", QuoteDisplayName(Base64Helper.EncodeHeaderText(name, charset, encodingType)), this.address);
             else
                 return string.Format("<{0}>", this.address);
         }

@@ -35,7 +35,7 @@ namespace EASendMail
             _Path = "";
             m_MimeHeaders = new HeaderCollection2();
             mimeParts = new MimePartCollection2();
-            m_Charset = Base64Helper.aj();
+            m_Charset = Base64Helper.DefaultCharset();
             m_sName = "";
             m_sContentID = "";
             m_Content = new byte[0];
@@ -153,7 +153,7 @@ namespace EASendMail
 
                     if (this.m_sName.Length > 0)
                     {
-                        this.m_sName = Base64Helper.e((ByteCursor)this.m_sName, this.m_Charset);
+                        this.m_sName = Base64Helper.DecodeHeaderText((ByteCursor)this.m_sName, this.m_Charset);
                         int index = this.m_sName.LastIndexOfAny("/\\".ToCharArray());
                         if (index != -1)
                         {
@@ -197,11 +197,11 @@ namespace EASendMail
                     this.m_sName = value.Substring(nSlash + 1).Trim();
                 }
 
-                string sType = Base64Helper.ac(this.m_sName);
-                string sSubType = Base64Helper.u(this.m_sName, this.m_Charset, this.m_headerencoding);
-                string sContentType = String.Format("{0};{1}name=\"{2}\"", sType, Base64Helper.js, sSubType);
+                string sType = Base64Helper.GetContentType(this.m_sName);
+                string sSubType = Base64Helper.EncodeHeaderText(this.m_sName, this.m_Charset, this.m_headerencoding);
+                string sContentType = String.Format("{0};{1}name=\"{2}\"", sType, Base64Helper.HeaderFold, sSubType);
                 string sContentDisposition =
-                    String.Format("{0};{1}filename=\"{2}\"", "attachment", Base64Helper.js, sSubType);
+                    String.Format("{0};{1}filename=\"{2}\"", "attachment", Base64Helper.HeaderFold, sSubType);
 
                 Headers.ReplaceHeader(new HeaderItem2("Content-Type", sContentType));
 
@@ -296,7 +296,7 @@ namespace EASendMail
                 switch (this.TransferEncoding)
                 {
                     case BodyEncoding.EncodingQuotedPrintable:
-                        sContent = Base64Helper.ai(m_Content, Base64Helper.jq, Base64Helper.jr, EncodingKind.EncodingText);
+                        sContent = Base64Helper.EncodeQuotedPrintable(m_Content, Base64Helper.LineLength, Base64Helper.LineBreak, EncodingKind.EncodingText);
                         break;
                     // 8bit without wrapping returns the raw array itself, not a copy, so later
                     // changes to m_Content's elements show through.
@@ -314,7 +314,7 @@ namespace EASendMail
 
 				if (this.TransferEncoding == BodyEncoding.EncodingBase64)
 				{
-					encodedContent = Base64Helper.z(this.m_Content, Base64Helper.jq, Base64Helper.jr);
+					encodedContent = Base64Helper.EncodeBase64(this.m_Content, Base64Helper.LineLength, Base64Helper.LineBreak);
 					return encodedContent;
 				}
 
@@ -332,7 +332,7 @@ namespace EASendMail
         {
 			StringBuilder sb = new StringBuilder();
 			sb.Append(Headers.ToString());
-			sb.Append(Base64Helper.jr);
+			sb.Append(Base64Helper.LineBreak);
 			sb.Append(Encoding.UTF8.GetString(this.EncodedContent, 0, EncodedContent.Length));
 			return sb.ToString();
 		}
@@ -644,8 +644,8 @@ namespace EASendMail
 						byte[] retBuf1 = null;
 						// Called twice: the first call with a null buffer only yields the decoded
 						// length used to size the array, the second fills it.
-						retBuf1 = new byte[Base64Helper.h(this.encodedContent, ref retBuf1)];
-						Base64Helper.h(this.encodedContent, ref retBuf1);
+						retBuf1 = new byte[Base64Helper.DecodeBase64(this.encodedContent, ref retBuf1)];
+						Base64Helper.DecodeBase64(this.encodedContent, ref retBuf1);
 						this.m_Content = retBuf1;
 					}
 					else if (string.Compare(sCTransferEncodingValue, 0, "quoted-printable", 0,
@@ -655,8 +655,8 @@ namespace EASendMail
 						byte[] retBuf2 = null;
 						// Same two-pass pattern as base64: size first, then decode into the sized
 						// buffer.
-						retBuf2 = new byte[Base64Helper.k(this.encodedContent, ref retBuf2)];
-						Base64Helper.k(this.encodedContent, ref retBuf2);
+						retBuf2 = new byte[Base64Helper.DecodeQuotedPrintable(this.encodedContent, ref retBuf2)];
+						Base64Helper.DecodeQuotedPrintable(this.encodedContent, ref retBuf2);
 						this.m_Content = retBuf2;
 					}
 					else if (string.Compare(sCTransferEncodingValue, 0, "7bit", 0,
@@ -800,7 +800,7 @@ namespace EASendMail
 
 				}
 
-				string sContentType1 = string.Format("{0};{1}boundary=\"{2}\"", sContentType, Base64Helper.js, m_sBoundary);
+				string sContentType1 = string.Format("{0};{1}boundary=\"{2}\"", sContentType, Base64Helper.HeaderFold, m_sBoundary);
 				Headers.ReplaceHeader(new HeaderItem2("Content-Type", sContentType1));
 			}
 		}

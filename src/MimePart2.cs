@@ -14,7 +14,7 @@ namespace EASendMail
 		private HeaderCollection2 headers = new HeaderCollection2();
 		internal MimePartCollection2 mimePartStore = new MimePartCollection2();
 		internal byte[] EncodedBuffer;
-		private string charset = Base64Helper.aj();
+		private string charset = Base64Helper.DefaultCharset();
 		private bool isBodyText = true;
 		private string name = "";
 		private string contentId = "";
@@ -168,7 +168,7 @@ namespace EASendMail
 						break;
 					}
 				}
-				string strKey = contentType + ";" + Base64Helper.js + "boundary=\"" + this.boundary + "\"";
+				string strKey = contentType + ";" + Base64Helper.HeaderFold + "boundary=\"" + this.boundary + "\"";
 				Headers.ReplaceHeader(new HeaderItem2("Content-Type", strKey));
 			}
 		}
@@ -215,16 +215,16 @@ namespace EASendMail
 						byte[] byUnencodedContent = null;
 						// The first call's result sets the array length, and the second call is
 						// given that array.
-						byUnencodedContent = new byte[Base64Helper.h(EncodedBuffer, ref byUnencodedContent)];
-						Base64Helper.h(EncodedBuffer, ref byUnencodedContent);
+						byUnencodedContent = new byte[Base64Helper.DecodeBase64(EncodedBuffer, ref byUnencodedContent)];
+						Base64Helper.DecodeBase64(EncodedBuffer, ref byUnencodedContent);
 						content = byUnencodedContent;
 					}
 					else if (String.Compare(strTransferEncoding, 0, "quoted-printable", 0, "quoted-printable".Length, StringComparison.OrdinalIgnoreCase) == 0)
 					{
 						transferEncoding = BodyEncoding.EncodingQuotedPrintable;
 						byte[] byUnencodedContent = null;
-						byUnencodedContent = new byte[Base64Helper.k(EncodedBuffer, ref byUnencodedContent)];
-						Base64Helper.k(EncodedBuffer, ref byUnencodedContent);
+						byUnencodedContent = new byte[Base64Helper.DecodeQuotedPrintable(EncodedBuffer, ref byUnencodedContent)];
+						Base64Helper.DecodeQuotedPrintable(EncodedBuffer, ref byUnencodedContent);
 						content = byUnencodedContent;
 					}
 					else if (String.Compare(strTransferEncoding, 0, "7bit", 0, "7bit".Length, StringComparison.OrdinalIgnoreCase) == 0)
@@ -307,14 +307,14 @@ namespace EASendMail
 				switch (TransferEncoding)
 				{
 					case BodyEncoding.Encoding7bit:
-						strBody = Base64Helper.x(encoding.GetString(content, 0, content.Length), Base64Helper.jq, Base64Helper.jr);
+						strBody = Base64Helper.WrapLines(encoding.GetString(content, 0, content.Length), Base64Helper.LineLength, Base64Helper.LineBreak);
 						break;
 					case BodyEncoding.EncodingQuotedPrintable:
-						strBody = Base64Helper.ai(content, Base64Helper.jq, Base64Helper.jr, EncodingKind.EncodingText);
+						strBody = Base64Helper.EncodeQuotedPrintable(content, Base64Helper.LineLength, Base64Helper.LineBreak, EncodingKind.EncodingText);
 						break;
 
 					case BodyEncoding.Encoding8bit:
-						strBody = Base64Helper.x(encoding.GetString(content, 0, content.Length), Base64Helper.jq, Base64Helper.jr);
+						strBody = Base64Helper.WrapLines(encoding.GetString(content, 0, content.Length), Base64Helper.LineLength, Base64Helper.LineBreak);
 						break;
 
 					case BodyEncoding.Encoding8bitNoWrap:
@@ -330,7 +330,7 @@ namespace EASendMail
 				// Base64 falls to the default case above and is encoded here from the raw bytes.
 				if (TransferEncoding == BodyEncoding.EncodingBase64)
 				{
-					EncodedBuffer = Base64Helper.z(content, Base64Helper.jq, Base64Helper.jr);
+					EncodedBuffer = Base64Helper.EncodeBase64(content, Base64Helper.LineLength, Base64Helper.LineBreak);
 					return EncodedBuffer;
 				}
 
@@ -364,7 +364,7 @@ namespace EASendMail
 					Headers.RemoveKey("Content-Transfer-Encoding");
 				}
 
-				string strKey = Base64Helper.s(value);
+				string strKey = Base64Helper.TransferEncodingName(value);
 
 				// An encoded form already cached is decoded by the old encoding and dropped, so
 				// the next read encodes the content with the new one.

@@ -13,7 +13,7 @@ namespace EASendMail
     [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
     [Windows.Foundation.Metadata.VersionAttribute(117964807U)]
     [Windows.Foundation.Metadata.ActivatableAttribute(117964807U)]
-    public sealed class SendResult : aa
+    public sealed class SendResult : ISendResult
     {
         [global::System.Runtime.CompilerServices.SpecialName]
         public string get_Error()

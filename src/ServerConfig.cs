@@ -41,7 +41,7 @@ namespace EASendMail
 			this.alias = "";
 			// The HELO domain default comes from a helper rather than a literal, so both
 			// constructors must keep calling it to stay in step.
-			this.heloDomain = EASendMail.Base64Helper.p();
+			this.heloDomain = EASendMail.Base64Helper.LocalHostName();
 			this.mailFrom = "";
 			this.proxyProtocol = ProxyType.Socks5;
 			this.socksProxyServer = "";
@@ -82,7 +82,7 @@ namespace EASendMail
 			this.drafts = "drafts";
 			this.password = "";
 			this.alias = "";
-			this.heloDomain = EASendMail.Base64Helper.p();
+			this.heloDomain = EASendMail.Base64Helper.LocalHostName();
 			this.mailFrom = "";
 			this.proxyProtocol = ProxyType.Socks5;
 			this.socksProxyServer = "";

@@ -137,7 +137,7 @@ namespace EASendMail
                 string text = "";
                 int offset = 0;
                 int length = 0;
-                if (from == null && Base64Helper.GetHeaderAttFromEmail(cursor, "From", ref text, ref offset, ref length))
+                if (from == null && Base64Helper.TryGetHeader(cursor, "From", ref text, ref offset, ref length))
                 {
                     from = new MailAddress2(text);
                 }
@@ -148,7 +148,7 @@ namespace EASendMail
                     // Each header scan starts on a fresh clone, so a To scan does not move the
                     // start point of the Cc or Bcc scans.
                     ByteCursor position = cursor.Clone();
-                    while (Base64Helper.GetHeaderAttFromEmail(position, "To", ref text, ref offset, ref length))
+                    while (Base64Helper.TryGetHeader(position, "To", ref text, ref offset, ref length))
                     {
                         // Moving past the matched header and resetting offset and length lets the
                         // loop find every repeated To header. Each one is followed by a comma so
@@ -165,7 +165,7 @@ namespace EASendMail
 
                     stringBuilder.Remove(0, stringBuilder.Length);
                     position = cursor.Clone();
-                    while (Base64Helper.GetHeaderAttFromEmail(position, "Cc", ref text, ref offset, ref length))
+                    while (Base64Helper.TryGetHeader(position, "Cc", ref text, ref offset, ref length))
                     {
                         position += length;
                         offset = 0;
@@ -181,7 +181,7 @@ namespace EASendMail
 
                     stringBuilder.Remove(0, stringBuilder.Length);
                     position = cursor.Clone();
-                    while (Base64Helper.GetHeaderAttFromEmail(position, "Bcc", ref text, ref offset, ref length))
+                    while (Base64Helper.TryGetHeader(position, "Bcc", ref text, ref offset, ref length))
                     {
                         position += length;
                         offset = 0;

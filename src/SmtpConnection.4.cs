@@ -302,7 +302,7 @@ namespace EASendMail
 			request.Append("<PostData>");
 			// Message bytes are Base64 encoded in 76-character lines separated by CRLF before
 			// being placed in PostData.
-			byte[] encoded = Base64Helper.z(data, 76, "\r\n");
+			byte[] encoded = Base64Helper.EncodeBase64(data, 76, "\r\n");
 			request.Append(Encoding.UTF8.GetString(encoded, 0, encoded.Length));
 			request.Append("</PostData>");
 			request.Append("</QueueRequest></EARequestBody>");
@@ -352,7 +352,7 @@ namespace EASendMail
 				user = user.Substring(pos + 1);
 			}
 
-			string fileName = Base64Helper.o("", default(QuoteStyle), DateTime.Now.Ticks, retryCount++);
+			string fileName = Base64Helper.NewMessageId("", default(QuoteStyle), DateTime.Now.Ticks, retryCount++);
 			// The counter wraps after passing 90, keeping the name suffix bounded.
 			if (retryCount > 90)
 			{

@@ -37,7 +37,7 @@ namespace EASendMail{
 
         private bool relatedMode=true; 
 
-        private string charset=Base64Helper.aj();
+        private string charset=Base64Helper.DefaultCharset();
 
         private string subject="";
 
@@ -372,8 +372,8 @@ namespace EASendMail{
 				byte [] binary=null;
 				// Called twice: first to learn the decoded size, then to decode into the array of
 				// that size.
-				binary=new byte[Base64Helper.g(p.Buffer,p.Position,pBlockEnd-p,ref binary)];
-				Base64Helper.g(p.Buffer,p.Position,pBlockEnd-p,ref binary);
+				binary=new byte[Base64Helper.DecodeUuencode(p.Buffer,p.Position,pBlockEnd-p,ref binary)];
+				Base64Helper.DecodeUuencode(p.Buffer,p.Position,pBlockEnd-p,ref binary);
 
 				pAttach.Load(attachName,binary);
 				pMime.MimeParts.Add(pAttach);
@@ -643,7 +643,7 @@ namespace EASendMail{
             int valueStart = 0;
             int valueEnd = 0;
             // Uuencoded parsing is only tried when there is no MIME-Version header.
-            if (Base64Helper.ah(source, "MIME-Version", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(source, "MIME-Version", ref value, ref valueStart, ref valueEnd))
             {
                 root = ParseMimePart(source, ref boundaryIndex);
             }
@@ -669,8 +669,8 @@ namespace EASendMail{
             if (data.Length > 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
                 offset += 3;
             HeaderCollection2 parsedHeaders = ParseHeaders(data, offset);
-            if (Base64Helper.ah(source, "subject", ref value, ref valueStart, ref valueEnd))
-                subject = Base64Helper.e((ByteCursor)value, charset);
+            if (Base64Helper.TryGetHeader(source, "subject", ref value, ref valueStart, ref valueEnd))
+                subject = Base64Helper.DecodeHeaderText((ByteCursor)value, charset);
 
             // These headers and any Content-* header are rebuilt from properties when encoding, so
             // copying them would leave stale duplicates.
@@ -712,7 +712,7 @@ namespace EASendMail{
                 }
             }
 
-            if (Base64Helper.ah(source, "Date", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(source, "Date", ref value, ref valueStart, ref valueEnd))
             {
                 int zoneMinutes = 0;
                 bool parsed = true;
@@ -723,7 +723,7 @@ namespace EASendMail{
             }
 
             readReceipt = false;
-            if (Base64Helper.ah(source, "Disposition-Notification-To", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(source, "Disposition-Notification-To", ref value, ref valueStart, ref valueEnd))
             {
                 readReceipt = value.Length > 0;
             }
@@ -733,27 +733,27 @@ namespace EASendMail{
             if (!hasReceived)
                 headers.ReplaceHeader("Date", "");
 
-            if (Base64Helper.ah(source, "Sender", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(source, "Sender", ref value, ref valueStart, ref valueEnd))
             {
                 sender = new MailAddress2(value);
-                sender.Name = Base64Helper.e((ByteCursor)sender.Name, charset);
+                sender.Name = Base64Helper.DecodeHeaderText((ByteCursor)sender.Name, charset);
             }
-            if (Base64Helper.ah(source, "From", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(source, "From", ref value, ref valueStart, ref valueEnd))
             {
                 from = new MailAddress2(value);
-                from.Name = Base64Helper.e((ByteCursor)from.Name, charset);
+                from.Name = Base64Helper.DecodeHeaderText((ByteCursor)from.Name, charset);
             }
-            if (Base64Helper.ah(source, "Reply-To", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(source, "Reply-To", ref value, ref valueStart, ref valueEnd))
             {
                 replyTo = new MailAddress2(value);
-                replyTo.Name = Base64Helper.e((ByteCursor)replyTo.Name, charset);
+                replyTo.Name = Base64Helper.DecodeHeaderText((ByteCursor)replyTo.Name, charset);
             }
 
             // To, Cc and Bcc may each appear more than once; every occurrence is joined with
             // commas before being parsed as one list.
             StringBuilder list = new StringBuilder();
             ByteCursor cursor = source.Clone();
-            while (Base64Helper.ah(cursor, "To", ref value, ref valueStart, ref valueEnd))
+            while (Base64Helper.TryGetHeader(cursor, "To", ref value, ref valueStart, ref valueEnd))
             {
                 // Moves past the header just read so the next search finds the following
                 // occurrence.
@@ -767,7 +767,7 @@ namespace EASendMail{
 
             list.Remove(0, list.Length);
             cursor = source.Clone();
-            while (Base64Helper.ah(cursor, "Cc", ref value, ref valueStart, ref valueEnd))
+            while (Base64Helper.TryGetHeader(cursor, "Cc", ref value, ref valueStart, ref valueEnd))
             {
                 cursor += valueEnd;
                 valueStart = 0;
@@ -779,7 +779,7 @@ namespace EASendMail{
 
             list.Remove(0, list.Length);
             cursor = source.Clone();
-            while (Base64Helper.ah(cursor, "Bcc", ref value, ref valueStart, ref valueEnd))
+            while (Base64Helper.TryGetHeader(cursor, "Bcc", ref value, ref valueStart, ref valueEnd))
             {
                 cursor += valueEnd;
                 valueStart = 0;
@@ -794,17 +794,17 @@ namespace EASendMail{
             for (int i = 0; i < to.Count; i++)
             {
                 MailAddress2 address = to[i];
-                address.Name = Base64Helper.e((ByteCursor)address.Name, charset);
+                address.Name = Base64Helper.DecodeHeaderText((ByteCursor)address.Name, charset);
             }
             for (int i = 0; i < cc.Count; i++)
             {
                 MailAddress2 address = cc[i];
-                address.Name = Base64Helper.e((ByteCursor)address.Name, charset);
+                address.Name = Base64Helper.DecodeHeaderText((ByteCursor)address.Name, charset);
             }
             for (int i = 0; i < bcc.Count; i++)
             {
                 MailAddress2 address = bcc[i];
-                address.Name = Base64Helper.e((ByteCursor)address.Name, charset);
+                address.Name = Base64Helper.DecodeHeaderText((ByteCursor)address.Name, charset);
             }
         }
 
@@ -893,7 +893,7 @@ namespace EASendMail{
                 }
 
                 string partCharset = "";
-                Base64Helper.af((ByteCursor)contentType, "charset", ref partCharset);
+                Base64Helper.TryGetParameter((ByteCursor)contentType, "charset", ref partCharset);
                 if (partCharset.Length > 0)
                 {
                     // An unknown charset name is ignored and the previous encoding stays.
@@ -983,7 +983,7 @@ namespace EASendMail{
             part.Headers.ReplaceHeader("Content-Type", value);
             int valueStart = 0;
             int valueEnd = 0;
-            if (Base64Helper.ah(start, "Content-Transfer-Encoding", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(start, "Content-Transfer-Encoding", ref value, ref valueStart, ref valueEnd))
                 part.Headers.ReplaceHeader("Content-Transfer-Encoding", value);
 
             ByteCursor body = start.SkipBlankLine();
@@ -1034,23 +1034,23 @@ namespace EASendMail{
             int valueStart = 0;
             int valueEnd = 0;
             string disposition = "";
-            if (Base64Helper.ah(start, "Content-Disposition", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(start, "Content-Disposition", ref value, ref valueStart, ref valueEnd))
             {
                 part.Headers.ReplaceHeader("Content-Disposition", value);
                 disposition = value;
             }
-            if (Base64Helper.ah(start, "Content-ID", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(start, "Content-ID", ref value, ref valueStart, ref valueEnd))
             {
                 // Angle brackets are removed so the ID can be matched against "cid:" references.
                 part.ContentID = value.Trim("<>".ToCharArray());
                 if (disposition.Length > 0)
                     part.Headers.ReplaceHeader("Content-Disposition", disposition);
             }
-            if (Base64Helper.ah(start, "Content-Location", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(start, "Content-Location", ref value, ref valueStart, ref valueEnd))
             {
                 part.Headers.ReplaceHeader("Content-Location", value);
             }
-            if (Base64Helper.ah(start, "Content-Transfer-Encoding", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(start, "Content-Transfer-Encoding", ref value, ref valueStart, ref valueEnd))
             {
                 part.Headers.ReplaceHeader("Content-Transfer-Encoding", value);
                 if (String.Compare(value, "quoted-printable", StringComparison.OrdinalIgnoreCase) == 0)
@@ -1103,15 +1103,15 @@ namespace EASendMail{
             string value = "";
             int valueStart = 0;
             int valueEnd = 0;
-            if (Base64Helper.ah(header, "Content-Disposition", ref value, ref valueStart, ref valueEnd)
+            if (Base64Helper.TryGetHeader(header, "Content-Disposition", ref value, ref valueStart, ref valueEnd)
                 && String.Compare(value, 0, "attachment", 0, "attachment".Length, StringComparison.OrdinalIgnoreCase) == 0)
                 return true;
-            if (Base64Helper.ah(header, "Content-Type", ref value, ref valueStart, ref valueEnd)
-                && Base64Helper.af((ByteCursor)value, "name", ref value))
+            if (Base64Helper.TryGetHeader(header, "Content-Type", ref value, ref valueStart, ref valueEnd)
+                && Base64Helper.TryGetParameter((ByteCursor)value, "name", ref value))
                 return true;
-            if (Base64Helper.ah(header, "Content-ID", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(header, "Content-ID", ref value, ref valueStart, ref valueEnd))
                 return true;
-            if (Base64Helper.ah(header, "Content-Location", ref value, ref valueStart, ref valueEnd))
+            if (Base64Helper.TryGetHeader(header, "Content-Location", ref value, ref valueStart, ref valueEnd))
                 return true;
             return false;
         }
@@ -1128,7 +1128,7 @@ namespace EASendMail{
             string contentType = "";
             int valueStart = 0;
             int valueEnd = 0;
-            Base64Helper.ah(cursor, "Content-Type", ref contentType, ref valueStart, ref valueEnd);
+            Base64Helper.TryGetHeader(cursor, "Content-Type", ref contentType, ref valueStart, ref valueEnd);
             if (String.Compare(contentType, 0, "multipart", 0, "multipart".Length, StringComparison.OrdinalIgnoreCase) != 0)
             {
                 if (IsAttachmentPart(source))
@@ -1139,7 +1139,7 @@ namespace EASendMail{
             }
 
             string boundary = "";
-            Base64Helper.af((ByteCursor)contentType, "boundary", ref boundary);
+            Base64Helper.TryGetParameter((ByteCursor)contentType, "boundary", ref boundary);
             root.Boundary = String.Format(mimeSplitor, boundaryIndex);
             contentType = contentType.Replace(boundary, root.Boundary);
             root.Headers.ReplaceHeader("Content-Type", contentType);
@@ -1164,7 +1164,7 @@ namespace EASendMail{
                     continue;
                 }
 
-                Base64Helper.ah(partStart, "Content-Type", ref contentType, ref valueStart, ref valueEnd);
+                Base64Helper.TryGetHeader(partStart, "Content-Type", ref contentType, ref valueStart, ref valueEnd);
                 if (String.Compare(contentType, 0, "multipart", 0, "multipart".Length, StringComparison.OrdinalIgnoreCase) == 0)
                     root.MimeParts.Add(ParseMimePart(partStart.Clone(), ref boundaryIndex));
                 else if (IsAttachmentPart(partStart))
@@ -1181,7 +1181,7 @@ namespace EASendMail{
             // to the end of the data.
             if (partStart != null)
             {
-                Base64Helper.ah(partStart, "Content-Type", ref contentType, ref valueStart, ref valueEnd);
+                Base64Helper.TryGetHeader(partStart, "Content-Type", ref contentType, ref valueStart, ref valueEnd);
                 root.MimeParts.Add(ParseBodyPart(partStart, line, contentType));
             }
             return root;
@@ -1271,7 +1271,7 @@ namespace EASendMail{
         static string Init(QuoteStyle style)
 		{
 			StringBuilder sb=new StringBuilder();
-			string FileName=Base64Helper.o("",QuoteStyle.EASendMailStyle,DateTime.Now.Ticks,0);
+			string FileName=Base64Helper.NewMessageId("",QuoteStyle.EASendMailStyle,DateTime.Now.Ticks,0);
 			FileName=FileName.Substring(1);
 			if(style==QuoteStyle.EASendMailStyle)
 			{					
@@ -1404,7 +1404,7 @@ namespace EASendMail{
 			string strMessageID = "";
             if (Style == QuoteStyle.OutlookStyle)
             {
-                strMessageID = Base64Helper.o(From.Address, Style, messageTicks, messageIndex);
+                strMessageID = Base64Helper.NewMessageId(From.Address, Style, messageTicks, messageIndex);
             }
             else
             {
@@ -1414,7 +1414,7 @@ namespace EASendMail{
                 int from = strFrom.LastIndexOf('@');
                 if (from != -1)
                     strFrom = strFrom.Substring(from + 1);
-                strMessageID = Base64Helper.o(strFrom, Style, messageTicks, messageIndex);
+                strMessageID = Base64Helper.NewMessageId(strFrom, Style, messageTicks, messageIndex);
             }
 
 			if(Style==QuoteStyle.OutlookExpressStyle)
@@ -1694,14 +1694,14 @@ namespace EASendMail{
             if (!FindAttribute(tag, "href", ref strHref, ref ipos, ref ilen))
                 return returnstr;
             strHref = strHref.Trim("\" \t\r\n".ToCharArray());
-            Base64Helper.y(strHref);
+            Base64Helper.GetFileName(strHref);
 
-            string filePath = Base64Helper.r(strHref, basePath);
+            string filePath = Base64Helper.ResolvePath(strHref, basePath);
             string style = "";
 
             try
             {
-                style = await Base64Helper.n(filePath, Encoding.GetEncoding(charset));
+                style = await Base64Helper.ReadTextAsync(filePath, Encoding.GetEncoding(charset));
                 style = "<style>\r\n" + style + "</style>\r\n";
             }
             catch (Exception)
@@ -1781,8 +1781,8 @@ namespace EASendMail{
                         char[] chs = base64.ToCharArray();
                         // Called twice: once for the decoded size, then to decode into the array
                         // of that size.
-                        dataTemp = new byte[Base64Helper.h(Encoding.UTF8.GetBytes(chs, 0, chs.Length), ref dataTemp)];
-                        Base64Helper.h(Encoding.UTF8.GetBytes(chs, 0, chs.Length), ref dataTemp);
+                        dataTemp = new byte[Base64Helper.DecodeBase64(Encoding.UTF8.GetBytes(chs, 0, chs.Length), ref dataTemp)];
+                        Base64Helper.DecodeBase64(Encoding.UTF8.GetBytes(chs, 0, chs.Length), ref dataTemp);
 
                         att.Load(strFileName, dataTemp);
                         if (att.ContentID.Length == 0)
@@ -1799,7 +1799,7 @@ namespace EASendMail{
                 }
                 return result;
             }
-            string strPath = Base64Helper.y(r);
+            string strPath = Base64Helper.GetFileName(r);
             if (String.Compare(r, 0, "file://", 0, "file://".Length, StringComparison.OrdinalIgnoreCase) == 0)
             {
                 r = r.Substring("file://".Length);
@@ -1814,7 +1814,7 @@ namespace EASendMail{
                 r = r.Replace("/", "\\");
             }
             bool bInsert = true;
-            string newSrc2 = Base64Helper.r(r,basePath);
+            string newSrc2 = Base64Helper.ResolvePath(r,basePath);
             // With only HTTP import enabled local files are skipped, and with only local import
             // enabled anything starting "http" is skipped.
             if ((options & HtmlImportOptions.ImportHttpPictures) != HtmlImportOptions.ImportHttpPictures)
@@ -2164,7 +2164,7 @@ namespace EASendMail{
 				length+=body.Length;
 			}
 
-            body = enc.GetBytes(Base64Helper.jr);
+            body = enc.GetBytes(Base64Helper.LineBreak);
 			if(body.Length+length>data.Length)
 			{
 				buffer=new byte[body.Length+length];
@@ -2195,7 +2195,7 @@ namespace EASendMail{
 
 			if(isRoot)
 			{
-                body = enc.GetBytes("This is a multi-part message in MIME format." + Base64Helper.jr);
+                body = enc.GetBytes("This is a multi-part message in MIME format." + Base64Helper.LineBreak);
 				if(body.Length+length>data.Length)
 				{
 					buffer=new byte[body.Length+length];
@@ -2207,7 +2207,7 @@ namespace EASendMail{
 				length+=body.Length;
 			}
 
-            body = enc.GetBytes(Base64Helper.jr);
+            body = enc.GetBytes(Base64Helper.LineBreak);
 			if(body.Length+length>data.Length)
 			{
 				buffer=new byte[body.Length+length];
@@ -2224,7 +2224,7 @@ namespace EASendMail{
 			for(i=0;i<mn;i++)
 			{
                 // Boundary lines are encoded as UTF-8 whatever the charset.
-                body = Encoding.UTF8.GetBytes("--" + pMime.Boundary + Base64Helper.jr);
+                body = Encoding.UTF8.GetBytes("--" + pMime.Boundary + Base64Helper.LineBreak);
 				if(body.Length+length>data.Length)
 				{
 					buffer=new byte[body.Length+length];
@@ -2235,7 +2235,7 @@ namespace EASendMail{
 				Buffer.BlockCopy(body,0,data,length,body.Length);
 				length+=body.Length;
 				WriteMimePart(pMimes[i],false,ref data,ref length);
-                body = enc.GetBytes(Base64Helper.jr);
+                body = enc.GetBytes(Base64Helper.LineBreak);
 				if(body.Length+length>data.Length)
 				{
 					buffer=new byte[body.Length+length];
@@ -2246,7 +2246,7 @@ namespace EASendMail{
 				Buffer.BlockCopy(body,0,data,length,body.Length);
 				length+=body.Length;
 			}
-            body = Encoding.UTF8.GetBytes("--" + pMime.Boundary + "--" + Base64Helper.jr);
+            body = Encoding.UTF8.GetBytes("--" + pMime.Boundary + "--" + Base64Helper.LineBreak);
 			if(body.Length+length>data.Length)
 			{
 				buffer=new byte[body.Length+length];
@@ -2295,7 +2295,7 @@ namespace EASendMail{
 			if(builder.GetValueOfKey("Subject").Length==0)
 			{
 				string strSubject = Subject;
-                builder.ReplaceHeader(new HeaderItem2("Subject", Base64Helper.u(strSubject, charset, HeaderEncoding)));
+                builder.ReplaceHeader(new HeaderItem2("Subject", Base64Helper.EncodeHeaderText(strSubject, charset, HeaderEncoding)));
 			}
 
 		
@@ -2362,7 +2362,7 @@ namespace EASendMail{
 			{
 				nSize+=hdr.ToString(iContentType+1,hdr.Count).Length;
 			}			
-			nSize+=Base64Helper.jr.Length;
+			nSize+=Base64Helper.LineBreak.Length;
 
 			MimePartCollection2 pMimes=pMime.MimeParts;
 			if(pMimes.Count==0)
@@ -2375,7 +2375,7 @@ namespace EASendMail{
 			{
 				nSize+="This is a multi-part message in MIME format.\r\n".Length;
 			}
-			nSize+=Base64Helper.jr.Length;
+			nSize+=Base64Helper.LineBreak.Length;
 
 			int i,mn;
 			mn=pMimes.Count;
@@ -2383,14 +2383,14 @@ namespace EASendMail{
 			{
 				nSize+="--".Length;
 				nSize+=pMime.Boundary.Length;
-				nSize+=Base64Helper.jr.Length;
+				nSize+=Base64Helper.LineBreak.Length;
 				nSize+=GetEncodedSize(pMimes[i],false);
-				nSize+=Base64Helper.jr.Length;
+				nSize+=Base64Helper.LineBreak.Length;
 			}
 			nSize+="--".Length;
 			nSize+=pMime.Boundary.Length;
 			nSize+="--".Length;
-			nSize+=Base64Helper.jr.Length;
+			nSize+=Base64Helper.LineBreak.Length;
 
 			return nSize;
 		}
@@ -2407,8 +2407,8 @@ namespace EASendMail{
             Encoding enc = Encoding.GetEncoding(charset);
 			IMimePartPtr pRelated=new MimePart2();
 			IMimePartPtr pPre=new MimePart2();
-			string strTextType = String.Format("text/plain;{0}charset=\"{1}\"", Base64Helper.js, charset);
-			string strHtmlType= String.Format("text/html;{0}charset=\"{1}\"", Base64Helper.js, charset);
+			string strTextType = String.Format("text/plain;{0}charset=\"{1}\"", Base64Helper.HeaderFold, charset);
+			string strHtmlType= String.Format("text/html;{0}charset=\"{1}\"", Base64Helper.HeaderFold, charset);
 
 			// AutoTextBody adds a plain text version made from the HTML when no text body was
 			// given; one made before is made again from the current HTML.
@@ -2461,7 +2461,7 @@ namespace EASendMail{
 					int istart=0;
 					int iend=0;
 
-                    Base64Helper.ah((ByteCursor)pCalendar.UnencodeContent, "METHOD", ref strCalendarMethod, ref istart, ref iend);
+                    Base64Helper.TryGetHeader((ByteCursor)pCalendar.UnencodeContent, "METHOD", ref strCalendarMethod, ref istart, ref iend);
 				}
 			}
 
@@ -2784,7 +2784,7 @@ namespace EASendMail{
         {
             try
             {
-                textBody = await Base64Helper.n(fileName, Encoding.GetEncoding(charset));
+                textBody = await Base64Helper.ReadTextAsync(fileName, Encoding.GetEncoding(charset));
                 textBodyFromHtml = false;
                 if ((options & HtmlConvertOptions.ConvertHtmlToText) == HtmlConvertOptions.ConvertHtmlToText)
                 {
@@ -2806,7 +2806,7 @@ namespace EASendMail{
 		{
 			try
 			{
-				var html=await Base64Helper.n(fileName,Encoding.GetEncoding(charset));
+				var html=await Base64Helper.ReadTextAsync(fileName,Encoding.GetEncoding(charset));
 
                 string httpScheme = "http";
                 string path = "";
