@@ -273,10 +273,9 @@ namespace EASendMail
             return v;
         }
 
-        public ByteCursor FindString(string text)
+        public ByteCursor FindFirstOfAny(string chars)
         {
-            byte[] m = Encoding.UTF8.GetBytes(text);
-            return this.FindFirstOfAny(m);
+            return this.FindFirstOfAny(Encoding.UTF8.GetBytes(chars));
         }
 
         // search for "\r\n" and then jump to the next position
@@ -284,7 +283,7 @@ namespace EASendMail
         // (if "\r" & "\n" == .... "\r" & "\n" => jump to next
         public ByteCursor SkipNewLine()
         {
-            ByteCursor t = FindString("\r\n");
+            ByteCursor t = FindFirstOfAny("\r\n");
             if (t == null)
                 return null;
 
@@ -305,7 +304,7 @@ namespace EASendMail
 
         public ByteCursor FindNewLine()
         {
-            return FindString("\r\n");
+            return FindFirstOfAny("\r\n");
         }
 
         // search for an empty line and return its position

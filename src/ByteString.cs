@@ -719,7 +719,7 @@ namespace EASendMail
             return Encoding.UTF8.GetString(bytes, 0, bytes.Length);
         }
 
-        public string ToString2(Encoding encoding)
+        public string ToString(Encoding encoding)
         {
             return encoding.GetString(bytes, 0, bytes.Length);
         }

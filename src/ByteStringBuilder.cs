@@ -20,22 +20,22 @@ namespace EASendMail
             stream = new MemoryStream(capacity);
         }
 
-        public void Write4(ByteString value)
+        public void Write(ByteString value)
         {
-            Write3(value.Bytes, 0, value.Length);
+            Write(value.Bytes, 0, value.Length);
         }
 
-        public void Write3(byte[] buffer, int offset, int count)
+        public void Write(byte[] buffer, int offset, int count)
         {
             stream.Write(buffer, offset, count);
         }
 
-        public void Write2(byte[] buffer)
+        public void Write(byte[] buffer)
         {
             stream.Write(buffer, 0, buffer.Length);
         }
 
-        public void WriteByte2(byte value)
+        public void WriteByte(byte value)
         {
             stream.WriteByte(value);
         }

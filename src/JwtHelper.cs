@@ -12,7 +12,7 @@ namespace EASendMail
         /// <summary>
         /// The JSON of the token's middle part (base64url); "" for a token that is no JWT.
         /// </summary>
-        public static string DecodeJwtPlayload(string token)
+        public static string DecodeJwtPayload(string token)
         {
             string[] parts = token.Split('.');
             if (parts.Length != 3)

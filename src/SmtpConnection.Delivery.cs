@@ -226,9 +226,9 @@ namespace EASendMail
 			{
 				if (data[i] == 46 && (i == 0 || (i > 1 && data[i - 2] == 13 && data[i - 1] == 10)))
 				{
-					stuffed.WriteByte2(46);
+					stuffed.WriteByte(46);
 				}
-				stuffed.WriteByte2(data[i]);
+				stuffed.WriteByte(data[i]);
 			}
 			data = stuffed.ToArray();
 

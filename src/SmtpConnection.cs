@@ -683,7 +683,7 @@ namespace EASendMail
             // become the impersonated principal.
             if (impersonatedUser.Length == 0 && server.AuthType == AuthType.XOAUTH2)
             {
-                string payload = JwtHelper.DecodeJwtPlayload(server.Password);
+                string payload = JwtHelper.DecodeJwtPayload(server.Password);
                 // Claim values are trimmed of quotes and whitespace, so a value that is quoted but
                 // blank still counts as missing.
                 string upn = JwtHelper.GetJsonValue(payload, "upn").Trim("\" \t\n".ToCharArray());

@@ -357,7 +357,7 @@ namespace EASendMail{
 				p+="\r\nbegin".Length;
 				Attachment pAttach=new Attachment();
 				while(p.CurrentByte==32) p++;
-				ptmp=p.FindString(" \t\n");
+				ptmp=p.FindFirstOfAny(" \t\n");
 				if(ptmp!=null)
 				{
 					// Only steps past the field when the found delimiter is not part of the line
