@@ -2,7 +2,6 @@ using System;
 
 namespace EASendMail
 {
-    using System;
     /// <summary>
     /// Exception raised when an operation was cancelled.
     /// </summary>
@@ -51,9 +50,9 @@ namespace EASendMail
         {
             get { return detail; } set { detail = value; }
         }
-        public string ServerName
+        public string FailedCommand
         {
-            get { return serverName; } set { serverName = value; }
+            get { return failedCommand; } set { failedCommand = value; }
         }
         public ServerConfig Session
         {
@@ -66,11 +65,11 @@ namespace EASendMail
         private ServerConfig session;
         private string errorCode = "";
         private string detail = "";
-        private string serverName = "";
-        private string command = "";
-        public string Command
+        private string failedCommand = "";
+        private string conversation = "";
+        public string Conversation
         {
-            get { return command; } set { command = value; }
+            get { return conversation; } set { conversation = value; }
         }
     }
 }

@@ -52,13 +52,13 @@ namespace EASendMail
 				mailFrom = string.Format("<{0}>", mailFrom);
 			}
 
-			lastResponse = string.Format("MAIL FROM:{0}\r\n", mailFrom);
-			await WriteLineAsync(lastResponse);
+			lastCommand = string.Format("MAIL FROM:{0}\r\n", mailFrom);
+			await WriteLineAsync(lastCommand);
 
 			SmtpReply reply;
-			// With pipelining on a closed-flag session, the MAIL FROM reply is not read here;
+			// With pipelining advertised and enabled, the MAIL FROM reply is not read here;
 			// replies are left unread until after DATA, so no per-command check happens.
-			if (!(isClosed && currentServer.PIPELINING))
+			if (!(supportsPipelining && currentServer.PIPELINING))
 			{
 				reply = await ReadReplyAsync();
 				code = reply.Code;
@@ -67,27 +67,26 @@ namespace EASendMail
 				{
 					throw new SmtpProtocolException(code, text)
 					{
-						Command = smtpConversation.ToString(),
+						Conversation = smtpConversation.ToString(),
 						Session = currentServer.Copy(),
-						ServerName = lastResponse
+						FailedCommand = lastCommand
 					};
 				}
 			}
 
 			DsnNotify notify = currentServer.DeliveryNotification;
-			// Unauthenticated sessions that opt to ignore notification errors drop NOTIFY/ORCPT
+			// Sessions without DSN that opt to ignore notification errors drop NOTIFY/ORCPT
 			// entirely, so a server without DSN support does not reject each recipient.
-			if (!isAuthenticated && currentServer.IgnoreDeliveryNotificationError)
+			if (!supportsDsn && currentServer.IgnoreDeliveryNotificationError)
 			{
 				notify = DsnNotify.None;
 			}
 
-			AddressCollection list = recipients;
 			int accepted = 0;
-			for (int index = 0; index < list.Count; index++)
+			for (int index = 0; index < recipients.Count; index++)
 			{
-				MailAddress2 recipient = list[index];
-				lastResponse = recipient.ToRcptToString();
+				MailAddress2 recipient = recipients[index];
+				lastCommand = recipient.ToRcptToString();
 				// Only plain addresses get DSN options; a recipient with additional parameters
 				// keeps the line built by ToRcptToString.
 				if (recipient.Additional.Length == 0 && notify != DsnNotify.None)
@@ -123,12 +122,12 @@ namespace EASendMail
 					}
 					if (option.Length > 0)
 					{
-						lastResponse = string.Format("RCPT TO:<{0}> {1} ORCPT=rfc822;{2}\r\n", recipient.Address, option, recipient.Address);
+						lastCommand = string.Format("RCPT TO:<{0}> {1} ORCPT=rfc822;{2}\r\n", recipient.Address, option, recipient.Address);
 					}
 				}
 
-				await WriteLineAsync(lastResponse);
-				if (isClosed && currentServer.PIPELINING)
+				await WriteLineAsync(lastCommand);
+				if (supportsPipelining && currentServer.PIPELINING)
 				{
 					continue;
 				}
@@ -140,16 +139,16 @@ namespace EASendMail
 				{
 					MailAddress2 failed = recipient.Copy();
 					SmtpProtocolException error = new SmtpProtocolException(code, text);
-					error.Command = smtpConversation.ToString();
+					error.Conversation = smtpConversation.ToString();
 					error.Session = currentServer.Copy();
-					error.ServerName = lastResponse;
+					error.FailedCommand = lastCommand;
 					failed.Tag = error;
 					// The copy carrying the exception in Tag is recorded.
 					recipientsFailed.Add(failed);
 
 					// The handler is asked only when more recipients remain; for the last
 					// recipient the rcptToErrorContinue setting decides alone.
-					if (RcptToError != null && index < list.Count - 1)
+					if (RcptToError != null && index < recipients.Count - 1)
 					{
 						SendResult result = new SendResult();
 						result.put_Error(text);
@@ -176,15 +175,15 @@ namespace EASendMail
 
 			// Under pipelining no replies were read, so accepted stays zero and cannot be judged;
 			// otherwise all recipients rejected means the last reply's code and text are reported.
-			if (!isClosed || !currentServer.PIPELINING)
+			if (!supportsPipelining || !currentServer.PIPELINING)
 			{
 				if (accepted == 0)
 				{
 					throw new SmtpProtocolException(code, text)
 					{
-						Command = smtpConversation.ToString(),
+						Conversation = smtpConversation.ToString(),
 						Session = currentServer.Copy(),
-						ServerName = lastResponse
+						FailedCommand = lastCommand
 					};
 				}
 			}
@@ -196,11 +195,11 @@ namespace EASendMail
 				return;
 			}
 
-			lastResponse = "DATA\r\n";
-			await WriteLineAsync(lastResponse);
-			if (isClosed && currentServer.PIPELINING)
+			lastCommand = "DATA\r\n";
+			await WriteLineAsync(lastCommand);
+			if (supportsPipelining && currentServer.PIPELINING)
 			{
-				await SmtpEndMailAsync(recipients, sender);
+				await ReadPipelinedRepliesAsync(recipients, sender);
 			}
 			else
 			{
@@ -212,9 +211,9 @@ namespace EASendMail
 				{
 					throw new SmtpProtocolException(code, text)
 					{
-						Command = smtpConversation.ToString(),
+						Conversation = smtpConversation.ToString(),
 						Session = currentServer.Copy(),
-						ServerName = lastResponse
+						FailedCommand = lastCommand
 					};
 				}
 			}
@@ -232,18 +231,18 @@ namespace EASendMail
 			}
 			data = stuffed.ToArray();
 
-			// isQuitting is set around the data write and cleared after it; an exception from the
+			// isSendingData is set around the data write and cleared after it; an exception from the
 			// write leaves it set.
-			isQuitting = true;
-			receivedCount = 0;
-			// sentCount is set to the full payload length before writing, with receivedCount reset
+			isSendingData = true;
+			bytesSent = 0;
+			// bytesTotal is set to the full payload length before writing, with bytesSent reset
 			// to zero.
-			sentCount = data.Length;
-			lastResponse = string.Format("[Data Stream: {0}]\r\n", data.Length);
-			smtpConversation.Append(lastResponse);
-			await ReadLocalFileAsync(lastResponse);
+			bytesTotal = data.Length;
+			lastCommand = string.Format("[Data Stream: {0}]\r\n", data.Length);
+			smtpConversation.Append(lastCommand);
+			await AppendLogFileAsync(lastCommand);
 			await WriteBytesAsync(data);
-			isQuitting = false;
+			isSendingData = false;
 
 			reply = await ReadReplyAsync();
 			code = reply.Code;
@@ -252,9 +251,9 @@ namespace EASendMail
 			{
 				throw new SmtpProtocolException(code, text)
 				{
-					Command = smtpConversation.ToString(),
+					Conversation = smtpConversation.ToString(),
 					Session = currentServer.Copy(),
-					ServerName = lastResponse
+					FailedCommand = lastCommand
 				};
 			}
 		}
@@ -302,15 +301,15 @@ namespace EASendMail
 			request.Append("<PostData>");
 			// Message bytes are Base64 encoded in 76-character lines separated by CRLF before
 			// being placed in PostData.
-			byte[] encoded = Base64Helper.EncodeBase64(data, 76, "\r\n");
+			byte[] encoded = Base64Helper.EncodeBase64(data, Base64Helper.LineLength, Base64Helper.LineBreak);
 			request.Append(Encoding.UTF8.GetString(encoded, 0, encoded.Length));
 			request.Append("</PostData>");
 			request.Append("</QueueRequest></EARequestBody>");
 			data = Encoding.UTF8.GetBytes(request.ToString());
 
-			isQuitting = true;
+			isSendingData = true;
 			string response = await PostSoapRequestAsync(serverUrl, AuthType.AuthLogin, password, userName, "", data);
-			isQuitting = false;
+			isSendingData = false;
 
 			XmlDocument document = new XmlDocument();
 			document.LoadXml(response);
@@ -352,11 +351,11 @@ namespace EASendMail
 				user = user.Substring(pos + 1);
 			}
 
-			string fileName = Base64Helper.NewMessageId("", default(QuoteStyle), DateTime.Now.Ticks, retryCount++);
+			string fileName = Base64Helper.NewMessageId("", default(QuoteStyle), DateTime.Now.Ticks, messageIdIndex++);
 			// The counter wraps after passing 90, keeping the name suffix bounded.
-			if (retryCount > 90)
+			if (messageIdIndex > 90)
 			{
-				retryCount = 0;
+				messageIdIndex = 0;
 			}
 			fileName = fileName.Substring(1);
 			pos = fileName.LastIndexOf('@');
@@ -408,25 +407,25 @@ namespace EASendMail
 			}
 
 			smtpConversation.Remove(0, smtpConversation.Length);
-			lastResponse = "";
+			lastCommand = "";
 			recipientsFailed.Clear();
 			smtpConversation.Append("Resolving server ...\r\n");
 			smtpConversation.Append(currentServer.ToConversationString());
 			smtpConversation.Append("\r\n");
-			await ReadLocalFileAsync(smtpConversation.ToString());
+			await AppendLogFileAsync(smtpConversation.ToString());
 
 			smtpConversation.Append("Prepare PUT DATA\r\n");
-			await ReadLocalFileAsync("Prepare PUT DATA\r\n");
+			await AppendLogFileAsync("Prepare PUT DATA\r\n");
 
 			smtpConversation.Append(url);
 			smtpConversation.Append("\r\n");
-			await ReadLocalFileAsync(url);
-			await ReadLocalFileAsync("\r\n");
+			await AppendLogFileAsync(url);
+			await AppendLogFileAsync("\r\n");
 
 			EventHandler<StatusEventArgs> statusHandler = Disconnecting;
 			try
 			{
-				await ExchangeAuthAsync(url, currentServer.User, currentServer.Password, data, submissionUrl);
+				await PutAndSubmitAsync(url, currentServer.User, currentServer.Password, data, submissionUrl);
 				if (statusHandler != null)
 				{
 					StatusEventArgs args = new StatusEventArgs();
@@ -450,8 +449,8 @@ namespace EASendMail
 				}
 			}
 
-			await ConnectToServerAsync(server, url);
-			await ExchangeAuthAsync(url, currentServer.User, currentServer.Password, data, submissionUrl);
+			await FormLoginAsync(server, url);
+			await PutAndSubmitAsync(url, currentServer.User, currentServer.Password, data, submissionUrl);
 			if (statusHandler != null)
 			{
 				StatusEventArgs args = new StatusEventArgs();

@@ -9,7 +9,7 @@ namespace EASendMail
 {
     public sealed partial class SmtpConnection : ISmtpClient
     {
-        private async Task SendDataAsync(
+        private async Task SendEwsMessageAsync(
                     ServerConfig server,
                     byte[] mimeData)
         {
@@ -34,15 +34,15 @@ namespace EASendMail
                     url = String.Concat("https://", url);
                 }
             }
-            // Conversation log, last response and failed recipients are per-send state and are
+            // Conversation log, last command and failed recipients are per-send state and are
             // reset before anything new is logged.
             smtpConversation.Remove(0, smtpConversation.Length);
-            lastResponse = "";
+            lastCommand = "";
             recipientsFailed.Clear();
             smtpConversation.Append("Resolving server ...\r\n");
             smtpConversation.Append(currentServer.ToConversationString());
             smtpConversation.Append("\r\n");
-            await ReadLocalFileAsync(smtpConversation.ToString());
+            await AppendLogFileAsync(smtpConversation.ToString());
 
             string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
                 "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" " +
@@ -96,9 +96,9 @@ namespace EASendMail
 
             smtpConversation.Append("Prepare PostData\r\n");
             smtpConversation.Append(logEnvelope);
-            await ReadLocalFileAsync("Prepare PostData\r\n");
+            await AppendLogFileAsync("Prepare PostData\r\n");
 
-            await ReadLocalFileAsync(logEnvelope);
+            await AppendLogFileAsync(logEnvelope);
 
             string response = await PostSoapRequestAsync(url, server.AuthType, currentServer.Password, currentServer.User, senderMailbox, bytes);
 
@@ -146,7 +146,7 @@ namespace EASendMail
                     ServerConfig server,
                     bool authenticate)
         {
-            isClosed = false;
+            supportsPipelining = false;
             // EHLO is sent when it is requested, when both user and password are set, or when
             // delivery notices are wanted. In the last two cases the extension keywords read below
             // are needed, and a HELO reply does not list them.
@@ -169,62 +169,62 @@ namespace EASendMail
             if (code[0] != '2')
             {
                 SmtpProtocolException ex = new SmtpProtocolException(code, text);
-                ex.Command = smtpConversation.ToString();
+                ex.Conversation = smtpConversation.ToString();
                 ex.Session = currentServer.Copy();
-                ex.ServerName = lastResponse;
+                ex.FailedCommand = lastCommand;
                 throw ex;
             }
 
             // Upper-casing makes every keyword test below case-insensitive.
             string capabilities = text.ToUpper();
 
-            // isSending records whether STARTTLS was advertised.
+            // supportsStartTls records whether STARTTLS was advertised.
             if (capabilities.IndexOf("STARTTLS") != -1)
             {
-                isSending = true;
+                supportsStartTls = true;
             }
             else
             {
-                isSending = false;
+                supportsStartTls = false;
             }
 
-            // isClosed records whether PIPELINING was advertised. It overwrites the false set at
+            // supportsPipelining records whether PIPELINING was advertised. It overwrites the false set at
             // the top of this method.
             if (capabilities.IndexOf("PIPELINING") != -1)
             {
-                isClosed = true;
+                supportsPipelining = true;
             }
             else
             {
-                isClosed = false;
+                supportsPipelining = false;
             }
 
-            // isAuthenticated records whether DSN appeared followed by a line break.
+            // supportsDsn records whether DSN appeared followed by a line break.
             if (capabilities.IndexOf("DSN\r\n") != -1)
             {
-                isAuthenticated = true;
+                supportsDsn = true;
             }
             else
             {
-                isAuthenticated = false;
+                supportsDsn = false;
                 // A missing DSN capability is fatal only when delivery notices were requested and
                 // their errors are not ignored.
                 if (server.DeliveryNotification != DsnNotify.None && !server.IgnoreDeliveryNotificationError)
                 {
                     SmtpProtocolException ex = new SmtpProtocolException("500", "No supported DSN marshal found - Server does not support DeliveryNotification!");
-                    ex.Command = this.smtpConversation.ToString();
+                    ex.Conversation = this.smtpConversation.ToString();
                     ex.Session = this.currentServer.Copy();
-                    ex.ServerName = lastResponse;
+                    ex.FailedCommand = lastCommand;
                     throw ex;
                 }
             }
             // Sign-in runs here, after the capability flags are set. The capability text is
             // returned whether or not sign-in took place.
-            await ExecuteCommandAsync(server, authenticate, capabilities);
+            await SignInAsync(server, authenticate, capabilities);
             return capabilities;
         }
 
-        private async Task<string> ExecuteCommandAsync(
+        private async Task<string> SignInAsync(
                     ServerConfig server,
                     bool authenticate,
                     string capabilities)
@@ -246,9 +246,9 @@ namespace EASendMail
                         if (authType == AuthType.AuthAuto) //AUTO
                         {
                             SmtpProtocolException ex = new SmtpProtocolException("500", "No supported authentication marshal found!");
-                            ex.Command = smtpConversation.ToString();
+                            ex.Conversation = smtpConversation.ToString();
                             ex.Session = currentServer.Copy();
-                            ex.ServerName = lastResponse;
+                            ex.FailedCommand = lastCommand;
                             throw ex;
                         }
                     }
@@ -265,7 +265,7 @@ namespace EASendMail
                     }
                     // The first match wins, in this order: LOGIN, CRAM-MD5, NTLM, PLAIN, MSN,
                     // XOAUTH2. Matching is by substring on the upper-cased line.
-                    if ((authType == AuthType.AuthAuto))
+                    if (authType == AuthType.AuthAuto)
                     {
                         if (authLine.IndexOf("LOGIN") != -1)
                         {
@@ -293,8 +293,7 @@ namespace EASendMail
                         }
                         else
                         {
-                            SmtpProtocolException ex = new SmtpProtocolException("500", "No supported authentication marshal found!");
-                            throw ex;
+                            throw new SmtpProtocolException("500", "No supported authentication marshal found!");
                         }
                     }
 
@@ -308,17 +307,15 @@ namespace EASendMail
                             await AuthLoginAsync(user, password);
                             break;
                         case AuthType.AuthCRAM5:
-                            await LoginAsync(user, password, null);
+                            await AuthCramMd5Async(user, password, null);
                             break;
                         case AuthType.AuthPlain:
-                            await AuthenticateAsync(user, password, null, null);
+                            await AuthPlainAsync(user, password, null, null);
                             break;
                         case AuthType.AuthNTLM:
-                            SmtpProtocolException ntlmException = new SmtpProtocolException("500", "No supported authentication marshal found - NTLM!");
-                            throw ntlmException;
+                            throw new SmtpProtocolException("500", "No supported authentication marshal found - NTLM!");
                         case AuthType.AuthMSN:
-                            SmtpProtocolException msnException = new SmtpProtocolException("500", "No supported authentication marshal found - MSN!");
-                            throw msnException;
+                            throw new SmtpProtocolException("500", "No supported authentication marshal found - MSN!");
                         case AuthType.XOAUTH2:
                             await AuthXOAuth2Async(user, password);
                             break;
@@ -342,9 +339,7 @@ namespace EASendMail
         private sealed class CancellationClosure {
             public SmtpConnection Owner;
             public ServerConfig Settings;
-            public CancellationClosure() {
-            }
-            internal Task ConnectAsync2(CancellationToken token) {
+            internal Task ConnectAsync(CancellationToken token) {
                 // The token is stored on the owner before the handshake starts, so the handshake
                 // can see it.
                 Owner.cancelToken = token;

@@ -33,16 +33,16 @@ namespace EASendMail
                 }
 
                 currentServer = server.Copy();
-                isQuitting = false;
+                isSendingData = false;
                 sslConnection = false;
-                isSending = false;
+                supportsStartTls = false;
 
                 await ConnectSocketAsync(currentServer.Server, currentServer.Port);
 
                 ConnectionType connectType = currentServer.ConnectType;
                 if (connectType == ConnectionType.ConnectNormal)
                 {
-                    await DisconnectAsync();
+                    await ReadGreetingAsync();
                     await OpenSessionAsync(currentServer, true);
                     return;
                 }
@@ -70,8 +70,8 @@ namespace EASendMail
                         }
                         else
                         {
-                            CancellationTokenSource cts2 = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, cts.Token);
-                            await socket.UpgradeToSslAsync(SocketProtectionLevel.Tls12, new HostName(currentServer.Server)).AsTask(cts2.Token);
+                            CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, cts.Token);
+                            await socket.UpgradeToSslAsync(SocketProtectionLevel.Tls12, new HostName(currentServer.Server)).AsTask(linkedSource.Token);
                         }
                     }
                     catch (TaskCanceledException)
@@ -88,41 +88,39 @@ namespace EASendMail
 
                     sslConnection = true;
 
-                    await DisconnectAsync();
+                    await ReadGreetingAsync();
 
                     await OpenSessionAsync(currentServer, true);
-                    cts = null;
                 }
                 // Start TLS
                 else if (connectType == ConnectionType.ConnectSTARTTLS || connectType == ConnectionType.ConnectTryTLS)
                 {
-                    await DisconnectAsync();
+                    await ReadGreetingAsync();
 
                     currentServer.EHLO = true;
 
                     string response = await OpenSessionAsync(currentServer, false);
 
-                    if (!isSending && connectType == ConnectionType.ConnectTryTLS)
+                    if (!supportsStartTls && connectType == ConnectionType.ConnectTryTLS)
                     {
-                        // try explicit SSL(startTLS) first
-                        await ExecuteCommandAsync(currentServer, true, response);
-                        return;
+                        // TryTLS and no STARTTLS advertised: sign in on the plain connection
+                        await SignInAsync(currentServer, true, response);
                     }
                     else
                     {
-                        string sCmdText = "";
-                        string sLineRead = "";
+                        string code = "";
+                        string text = "";
                         await WriteLineAsync("STARTTLS\r\n");
                         SmtpReply reply = await ReadReplyAsync();
-                        sCmdText = reply.Code;
-                        sLineRead = reply.Text;
-                        if (sCmdText[0] != '2')
+                        code = reply.Code;
+                        text = reply.Text;
+                        if (code[0] != '2')
                         {
-                            throw new SmtpProtocolException(sCmdText, sLineRead)
+                            throw new SmtpProtocolException(code, text)
                             {
-                                Command = smtpConversation.ToString(),
+                                Conversation = smtpConversation.ToString(),
                                 Session = currentServer.Copy(),
-                                ServerName = lastResponse
+                                FailedCommand = lastCommand
                             };
                         }
                         var delegateSecuring = Securing;
@@ -141,8 +139,8 @@ namespace EASendMail
                             }
                             else
                             {
-                                CancellationTokenSource cts2 = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, cts.Token);
-                                await socket.UpgradeToSslAsync(SocketProtectionLevel.Tls12, new HostName(currentServer.Server)).AsTask(cts2.Token);
+                                CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, cts.Token);
+                                await socket.UpgradeToSslAsync(SocketProtectionLevel.Tls12, new HostName(currentServer.Server)).AsTask(linkedSource.Token);
                             }
                         }
                         catch (TaskCanceledException)
@@ -159,18 +157,17 @@ namespace EASendMail
 
                         sslConnection = true;
                         await OpenSessionAsync(currentServer, true);
-                        cts = null;
                     }
                 }
             }
-            catch (Exception ep)
+            catch (Exception ex)
             {
-                lastError = ep.Message;
-                throw ep;
+                lastError = ex.Message;
+                throw ex;
             }
         }
 
-        private async Task SmtpEndMailAsync(AddressCollection recipients, MailAddress2 from)
+        private async Task ReadPipelinedRepliesAsync(AddressCollection recipients, MailAddress2 from)
         {
             string sLineRead = "";
             char[] cSpacer = { '\n' };
@@ -211,9 +208,9 @@ namespace EASendMail
                         errorMsg = sLineRead;
                         throw new SmtpProtocolException(errorCode, errorMsg)
                         {
-                            Command = smtpConversation.ToString(),
+                            Conversation = smtpConversation.ToString(),
                             Session = currentServer.Copy(),
-                            ServerName = lastResponse
+                            FailedCommand = lastCommand
                         };
                     }
                 }
@@ -238,9 +235,9 @@ namespace EASendMail
                         errorMsg = sLineRead;
                         throw new SmtpProtocolException(errorCode, errorMsg)
                         {
-                            Command = smtpConversation.ToString(),
+                            Conversation = smtpConversation.ToString(),
                             Session = currentServer.Copy(),
-                            ServerName = lastResponse
+                            FailedCommand = lastCommand
                         };
                     }
 
@@ -251,9 +248,9 @@ namespace EASendMail
                         errorMsg = sLineRead;
                         throw new SmtpProtocolException(errorCode, errorMsg)
                         {
-                            Command = smtpConversation.ToString(),
+                            Conversation = smtpConversation.ToString(),
                             Session = currentServer.Copy(),
-                            ServerName = lastResponse
+                            FailedCommand = lastCommand
                         };
                     }
 
@@ -266,9 +263,9 @@ namespace EASendMail
                         {
                             throw new SmtpProtocolException(errorCode, errorMsg)
                             {
-                                Command = smtpConversation.ToString(),
+                                Conversation = smtpConversation.ToString(),
                                 Session = currentServer.Copy(),
-                                ServerName = "MAIL FROM: <" + from.Address + ">\r\n"
+                                FailedCommand = "MAIL FROM: <" + from.Address + ">\r\n"
                             };
                         }
                     }
@@ -284,9 +281,9 @@ namespace EASendMail
 
                             throw new SmtpProtocolException(errorCode, errorMsg)
                             {
-                                Command = smtpConversation.ToString(),
+                                Conversation = smtpConversation.ToString(),
                                 Session = currentServer.Copy(),
-                                ServerName = "DATA"
+                                FailedCommand = "DATA"
                             };
                         }
 
@@ -297,9 +294,9 @@ namespace EASendMail
                             MailAddress2 badRcptWithError = badRcpt.Copy();
 
                             SmtpProtocolException rcptError = new SmtpProtocolException(errorCode, errorMsg);
-                            rcptError.Command = smtpConversation.ToString();
+                            rcptError.Conversation = smtpConversation.ToString();
                             rcptError.Session = currentServer.Copy();
-                            rcptError.ServerName = lastResponse;
+                            rcptError.FailedCommand = lastCommand;
                             badRcptWithError.Tag = rcptError;
 
                             recipientsFailed.Add(badRcptWithError);
@@ -336,20 +333,20 @@ namespace EASendMail
             }
         }
 
-        private async Task DisconnectAsync()
+        private async Task ReadGreetingAsync()
         {
-            string sCmdText = "";
-            string sLineRead = "";
+            string code = "";
+            string text = "";
             SmtpReply reply = await ReadReplyAsync();
-            sCmdText = reply.Code;
-            sLineRead = reply.Text;
-            if (sCmdText[0] != '2')
+            code = reply.Code;
+            text = reply.Text;
+            if (code[0] != '2')
             {
-                throw new SmtpProtocolException(sCmdText, sLineRead)
+                throw new SmtpProtocolException(code, text)
                 {
-                    Command = smtpConversation.ToString(),
+                    Conversation = smtpConversation.ToString(),
                     Session = currentServer.Copy(),
-                    ServerName = lastResponse
+                    FailedCommand = lastCommand
                 };
             }
         }

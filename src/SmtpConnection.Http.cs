@@ -96,7 +96,7 @@ namespace EASendMail
             }
         }
 
-        internal async Task ConnectToServerAsync(ServerConfig server, string webMailUrl)
+        internal async Task FormLoginAsync(ServerConfig server, string webMailUrl)
         {
             try
             {
@@ -129,7 +129,7 @@ namespace EASendMail
                     Uri.EscapeDataString(user ?? string.Empty), Uri.EscapeDataString(pass ?? string.Empty)));
                 smtpConversation.Append("Try Form-Based Authentication\r\n");
 
-                await this.ReadLocalFileAsync("Try Form-Based Authentication\r\n");
+                await this.AppendLogFileAsync("Try Form-Based Authentication\r\n");
 
                 Stream stream = await request.GetRequestStreamAsync();
                 await stream.WriteAsync(formContent, 0, formContent.Length);
@@ -145,10 +145,6 @@ namespace EASendMail
                 }
                 // These cookies are kept for the later requests in this session.
                 cookies = oResponse.Cookies;
-
-                request = null;
-                formContent = null;
-                stream = null;
             }
             catch (Exception fe)
             {
@@ -158,7 +154,6 @@ namespace EASendMail
                 smtpConversation.Append(sLog);
                 throw fe;
             }
-            return;
         }
     }
 }

@@ -15,24 +15,23 @@ namespace EASendMail
         public async Task PostEwsMessageAsync(ServerConfig server, byte[] data)
         {
             currentServer = server.Copy();
-            string node = currentServer.Server;
-            // Clears the conversation log, last reply and failed-recipient list so this call's log
+            string url = currentServer.Server;
+            // Clears the conversation log, last command and failed-recipient list so this call's log
             // starts empty instead of carrying over the previous send.
             smtpConversation.Remove(0, smtpConversation.Length);
-            lastResponse = "";
+            lastCommand = "";
             recipientsFailed.Clear();
             smtpConversation.Append("Resolving server ...\r\n");
             smtpConversation.Append(currentServer.ToConversationString());
             smtpConversation.Append("\r\n");
             // Writes the whole log built so far, not just the last line, because the log was
             // cleared just above and this is its first flush.
-            await ReadLocalFileAsync(smtpConversation.ToString());
+            await AppendLogFileAsync(smtpConversation.ToString());
 
             smtpConversation.Append("Prepare PostData\r\n");
-            await ReadLocalFileAsync("Prepare PostData\r\n");
-            // The empty final argument is passed as it stands; the disconnecting event below fires
-            // only if this await completes without throwing.
-            await PostMimeMessageAsync(node, currentServer.Password, data);
+            await AppendLogFileAsync("Prepare PostData\r\n");
+            // The disconnecting event below fires only if this await completes without throwing.
+            await PostMimeMessageAsync(url, currentServer.Password, data);
             // Calls your delegate
             var eventHandler = Disconnecting;
             if (null != eventHandler)
@@ -41,10 +40,10 @@ namespace EASendMail
             }
         }
 
-        public async Task<string> PostMimeMessageAsync(string node, string accesstoken, byte[] postdata)
+        public async Task<string> PostMimeMessageAsync(string url, string accesstoken, byte[] postdata)
         {
             string responseString = null;
-            HttpWebRequest req = System.Net.WebRequest.Create(node) as HttpWebRequest;
+            HttpWebRequest req = System.Net.WebRequest.Create(url) as HttpWebRequest;
             req.Timeout = TimeoutSeconds * 1000;
             req.Headers["Authorization"] = String.Format("Bearer {0}", accesstoken);
             req.Method = "POST";
@@ -52,7 +51,7 @@ namespace EASendMail
             try
             {
                 smtpConversation.Append("Ready to post data\r\n");
-                await ReadLocalFileAsync("Ready to post data\r\n");
+                await AppendLogFileAsync("Ready to post data\r\n");
 
                 // Connected and Authorized are raised only after the request stream is obtained.
                 // If that call fails, neither event fires.
@@ -140,20 +139,19 @@ namespace EASendMail
                         // reports Sent equal to Total.
                         progressHandler(this, new ProgressEventArgs() { Sent = offset, Total = postdata.Length });
                     }
-                    cancellationTokenSource = null;
                 }
 
                 smtpConversation.Append("End to post data\r\n");
-                await ReadLocalFileAsync("End to post data\r\n");
+                await AppendLogFileAsync("End to post data\r\n");
 
                 smtpConversation.Append("Ready to get data\r\n");
-                await ReadLocalFileAsync("Ready to get data\r\n");
+                await AppendLogFileAsync("Ready to get data\r\n");
 
                 // The response is requested only after the whole body is written, and the request
                 // stream is disposed only after the response arrives.
                 var resp = await req.GetResponseAsync();
                 smtpConversation.Append("End to get data\r\n");
-                await ReadLocalFileAsync("End to get data\r\n");
+                await AppendLogFileAsync("End to get data\r\n");
 
                 st.Dispose();
 
@@ -162,7 +160,7 @@ namespace EASendMail
                 byte[] receivebuffer = await ReadStreamAsync(st, 0);
                 responseString = Encoding.UTF8.GetString(receivebuffer, 0, receivebuffer.Length);
                 smtpConversation.Append(responseString);
-                await ReadLocalFileAsync(responseString);
+                await AppendLogFileAsync(responseString);
             }
             catch (WebException ex)
             {
@@ -202,11 +200,11 @@ namespace EASendMail
             return responseString;
         }
 
-        async Task<string> PostSoapRequestAsync(string node, AuthType authType, string accesstoken, string user,
+        async Task<string> PostSoapRequestAsync(string url, AuthType authType, string accesstoken, string user,
             string anchorMailbox, byte[] postdata)
         {
             string responseString = null;
-            HttpWebRequest req = System.Net.WebRequest.Create(node) as HttpWebRequest;
+            HttpWebRequest req = System.Net.WebRequest.Create(url) as HttpWebRequest;
             req.Timeout = TimeoutSeconds * 1000;
             // XOAUTH2 sends the token as a bearer header. Every other auth type treats the token
             // argument as a password for network credentials.
@@ -251,7 +249,7 @@ namespace EASendMail
             try
             {
                 smtpConversation.Append("Ready to post data\r\n");
-                await ReadLocalFileAsync("Ready to post data\r\n");
+                await AppendLogFileAsync("Ready to post data\r\n");
 
                 Stream st = await req.GetRequestStreamAsync();
                 // Calls your delegate
@@ -322,18 +320,17 @@ namespace EASendMail
                     {
                         progressHandler(this, new ProgressEventArgs() { Sent = offset, Total = postdata.Length });
                     }
-                    cancellationTokenSource = null;
                 }
 
                 smtpConversation.Append("End to post data\r\n");
-                await ReadLocalFileAsync("End to post data\r\n");
+                await AppendLogFileAsync("End to post data\r\n");
 
                 smtpConversation.Append("Ready to get data\r\n");
-                await ReadLocalFileAsync("Ready to get data\r\n");
+                await AppendLogFileAsync("Ready to get data\r\n");
 
                 var resp = await req.GetResponseAsync();
                 smtpConversation.Append("End to get data\r\n");
-                await ReadLocalFileAsync("End to get data\r\n");
+                await AppendLogFileAsync("End to get data\r\n");
 
                 st.Dispose();
 
@@ -341,7 +338,7 @@ namespace EASendMail
                 byte[] receivebuffer = await ReadStreamAsync(st, 0);
                 responseString = Encoding.UTF8.GetString(receivebuffer, 0, receivebuffer.Length);
                 smtpConversation.Append(responseString);
-                await ReadLocalFileAsync(responseString);
+                await AppendLogFileAsync(responseString);
             }
             catch (System.Exception ex)
             {

@@ -16,8 +16,8 @@ namespace EASendMail
             string separator = Convert.ToChar(1).ToString();
             text = string.Concat(new string[] { text, separator, "auth=Bearer ", accessToken, separator, separator });
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            // The token is left out of lastResponse, so a failure does not carry it as ServerName.
-            lastResponse = "AUTH XOAUTH2\r\n";
+            // The token is left out of lastCommand, so a failure does not carry it as FailedCommand.
+            lastCommand = "AUTH XOAUTH2\r\n";
             await WriteLineAsync(string.Format("AUTH XOAUTH2 {0}\r\n", Convert.ToBase64String(bytes)));
 
             SmtpReply reply = await ReadReplyAsync();
@@ -34,9 +34,9 @@ namespace EASendMail
             }
             throw new SmtpProtocolException(reply.Code, reply.Text)
             {
-                Command = smtpConversation.ToString(),
+                Conversation = smtpConversation.ToString(),
                 Session = currentServer.Copy(),
-                ServerName = lastResponse
+                FailedCommand = lastCommand
             };
         }
 
@@ -46,17 +46,17 @@ namespace EASendMail
         /// </summary>
         private async Task AuthLoginAsync(string userName, string password)
         {
-            lastResponse = "AUTH LOGIN\r\n";
-            await WriteLineAsync(lastResponse);
+            lastCommand = "AUTH LOGIN\r\n";
+            await WriteLineAsync(lastCommand);
 
             SmtpReply reply = await ReadReplyAsync();
             if (reply.Code[0] != '3' && reply.Code[0] != '2')
             {
                 throw new SmtpProtocolException(reply.Code, reply.Text)
                 {
-                    Command = smtpConversation.ToString(),
+                    Conversation = smtpConversation.ToString(),
                     Session = currentServer.Copy(),
-                    ServerName = lastResponse
+                    FailedCommand = lastCommand
                 };
             }
 
@@ -69,14 +69,14 @@ namespace EASendMail
             {
                 throw new SmtpProtocolException(reply.Code, reply.Text)
                 {
-                    Command = smtpConversation.ToString(),
+                    Conversation = smtpConversation.ToString(),
                     Session = currentServer.Copy(),
-                    ServerName = lastResponse
+                    FailedCommand = lastCommand
                 };
             }
 
-            // The password line is not kept in lastResponse, so a failure reported after this
-            // point carries "AUTH LOGIN" as ServerName, not the password.
+            // The password line is not kept in lastCommand, so a failure reported after this
+            // point carries "AUTH LOGIN" as FailedCommand, not the password.
             await WriteLineAsync(string.Format("{0}\r\n", Convert.ToBase64String(passwordBytes)));
 
             reply = await ReadReplyAsync();
@@ -84,9 +84,9 @@ namespace EASendMail
             {
                 throw new SmtpProtocolException(reply.Code, reply.Text)
                 {
-                    Command = smtpConversation.ToString(),
+                    Conversation = smtpConversation.ToString(),
                     Session = currentServer.Copy(),
-                    ServerName = lastResponse
+                    FailedCommand = lastCommand
                 };
             }
         }
@@ -115,7 +115,7 @@ namespace EASendMail
                 // session are skipped for them.
                 if (protocol == SendProtocol.ExchangeEWS)
                 {
-                    await SendDataAsync(server, content);
+                    await SendEwsMessageAsync(server, content);
                     return;
                 }
 
@@ -133,7 +133,7 @@ namespace EASendMail
 
                 // The cursor always starts at the beginning of the content, so the search for From
                 // finds the first From header.
-                ByteCursor cursor = (ByteCursor)content;
+                ByteCursor cursor = content;
                 string text = "";
                 int offset = 0;
                 int length = 0;
@@ -212,7 +212,7 @@ namespace EASendMail
 
         /// <summary>
         /// Builds the encoded message for the chosen protocol and sends it. If a log file name is
-        /// set, a failure is first passed to ReadLocalFileAsync and then rethrown.
+        /// set, a failure is first passed to AppendLogFileAsync and then rethrown.
         /// </summary>
         private async Task SendMailInternalAsync(ServerConfig server, SmtpMailMessage message)
         {
@@ -225,7 +225,7 @@ namespace EASendMail
                     // For non-SMTP protocols the server name is not checked before sending.
                     if (server.Protocol == SendProtocol.ExchangeEWS)
                     {
-                        await SendDataAsync(server, message.u_EncodedContent(SendProtocol.ExchangeEWS));
+                        await SendEwsMessageAsync(server, message.u_EncodedContent(SendProtocol.ExchangeEWS));
                         return;
                     }
 
@@ -274,7 +274,7 @@ namespace EASendMail
 
             if (pendingException != null)
             {
-                await ReadLocalFileAsync(pendingException.Message);
+                await AppendLogFileAsync(pendingException.Message);
                 throw pendingException;
             }
         }

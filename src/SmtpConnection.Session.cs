@@ -16,7 +16,7 @@ namespace EASendMail
             closure.Settings = server;
             // The closure carries the connection and server settings into the runtime action,
             // which supplies its own cancellation token.
-            return AsyncInfo.Run(new Func<CancellationToken, System.Threading.Tasks.Task>(closure.ConnectAsync2));
+            return AsyncInfo.Run(closure.ConnectAsync);
         }
 
         public int Timeout
@@ -42,23 +42,23 @@ namespace EASendMail
         /// Each write is wrapped as a cancellable runtime action that sends the text through this
         /// connection.
         /// </summary>
-        private Windows.Foundation.IAsyncAction WriteLineAsync(string a)
+        private Windows.Foundation.IAsyncAction WriteLineAsync(string text)
         {
             TextSendContext context = new TextSendContext();
-            context.Text = a;
+            context.Text = text;
             context.Connection = this;
-            return AsyncInfo.Run(new Func<CancellationToken, System.Threading.Tasks.Task>(context.SendTextAsync));
+            return AsyncInfo.Run(context.SendTextAsync);
         }
 
-        private Windows.Foundation.IAsyncAction WriteBytesAsync(byte[] a)
+        private Windows.Foundation.IAsyncAction WriteBytesAsync(byte[] data)
         {
             BytesSendContext context = new BytesSendContext();
             context.Connection = this;
-            context.Data = a;
-            return AsyncInfo.Run(new Func<CancellationToken, System.Threading.Tasks.Task>(context.SendBytesAsync));
+            context.Data = data;
+            return AsyncInfo.Run(context.SendBytesAsync);
         }
 
-        private async System.Threading.Tasks.Task ReadLocalFileAsync(string text)
+        private async System.Threading.Tasks.Task AppendLogFileAsync(string text)
         {
             // Logging is off when no log file name is set.
             if (logFileName == null || logFileName.Length == 0)
@@ -66,8 +66,7 @@ namespace EASendMail
 
             try
             {
-                string path = logFileName;
-                path = ResolvePackagePath(path);
+                string path = ResolvePackagePath(logFileName);
                 // The path is split at the last slash or backslash into folder and file name; a
                 // path with neither gives index -1, Substring then throws, and the empty catch
                 // drops the log line.
@@ -89,18 +88,18 @@ namespace EASendMail
         {
             try
             {
-                lastResponse = "RSET\r\n";
-                await WriteLineAsync(lastResponse);
-                string a = "";
-                string b = "";
+                lastCommand = "RSET\r\n";
+                await WriteLineAsync(lastCommand);
+                string code = "";
+                string text = "";
                 SmtpReply reply = await ReadReplyAsync();
-                a = reply.Code;
-                b = reply.Text;
+                code = reply.Code;
+                text = reply.Text;
                 // Only the first character of the code is checked, so any 2xx reply counts as
                 // success; an empty code would throw IndexOutOfRangeException, which the catch
                 // below records like any other failure.
-                if (a[0] != '2')
-                    throw new SmtpProtocolException(a, b) { Command = smtpConversation.ToString(), Session = currentServer.Copy(), ServerName = lastResponse };
+                if (code[0] != '2')
+                    throw new SmtpProtocolException(code, text) { Conversation = smtpConversation.ToString(), Session = currentServer.Copy(), FailedCommand = lastCommand };
             }
             catch (Exception ex)
             {
@@ -122,13 +121,13 @@ namespace EASendMail
                 handler(this, args);
             }
 
-            lastResponse = "Quit\r\n";
+            lastCommand = "Quit\r\n";
             // Errors while sending QUIT or reading its reply are ignored so that Close always runs
             // and the socket is released.
             try
             {
-                await WriteLineAsync(lastResponse);
-                SmtpReply reply = await ReadReplyAsync();
+                await WriteLineAsync(lastCommand);
+                await ReadReplyAsync();
             }
             catch (Exception)
             {
@@ -137,96 +136,91 @@ namespace EASendMail
             Close();
         }
 
-        private async System.Threading.Tasks.Task AuthenticateAsync(string userName, string password, object extra1, object extra2)
+        private async System.Threading.Tasks.Task AuthPlainAsync(string userName, string password, object extra1, object extra2)
         {
-            lastResponse = "AUTH PLAIN\r\n";
-            await WriteLineAsync(lastResponse);
-            string a = "";
-            string b = "";
+            lastCommand = "AUTH PLAIN\r\n";
+            await WriteLineAsync(lastCommand);
+            string code = "";
+            string text = "";
             SmtpReply reply = await ReadReplyAsync();
-            a = reply.Code;
-            b = reply.Text;
+            code = reply.Code;
+            text = reply.Text;
             // Both 2xx and 3xx are accepted here, because the reply to the AUTH command may be an
             // intermediate 3xx prompt or a direct success.
-            if (a[0] != '3' && a[0] != '2')
-                throw new SmtpProtocolException(a, b) { Command = smtpConversation.ToString(), Session = currentServer.Copy(), ServerName = lastResponse };
+            if (code[0] != '3' && code[0] != '2')
+                throw new SmtpProtocolException(code, text) { Conversation = smtpConversation.ToString(), Session = currentServer.Copy(), FailedCommand = lastCommand };
             byte[] user = System.Text.Encoding.UTF8.GetBytes(userName);
             byte[] pass = System.Text.Encoding.UTF8.GetBytes(password);
-            var cat = new byte[user.Length + pass.Length + 2];
+            var credentials = new byte[user.Length + pass.Length + 2];
             // The buffer is NUL, user, NUL, password; leaving index 0 and index 1 + user.Length as
             // zero gives the two separators. Example: user "ab", password "c" gives 2 + 1 + 2 = 5
             // bytes: 0,'a','b',0,'c'.
-            System.Buffer.BlockCopy(user, 0, cat, 1, user.Length);
-            System.Buffer.BlockCopy(pass, 0, cat, 1 + user.Length + 1, pass.Length);
-            string encoded;
-            encoded = Convert.ToBase64String(cat);
-            // The credentials line is not kept in lastResponse, so a failure carries "AUTH PLAIN"
-            // as ServerName, not the password.
+            System.Buffer.BlockCopy(user, 0, credentials, 1, user.Length);
+            System.Buffer.BlockCopy(pass, 0, credentials, 1 + user.Length + 1, pass.Length);
+            string encoded = Convert.ToBase64String(credentials);
+            // The credentials line is not kept in lastCommand, so a failure carries "AUTH PLAIN"
+            // as FailedCommand, not the password.
             await WriteLineAsync(string.Format("{0}\r\n", encoded));
             reply = await ReadReplyAsync();
-            a = reply.Code;
-            b = reply.Text;
-            if (a[0] != '3' && a[0] != '2')
-                throw new SmtpProtocolException(a, b) { Command = smtpConversation.ToString(), Session = currentServer.Copy(), ServerName = lastResponse };
+            code = reply.Code;
+            text = reply.Text;
+            if (code[0] != '3' && code[0] != '2')
+                throw new SmtpProtocolException(code, text) { Conversation = smtpConversation.ToString(), Session = currentServer.Copy(), FailedCommand = lastCommand };
         }
 
-        private async System.Threading.Tasks.Task LoginAsync(string userName, string password, object extra)
+        private async System.Threading.Tasks.Task AuthCramMd5Async(string userName, string password, object extra)
         {
-            lastResponse = "AUTH CRAM-MD5\r\n";
-            await WriteLineAsync(lastResponse);
-            string a = "";
-            string b = "";
+            lastCommand = "AUTH CRAM-MD5\r\n";
+            await WriteLineAsync(lastCommand);
+            string code = "";
+            string text = "";
             SmtpReply reply = await ReadReplyAsync();
-            a = reply.Code;
-            b = reply.Text;
-            if (a[0] != '3' && a[0] != '2')
+            code = reply.Code;
+            text = reply.Text;
+            if (code[0] != '3' && code[0] != '2')
             {
-                throw new SmtpProtocolException(a, b) { Command = smtpConversation.ToString(), Session = currentServer.Copy(), ServerName = lastResponse };
+                throw new SmtpProtocolException(code, text) { Conversation = smtpConversation.ToString(), Session = currentServer.Copy(), FailedCommand = lastCommand };
             }
 
             // Without a space there is no challenge to read, so the exchange stops with a protocol
             // error instead of decoding an empty string.
-            int index = b.IndexOf(' ');
+            int index = text.IndexOf(' ');
             if (index == -1)
-                throw new SmtpProtocolException(a, b) { Command = smtpConversation.ToString(), Session = currentServer.Copy(), ServerName = lastResponse };
+                throw new SmtpProtocolException(code, text) { Conversation = smtpConversation.ToString(), Session = currentServer.Copy(), FailedCommand = lastCommand };
 
             // The challenge is the base64 text after the first space of the reply text, with
             // spaces and line breaks trimmed before decoding; a malformed challenge makes
             // FromBase64String throw a FormatException.
-            byte[] challenge = Convert.FromBase64String(b.Substring(index + 1).Trim(" \r\n".ToCharArray()));
+            byte[] challenge = Convert.FromBase64String(text.Substring(index + 1).Trim(" \r\n".ToCharArray()));
             byte[] key = System.Text.Encoding.UTF8.GetBytes(password);
             // The digest is 16 bytes, so the hex string built below is always 32 lowercase
             // characters.
             var digest = new byte[16];
             this.ComputeHmacMd5(challenge, key, digest);
             var sb = new System.Text.StringBuilder();
-            int i;
-            int loopTo = digest.Length - 1;
-            for (i = 0; i <= loopTo; i++)
+            for (int i = 0; i < digest.Length; i++)
             {
-                byte value = digest[i];
-                sb.Append(value.ToString("x2"));
+                sb.Append(digest[i].ToString("x2"));
             }
 
-            string cat;
             // The response is the user name, one space, then the hex digest, sent base64-encoded
             // as a single line.
-            cat = string.Format("{0} {1}", userName, sb.ToString());
-            byte[] j = System.Text.Encoding.UTF8.GetBytes(cat);
-            lastResponse = string.Format("{0}\r\n", Convert.ToBase64String(j));
-            await WriteLineAsync(lastResponse);
+            string response = string.Format("{0} {1}", userName, sb.ToString());
+            byte[] responseBytes = System.Text.Encoding.UTF8.GetBytes(response);
+            lastCommand = string.Format("{0}\r\n", Convert.ToBase64String(responseBytes));
+            await WriteLineAsync(lastCommand);
             reply = await ReadReplyAsync();
-            a = reply.Code;
-            b = reply.Text;
-            if (a[0] != '3' && a[0] != '2')
-                throw new SmtpProtocolException(a, b) { Command = smtpConversation.ToString(), Session = currentServer.Copy(), ServerName = lastResponse };
+            code = reply.Code;
+            text = reply.Text;
+            if (code[0] != '3' && code[0] != '2')
+                throw new SmtpProtocolException(code, text) { Conversation = smtpConversation.ToString(), Session = currentServer.Copy(), FailedCommand = lastCommand };
         }
 
         public void Close()
         {
             try
             {
-                if (this.socket is object)
+                if (this.socket != null)
                 {
                     this.socket.Dispose();
                     this.socket = null;
@@ -241,7 +235,7 @@ namespace EASendMail
         {
             try
             {
-                if (this.socket is object)
+                if (this.socket != null)
                 {
                     this.socket.Dispose();
                     this.socket = null;
@@ -252,16 +246,16 @@ namespace EASendMail
             }
         }
 
-        private System.Threading.Tasks.Task BeginSessionAsync(System.Threading.CancellationToken a)
+        private System.Threading.Tasks.Task BeginSessionAsync(System.Threading.CancellationToken cancellationToken)
         {
             lastError = "";
             // The token is stored on the connection so that later reads and writes in this session
             // can observe cancellation.
-            cancelToken = a;
+            cancelToken = cancellationToken;
             return this.ResetInternalAsync();
         }
 
-        private System.Threading.Tasks.Task EndSessionAsync(System.Threading.CancellationToken a)
+        private System.Threading.Tasks.Task EndSessionAsync(System.Threading.CancellationToken cancellationToken)
         {
             // The token is cleared before QUIT so that a cancelled session can still end cleanly.
             cancelToken = System.Threading.CancellationToken.None;

@@ -2,14 +2,12 @@ using System;
 
 using System.Threading;
 using System.Text;
-using System.Security.Cryptography.X509Certificates;
 using Windows.Networking;
 using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 
 namespace EASendMail
 {
-    using System;
     using System.Runtime.InteropServices.WindowsRuntime;
     using System.Threading.Tasks;
 
@@ -23,18 +21,18 @@ namespace EASendMail
         {
             Close();
             smtpConversation.Remove(0, smtpConversation.Length);
-            lastResponse = "";
+            lastCommand = "";
             recipientsFailed.Clear();
             smtpConversation.Append("Resolving server ...\r\n");
             smtpConversation.Append(currentServer.ToConversationString());
             smtpConversation.Append("\r\n");
-            await ReadLocalFileAsync(smtpConversation.ToString());
+            await AppendLogFileAsync(smtpConversation.ToString());
 
             try
             {
-                string text = string.Format("Create socket stream ...\r\n");
+                string text = "Create socket stream ...\r\n";
                 smtpConversation.Append(text);
-                await ReadLocalFileAsync(text);
+                await AppendLogFileAsync(text);
                 socket = new StreamSocket();
             }
             catch (Exception ex)
@@ -48,11 +46,11 @@ namespace EASendMail
             try
             {
                 smtpConversation.Append("Start to connecting ... \r\n");
-                await ReadLocalFileAsync("Start to connecting ... \r\n");
+                await AppendLogFileAsync("Start to connecting ... \r\n");
 
                 string text = string.Format("{0}, {1}\r\n", host, port);
                 smtpConversation.Append(text);
-                await ReadLocalFileAsync(text);
+                await AppendLogFileAsync(text);
 
                 // The same timeout covers the whole connect. When a caller token is set, it is
                 // linked to the timeout, and either one cancels the attempt.
@@ -69,7 +67,7 @@ namespace EASendMail
                 }
 
                 smtpConversation.Append("Connected\r\n\r\n");
-                await ReadLocalFileAsync("Connected\r\n\r\n");
+                await AppendLogFileAsync("Connected\r\n\r\n");
             }
             catch (TaskCanceledException)
             {
@@ -171,7 +169,7 @@ namespace EASendMail
                 // The final chunk gets CRLF "." CRLF appended only in this mode. Because offset
                 // and remaining then move by the chunk length including those 5 bytes, remaining
                 // goes below zero and the loop ends.
-                if (isQuitting && remaining <= chunkLength)
+                if (isSendingData && remaining <= chunkLength)
                 {
                     byte[] terminator = new byte[] { 13, 10, 46, 13, 10 };
                     chunk = new byte[chunkLength + 5];
@@ -181,7 +179,7 @@ namespace EASendMail
                     offset += chunk.Length;
                     remaining -= chunk.Length;
                     smtpConversation.Append("\r\n.\r\n");
-                    await ReadLocalFileAsync("\r\n.\r\n");
+                    await AppendLogFileAsync("\r\n.\r\n");
                 }
                 else
                 {
@@ -192,22 +190,22 @@ namespace EASendMail
                     remaining -= chunk.Length;
                 }
 
-                if (isQuitting)
+                if (isSendingData)
                 {
                     // Progress counts only message bytes, not the terminator, and is capped at the
                     // total so it never reports more than 100 percent.
-                    receivedCount = receivedCount + chunkLength;
-                    if (receivedCount >= sentCount)
+                    bytesSent = bytesSent + chunkLength;
+                    if (bytesSent >= bytesTotal)
                     {
-                        receivedCount = sentCount;
+                        bytesSent = bytesTotal;
                     }
 
                     EventHandler<ProgressEventArgs> handler = SendingDataStream;
                     if (handler != null)
                     {
                         ProgressEventArgs args = new ProgressEventArgs();
-                        args.Sent = receivedCount;
-                        args.Total = sentCount;
+                        args.Sent = bytesSent;
+                        args.Total = bytesTotal;
                         handler(this, args);
                     }
                 }
@@ -219,9 +217,6 @@ namespace EASendMail
             public string Text;
 
             public SmtpConnection Connection;
-
-            public TextSendContext()
-            { }
 
             internal Task SendTextAsync(CancellationToken cancellationToken)
             {
@@ -235,9 +230,6 @@ namespace EASendMail
             public byte[] Data;
 
             public SmtpConnection Connection;
-
-            public BytesSendContext()
-            { }
 
             internal Task SendBytesAsync(CancellationToken cancellationToken)
             {
@@ -288,11 +280,11 @@ namespace EASendMail
 
             // Message body bytes are left out of the conversation log; only the terminator written
             // in WriteDataAsync is logged for them.
-            if (!isQuitting)
+            if (!isSendingData)
             {
                 string text = Encoding.UTF8.GetString(data, 0, data.Length);
                 smtpConversation.Append(text);
-                await ReadLocalFileAsync(text);
+                await AppendLogFileAsync(text);
             }
         }
 
@@ -334,14 +326,14 @@ namespace EASendMail
                 throw new Exception("An existing connection was forcibly closed by the remote host. (Exception from HRESULT: 0x80072746)");
             }
 
-            buffer = new byte[(int)count];
+            buffer = new byte[count];
             reader.ReadBytes(buffer);
             // The stream is detached so the socket's input stream stays open for the next reader
             // created on later calls.
             reader.DetachStream();
             string text = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
             smtpConversation.Append(text);
-            await ReadLocalFileAsync(text);
+            await AppendLogFileAsync(text);
             return buffer;
         }
 

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace EASendMail {
     public sealed partial class SmtpConnection : ISmtpClient
     {
-        internal async Task<string> ExchangeAuthAsync(string url, string userName, string password, byte[] data, string destination)
+        internal async Task<string> PutAndSubmitAsync(string url, string userName, string password, byte[] data, string destination)
         {
             try
             {
@@ -27,7 +27,6 @@ namespace EASendMail {
                 }
 
                 string loginName = userName;
-                string secret = password;
                 string domain = "";
                 int pos = loginName.IndexOf("\\");
                 if (pos != -1)
@@ -38,17 +37,17 @@ namespace EASendMail {
 
                 if (domain.Length == 0)
                 {
-                    request.Credentials = new NetworkCredential(loginName, secret);
+                    request.Credentials = new NetworkCredential(loginName, password);
                 }
                 else
                 {
-                    request.Credentials = new NetworkCredential(loginName, secret, domain);
+                    request.Credentials = new NetworkCredential(loginName, password, domain);
                 }
 
                 request.Method = "PUT";
                 request.ContentType = "message/rfc822";
                 smtpConversation.Append("Ready to PUT data\r\n");
-                await ReadLocalFileAsync("Ready to PUT data\r\n");
+                await AppendLogFileAsync("Ready to PUT data\r\n");
 
                 Stream requestStream = await request.GetRequestStreamAsync();
 
@@ -126,7 +125,7 @@ namespace EASendMail {
                 }
 
                 smtpConversation.Append("End to PUT data\r\n");
-                await ReadLocalFileAsync("End to PUT data\r\n");
+                await AppendLogFileAsync("End to PUT data\r\n");
 
                 // The response must be fetched before the request stream is released, so the PUT
                 // body is complete when the server answers.
@@ -136,7 +135,7 @@ namespace EASendMail {
                 byte[] bytes = await ReadStreamAsync(requestStream, 0);
                 string responseText = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 smtpConversation.Append(responseText);
-                await ReadLocalFileAsync(responseText);
+                await AppendLogFileAsync(responseText);
 
                 int start = 0;
                 int end = 0;
@@ -145,13 +144,13 @@ namespace EASendMail {
                 // The Bcc header is read from the raw message bytes after the PUT, so hidden-copy
                 // recipients are set as a server-side property rather than depending on the
                 // uploaded header alone; without a Bcc header no PROPPATCH is sent.
-                if (Base64Helper.TryGetHeader((ByteCursor)data, "Bcc", ref bcc, ref start, ref end))
+                if (Base64Helper.TryGetHeader(data, "Bcc", ref bcc, ref start, ref end))
                 {
                     // The header value is escaped as XML text before it goes into the XML.
                     string xml = string.Concat("<?xml version=\"1.0\" encoding=\"UTF-8\"?><d:propertyupdate xmlns:d=\"DAV:\" xmlns:header=\"urn:schemas:mailheader:\" ><d:set><d:prop><header:bcc>", System.Security.SecurityElement.Escape(bcc), "</header:bcc></d:prop></d:set></d:propertyupdate>");
                     byte[] bccPayload = Encoding.UTF8.GetBytes(xml);
                     smtpConversation.Append("Add Bcc\r\n");
-                    await ReadLocalFileAsync("Add Bcc\r\n");
+                    await AppendLogFileAsync("Add Bcc\r\n");
 
                     // Each WebDAV step is a separate HTTP request, so credentials and cookies are
                     // rebuilt for the PROPPATCH and again for the MOVE.
@@ -159,11 +158,11 @@ namespace EASendMail {
                     patchRequest.Timeout = TimeoutSeconds * 1000;
                     if (domain.Length == 0)
                     {
-                        patchRequest.Credentials = new NetworkCredential(loginName, secret);
+                        patchRequest.Credentials = new NetworkCredential(loginName, password);
                     }
                     else
                     {
-                        patchRequest.Credentials = new NetworkCredential(loginName, secret, domain);
+                        patchRequest.Credentials = new NetworkCredential(loginName, password, domain);
                     }
 
                     if (cookies != null)
@@ -229,7 +228,7 @@ namespace EASendMail {
                     requestStream = response.GetResponseStream();
                     bytes = await ReadStreamAsync(requestStream, 0);
                     smtpConversation.Append("End to Add Bcc\r\n");
-                    await ReadLocalFileAsync("End to Add Bcc\r\n");
+                    await AppendLogFileAsync("End to Add Bcc\r\n");
                     // The PROPPATCH response body is read to drain the response but is neither
                     // decoded nor logged.
                     bccPayload = null;
@@ -242,11 +241,11 @@ namespace EASendMail {
                 patchRequest.Timeout = TimeoutSeconds * 1000;
                 if (domain.Length == 0)
                 {
-                    patchRequest.Credentials = new NetworkCredential(loginName, secret);
+                    patchRequest.Credentials = new NetworkCredential(loginName, password);
                 }
                 else
                 {
-                    patchRequest.Credentials = new NetworkCredential(loginName, secret, domain);
+                    patchRequest.Credentials = new NetworkCredential(loginName, password, domain);
                 }
 
                 if (cookies != null)
@@ -262,17 +261,17 @@ namespace EASendMail {
                 // Destination carries the target URL of the MOVE as given by the caller.
                 patchRequest.Headers["Destination"] = destination;
                 smtpConversation.Append("Ready to MOVE\r\n");
-                await ReadLocalFileAsync("Ready to MOVE\r\n");
+                await AppendLogFileAsync("Ready to MOVE\r\n");
 
                 response = await patchRequest.GetResponseAsync();
                 smtpConversation.Append("End to Move\r\n");
-                await ReadLocalFileAsync("End to Move\r\n");
+                await AppendLogFileAsync("End to Move\r\n");
 
                 requestStream = response.GetResponseStream();
                 bytes = await ReadStreamAsync(requestStream, 0);
                 responseText = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 smtpConversation.Append(responseText);
-                await ReadLocalFileAsync(responseText);
+                await AppendLogFileAsync(responseText);
                 // Only the MOVE response text is returned; the PUT response is logged but not
                 // returned.
                 return responseText;

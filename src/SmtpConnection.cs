@@ -35,9 +35,9 @@ namespace EASendMail
         /// </summary>
         private const int ReadBufferSize = 8191;
 
-        private int receivedCount;
-        private int sentCount;
-        private int retryCount;
+        private int bytesSent;
+        private int bytesTotal;
+        private int messageIdIndex;
         
         private System.Text.StringBuilder smtpConversation = new System.Text.StringBuilder();
 
@@ -49,17 +49,16 @@ namespace EASendMail
 
         private bool saveCopy = true;
 
-        private bool isQuitting;
+        private bool isSendingData;
         private bool rcptToErrorContinue;
 
         private ServerConfig currentServer;
         private object tag;
-        private bool isClosed;
-        private bool isAuthenticated;
-        private bool isSending;
+        private bool supportsPipelining;
+        private bool supportsDsn;
+        private bool supportsStartTls;
         private System.Net.CookieCollection cookies;
-        private byte[] pendingMail = new byte[0];
-        private string lastResponse = "";
+        private string lastCommand = "";
         private AddressCollection recipientsFailed = new AddressCollection();
         private System.Threading.CancellationToken cancelToken = System.Threading.CancellationToken.None;
 
@@ -99,7 +98,6 @@ namespace EASendMail
         /// </summary>
         public SmtpConnection()
         {
-            return;
         }
 
         /// <summary>
@@ -334,19 +332,19 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Computes HMAC-MD5 of aHash under the key kip and writes the result into digest. digest
+        /// Computes HMAC-MD5 of data under the key secret and writes the result into digest. digest
         /// must be at most 16 bytes long, because exactly digest.Length bytes are copied out of the
         /// 16-byte MD5 result.
         /// </summary>
-        private void ComputeHmacMd5(byte[] aHash, byte[] kip, byte[] digest)
+        private void ComputeHmacMd5(byte[] data, byte[] secret, byte[] digest)
         {
             byte[] k_ipad = new byte[64];
             byte[] k_opad = new byte[64];
-            byte[] key = new byte[kip.Length];
+            byte[] key = new byte[secret.Length];
 
-            System.Buffer.BlockCopy(kip, 0, key, 0, kip.Length);
+            System.Buffer.BlockCopy(secret, 0, key, 0, secret.Length);
 
-            int keylen = kip.Length;
+            int keylen = secret.Length;
 
             HashAlgorithmProvider objMd5 
                 = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5);
@@ -358,8 +356,7 @@ namespace EASendMail
             // hash. For example, a 100-byte key becomes a 16-byte key, and keylen is set to 16.
             if (keylen > 64)
             {
-                objHash.Append(CryptographicBuffer.CreateFromByteArray(kip)); 
-                key = null;
+                objHash.Append(CryptographicBuffer.CreateFromByteArray(secret)); 
                 CryptographicBuffer.CopyToByteArray(
                     objHash.GetValueAndReset(), out key);
                 keylen = 16;
@@ -378,24 +375,24 @@ namespace EASendMail
                 k_opad[i] ^= 0x5c;
             }
 
-            // This is the inner hash, MD5(k_ipad + aHash). GetValueAndReset clears objHash, so the
+            // This is the inner hash, MD5(k_ipad + data). GetValueAndReset clears objHash, so the
             // same object can be reused for the outer hash.
             objHash.Append(CryptographicBuffer.CreateFromByteArray(k_ipad));
-            objHash.Append(CryptographicBuffer.CreateFromByteArray(aHash));
+            objHash.Append(CryptographicBuffer.CreateFromByteArray(data));
 
-            byte[] disgestmd5 = null;
+            byte[] innerDigest;
             CryptographicBuffer.CopyToByteArray(
-                objHash.GetValueAndReset(),  out disgestmd5);
+                objHash.GetValueAndReset(),  out innerDigest);
 
             // This is the outer hash, MD5(k_opad + inner digest). Swapping the order of these two
             // steps would give a different, non-HMAC value.
             objHash.Append(CryptographicBuffer.CreateFromByteArray(k_opad));
-            objHash.Append(CryptographicBuffer.CreateFromByteArray(disgestmd5));
+            objHash.Append(CryptographicBuffer.CreateFromByteArray(innerDigest));
 
-            byte[] finalmd5 = null;
+            byte[] outerDigest;
             CryptographicBuffer.CopyToByteArray(
-                objHash.GetValueAndReset(), out finalmd5);
-            System.Buffer.BlockCopy(finalmd5, 0, digest, 0, digest.Length);
+                objHash.GetValueAndReset(), out outerDigest);
+            System.Buffer.BlockCopy(outerDigest, 0, digest, 0, digest.Length);
         }
 
         /// <summary>
@@ -488,7 +485,7 @@ namespace EASendMail
         /// X-Sender, X-Rcpt-To), followed by the encoded message. A null server skips validation
         /// and X-Delivery-Server and encodes with SendProtocol.SMTP.
         /// </summary>
-        private static byte[] BuildMessageBytes(SmtpConnection ep, ServerConfig server, SmtpMailMessage msg)
+        private static byte[] BuildMessageBytes(SmtpConnection connection, ServerConfig server, SmtpMailMessage msg)
         {
             if (server != null)
             {
@@ -533,18 +530,18 @@ namespace EASendMail
                 iDataLen += dkHeader.Length; // the length of X-DK-File
             }
 
-            byte[] topSvc = null;
+            byte[] deliveryHeader = null;
             if (server != null)
             {
-                topSvc = BuildDeliveryHeaders(server);
+                deliveryHeader = BuildDeliveryHeaders(server);
             }
 
-            if (topSvc != null)
+            if (deliveryHeader != null)
             {
-                iDataLen += topSvc.Length; // X-Delivery-Server info information
+                iDataLen += deliveryHeader.Length; // X-Delivery-Server info information
             }
 
-            byte[] savecopyByte = System.Text.Encoding.UTF8.GetBytes(String.Format("X-SaveCopy:{0}\r\n", ep.SaveCopy ? "true" : "false"));
+            byte[] savecopyByte = System.Text.Encoding.UTF8.GetBytes(String.Format("X-SaveCopy:{0}\r\n", connection.SaveCopy ? "true" : "false"));
             iDataLen += savecopyByte.Length; // save copy information
 
             string sender = "";
@@ -607,9 +604,9 @@ namespace EASendMail
                 iHeaderLen += dkHeader.Length;
             }
 
-            if (topSvc != null)
+            if (deliveryHeader != null)
             {
-                iHeaderLen += topSvc.Length;
+                iHeaderLen += deliveryHeader.Length;
             }
 
             iHeaderLen = iHeaderLen + savecopyByte.Length
@@ -635,10 +632,10 @@ namespace EASendMail
                 hi += dkHeader.Length;
             }
 
-            if (topSvc != null)
+            if (deliveryHeader != null)
             {
-                System.Buffer.BlockCopy(topSvc, 0, header, hi, topSvc.Length);
-                hi += topSvc.Length;
+                System.Buffer.BlockCopy(deliveryHeader, 0, header, hi, deliveryHeader.Length);
+                hi += deliveryHeader.Length;
             }
 
             System.Buffer.BlockCopy(savecopyByte, 0, header, hi, savecopyByte.Length);

@@ -121,7 +121,7 @@ namespace MailLibrary.Tests
             SmtpProtocolException ex = Assert.IsType<SmtpProtocolException>(result.Error);
             Assert.Equal("535", ex.ErrorCode);
             Assert.Contains("bad credentials", ex.Message);
-            Assert.Equal("AUTH LOGIN\r\n", ex.ServerName);
+            Assert.Equal("AUTH LOGIN\r\n", ex.FailedCommand);
             Assert.Equal(0, result.Authorized);
         }
 
@@ -134,7 +134,7 @@ namespace MailLibrary.Tests
             SmtpProtocolException ex = Assert.IsType<SmtpProtocolException>(result.Error);
             Assert.Equal("535", ex.ErrorCode);
             Assert.Equal(answer.StartsWith("334") ? 2 : 1, result.Lines.Count);
-            Assert.Equal("AUTH XOAUTH2\r\n", ex.ServerName);
+            Assert.Equal("AUTH XOAUTH2\r\n", ex.FailedCommand);
             Assert.Equal(0, result.Authorized);
         }
 
