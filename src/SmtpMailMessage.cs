@@ -51,7 +51,7 @@ namespace EASendMail{
         /// A composite format string whose {0} receives a part index ("0", "1", "2", or the parse
         /// counter), so every multipart level gets its own boundary.
         /// </summary>
-        private string mimeSplitor=Init(QuoteStyle.EASendMailStyle); //MimeSplitor
+        private string mimeSplitor=MakeBoundaryTemplate(QuoteStyle.EASendMailStyle); //MimeSplitor
 
         private string reportType=""; // Report-Type
 
@@ -261,17 +261,17 @@ namespace EASendMail{
         {
             try
             {
-                Attachment pData = new Attachment();
-                pData.HeaderEncoding = attachmentHeaderEncoding;
-                pData.Charset = charset;
-                await pData.LoadAsync(fileName);
-                mimeParts.Add(pData);
-                return pData;
+                Attachment attachment = new Attachment();
+                attachment.HeaderEncoding = attachmentHeaderEncoding;
+                attachment.Charset = charset;
+                await attachment.LoadAsync(fileName);
+                mimeParts.Add(attachment);
+                return attachment;
             }
-			catch(Exception cbe)
+			catch(Exception ex)
 			{
-				lastErrorMessage=cbe.Message;
-				throw cbe;
+				lastErrorMessage=ex.Message;
+				throw ex;
 			}
 		}
         /// <summary>
@@ -281,12 +281,12 @@ namespace EASendMail{
         public Attachment AddAttachment(String fileName,
             [ReadOnlyArray] byte[] content)
 		{
-            Attachment pData = new Attachment();
-            pData.HeaderEncoding = attachmentHeaderEncoding;
-            pData.Charset = charset;
-            pData.Load(fileName, content);
-            mimeParts.Add(pData);
-            return pData;
+            Attachment attachment = new Attachment();
+            attachment.HeaderEncoding = attachmentHeaderEncoding;
+            attachment.Charset = charset;
+            attachment.Load(fileName, content);
+            mimeParts.Add(attachment);
+            return attachment;
 		}
         private void VerifyLicenseStep1(bool flag1, Exception error)
 		{
@@ -333,15 +333,15 @@ namespace EASendMail{
         private MimePart2 ParseUuencoded(ByteCursor source,Exception error,ref bool found)
 		{
 			MimePart2 pMime=new MimePart2();
-			int vln;
-			ByteCursor pStart,pEnd,pBegin;
+			int bodyLength;
+			ByteCursor pEnd,pBegin;
 			ByteCursor p,ptmp;
 
 			found=false;
 
 			// Both checks need a blank line, so a message without a header/body separator is never
 			// treated as uuencoded.
-			if((pStart=source.FindBlankLine())==null) return pMime;
+			if(source.FindBlankLine()==null) return pMime;
 			if((pEnd=source.SkipBlankLine())==null) return pMime;
 			if((ptmp=ByteCursor.FindSubstring(source,"\r\nbegin"))==null) return pMime;
 			// A "begin" inside the header section does not count.
@@ -362,7 +362,7 @@ namespace EASendMail{
 				{
 					// Only steps past the field when the found delimiter is not part of the line
 					// break, so a line holding only a name still works.
-					if(ptmp.CurrentByte!=(int)'\n') p=ptmp.Clone();
+					if(ptmp.CurrentByte!='\n') p=ptmp.Clone();
 				}
 				ptmp=p.FindByte(10);
 				if(ptmp==null) return pMime;
@@ -390,14 +390,14 @@ namespace EASendMail{
 			found=true;
 			// Text between the end of the headers and the first "begin" becomes a text/plain part
 			// placed first, so ExtractBodies can still find the body text.
-			vln=pBegin-pEnd;
-            if (vln > 0)
+			bodyLength=pBegin-pEnd;
+            if (bodyLength > 0)
             {
-                byte[] copybuf = new byte[vln];
-                Buffer.BlockCopy(source.Buffer, pEnd.Position, copybuf, 0, vln);
+                byte[] bodyBytes = new byte[bodyLength];
+                Buffer.BlockCopy(source.Buffer, pEnd.Position, bodyBytes, 0, bodyLength);
 
                 MimePart2 bodyMime = new MimePart2();
-                bodyMime.UnencodeContent = copybuf;
+                bodyMime.UnencodeContent = bodyBytes;
                 bodyMime.Headers.ReplaceHeader("Content-Type", "text/plain");
                 pMime.MimeParts.Insert(0, bodyMime);
             }
@@ -412,43 +412,43 @@ namespace EASendMail{
 			HeaderCollection2 pHead=new HeaderCollection2();
 			int nMax=1048576;
 
-			ByteCursor ptr=(ByteCursor)data;
+			ByteCursor ptr=data;
 			ptr+=offset;
-			ByteCursor nEnd=ptr.SkipBlankLine();
+			ByteCursor headerEnd=ptr.SkipBlankLine();
 			byte[] buf=null;
 
 			// With a blank line only the header section is copied; without one the whole remainder
 			// is parsed as headers, subject to the same cap.
-			if(nEnd!=null)
+			if(headerEnd!=null)
 			{
-				int vln=(int)(nEnd-ptr);
-				if(vln>=nMax)
-					vln=nMax;
-				buf=new byte[vln];
-				Buffer.BlockCopy(data,ptr.Position,buf,0,vln);
-				ptr=(ByteCursor)buf;
+				int length=headerEnd-ptr;
+				if(length>=nMax)
+					length=nMax;
+				buf=new byte[length];
+				Buffer.BlockCopy(data,ptr.Position,buf,0,length);
+				ptr=buf;
 			}
 
 			if(ptr.Remaining>nMax)
 			{
 				buf=new byte[nMax];
 				Buffer.BlockCopy(ptr.Buffer,ptr.Position,buf,0,nMax);
-				ptr=(ByteCursor)buf;
+				ptr=buf;
 			}
 
-			ByteCursor body=ptr.Clone();
+			ByteCursor itemStart=ptr.Clone();
 
-			ByteCursor header=ptr.Clone();
+			ByteCursor lineStart=ptr.Clone();
 
 			HeaderItem2 hdr;
 
-			while((header=header.SkipNewLine())!=null)
+			while((lineStart=lineStart.SkipNewLine())!=null)
 			{
 				// A line starting with a space or tab is a folded continuation and stays with the
 				// previous header; only lines starting otherwise close the current item.
-				if(header.CurrentByte!=32&&header.CurrentByte!=9)
+				if(lineStart.CurrentByte!=32&&lineStart.CurrentByte!=9)
 				{
-					string tmp=body.ReadString(header-body);
+					string tmp=itemStart.ReadString(lineStart-itemStart);
 					tmp=tmp.Trim("\r\n \t".ToCharArray());
 					// Fragments without a colon are dropped.
 					if(tmp.Length>0&&tmp.IndexOf(":")!=-1)
@@ -456,13 +456,13 @@ namespace EASendMail{
 						hdr=new HeaderItem2(tmp);
 						pHead.Add(hdr);
 					}
-					body=header;
+					itemStart=lineStart;
 				}
 			}			
 			// The loop ends without adding the last header, so it is handled here.
-			if(body!=null)
+			if(itemStart!=null)
 			{
-				string tmp=body.ToString();
+				string tmp=itemStart.ToString();
 				tmp=tmp.Trim("\r\n \t".ToCharArray());
 				if(tmp.Length>0&&tmp.IndexOf(":")!=-1)
 				{
@@ -482,10 +482,10 @@ namespace EASendMail{
 			DateTime dt=DateTime.Now; // default
 
 			parsed=false;
-			ByteCursor asDate=(ByteCursor)text;
+			ByteCursor asDate=text;
 			try
 			{				
-				int iDate=dt.Day;
+				int iDay=dt.Day;
 				int iMonth=dt.Month;
 				int iYear=dt.Year;
 				int iHour=dt.Hour;
@@ -493,47 +493,47 @@ namespace EASendMail{
 				int iSecond=dt.Second;
 				// Text after the last ';' is used, so a value such as a Received header's trailing
 				// date also parses; a leading "Day," is skipped.
-				ByteCursor sec=asDate.FindCharLast(';');
-				if(sec!=null) sec++; 
-				else sec=asDate.Clone();
-				ByteCursor ptmp=sec.Clone();
-				if((sec=ptmp.FindChar(','))!=null)
+				ByteCursor cursor=asDate.FindCharLast(';');
+				if(cursor!=null) cursor++; 
+				else cursor=asDate.Clone();
+				ByteCursor ptmp=cursor.Clone();
+				if((cursor=ptmp.FindChar(','))!=null)
 				{
-					sec++;
+					cursor++;
 				}
 				else
 				{
-					sec=ptmp.Clone();
+					cursor=ptmp.Clone();
 				}
-                while (sec.CurrentByte == 32)
-                    sec++;
+                while (cursor.CurrentByte == 32)
+                    cursor++;
 
-                GroupCollection groups = new Regex(@"([0-9]{1,2})[ \t-]+(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)[ \t-\r\n]+([0-9]{1,4})[ \t\r\n]+([0-9]{1,2})\:([0-9]{1,2})\:([0-9]{1,2})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Match(sec.ToString()).Groups;
+                GroupCollection groups = new Regex(@"([0-9]{1,2})[ \t-]+(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)[ \t-\r\n]+([0-9]{1,4})[ \t\r\n]+([0-9]{1,2})\:([0-9]{1,2})\:([0-9]{1,2})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Match(cursor.ToString()).Groups;
 
                 int index = 1;
-                string format = "";
+                string field = "";
 
-                format = groups[index++].Value;
-                iDate = Int32.Parse(format);
+                field = groups[index++].Value;
+                iDay = Int32.Parse(field);
 
-                format = groups[index++].Value;
+                field = groups[index++].Value;
                 string[] sMonths = {"Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", 
 			    "Aug", "Sep", "Oct", "Nov", "Dec"
 				};
 				for(int i=1;i<=12;i++)
 				{
-					if(String.Compare(sMonths[i-1],format,StringComparison.OrdinalIgnoreCase)==0)
+					if(String.Compare(sMonths[i-1],field,StringComparison.OrdinalIgnoreCase)==0)
 					{
 						iMonth=i;
 						break;
 					}
 				}
 
-                format = groups[index++].Value;
-                iYear = Int32.Parse(format);
+                field = groups[index++].Value;
+                iYear = Int32.Parse(field);
                 // Two-digit years pivot at 90: "90" gives 2090 and "91" gives 1991. Years of three
                 // or four digits are used as they are.
-                if (format.Length <= 2)
+                if (field.Length <= 2)
                 {
                     if (iYear <= 90)
                         iYear += 2000;
@@ -541,74 +541,74 @@ namespace EASendMail{
                         iYear += 1900;
                 }            
 
-                format = groups[index++].Value;
-                iHour = Int32.Parse(format);
-                format = groups[index++].Value;
-                iMinute = Int32.Parse(format);
-                format = groups[index].Value;
-                // pos is relative to the string given to the regex, which begins at sec, so adding
-                // it to sec moves to just past the seconds.
+                field = groups[index++].Value;
+                iHour = Int32.Parse(field);
+                field = groups[index++].Value;
+                iMinute = Int32.Parse(field);
+                field = groups[index].Value;
+                // pos is relative to the string given to the regex, which begins at cursor, so adding
+                // it to cursor moves to just past the seconds.
                 int pos = groups[index].Index + groups[index].Length;
-                iSecond = Int32.Parse(format);
+                iSecond = Int32.Parse(field);
 
-                dt = new DateTime(iYear, iMonth, iDate, iHour, iMinute, iSecond, DateTimeKind.Utc);
+                dt = new DateTime(iYear, iMonth, iDay, iHour, iMinute, iSecond, DateTimeKind.Utc);
                 
-                sec += pos;
-				while(sec.CurrentByte==32) sec++;
-                bool b_apply = true;
+                cursor += pos;
+				while(cursor.CurrentByte==32) cursor++;
+                bool convertToLocal = true;
 				// Converts to UTC by subtracting the zone: "10:00:00 +0230" becomes 07:30 UTC and
 				// offset gains 150. A minus sign works the other way.
-				if(sec.CurrentByte=='+')
+				if(cursor.CurrentByte=='+')
 				{
-					sec++;
-					if(sec.Remaining>=2)
+					cursor++;
+					if(cursor.Remaining>=2)
 					{
-						format=sec.ReadString(2);
-						iHour=Int32.Parse(format);
-						dt=dt.AddHours(0-iHour);
+						field=cursor.ReadString(2);
+						iHour=Int32.Parse(field);
+						dt=dt.AddHours(-iHour);
 						offset+=iHour*60;
-						sec+=2;
-						if(sec.Remaining>=2)
+						cursor+=2;
+						if(cursor.Remaining>=2)
 						{
-							format=sec.ReadString(2);
-							iMinute=Int32.Parse(format);
-							dt=dt.AddMinutes(0-iMinute);							
+							field=cursor.ReadString(2);
+							iMinute=Int32.Parse(field);
+							dt=dt.AddMinutes(-iMinute);							
 							offset+=iMinute;
 						}
 					}
 				}
-				else if(sec.CurrentByte=='-')
+				else if(cursor.CurrentByte=='-')
 				{
-					sec++;
-					if(sec.Remaining>=2)
+					cursor++;
+					if(cursor.Remaining>=2)
 					{
-						format=sec.ReadString(2);
-						iHour=Int32.Parse(format);
+						field=cursor.ReadString(2);
+						iHour=Int32.Parse(field);
 						dt=dt.AddHours(iHour);
 						offset-=iHour*60;
-						sec+=2;
-						if(sec.Remaining>=2)
+						cursor+=2;
+						if(cursor.Remaining>=2)
 						{
-							format=sec.ReadString(2);
-							iMinute=Int32.Parse(format);
+							field=cursor.ReadString(2);
+							iMinute=Int32.Parse(field);
 							dt=dt.AddMinutes(iMinute);							
 							offset-=iMinute;
 						}
 					}					
 				}
-				else if(ByteCursor.CompareStringPrefixIgnoreCase(sec,"CDT","CDT".Length)==0)
+				else if(ByteCursor.CompareStringPrefixIgnoreCase(cursor,"CDT","CDT".Length)==0)
 				{	
 					dt=dt.AddHours(5);
 					offset=-300;		
 				}
-				else if(ByteCursor.CompareStringPrefixIgnoreCase(sec,"CST","CST".Length)==0)
+				else if(ByteCursor.CompareStringPrefixIgnoreCase(cursor,"CST","CST".Length)==0)
 				{
 					dt=dt.AddHours(6);
 					offset=-360;										
 				}
                 else
-                    b_apply = false;
-                if (b_apply)
+                    convertToLocal = false;
+                if (convertToLocal)
                     dt = dt.ToLocalTime();
                 parsed = true;
 			}
@@ -637,7 +637,7 @@ namespace EASendMail{
         {
             Reset();
             int boundaryIndex = 1;
-            ByteCursor source = (ByteCursor)data;
+            ByteCursor source = data;
             IMimePartPtr root = null;
             string value = "";
             int valueStart = 0;
@@ -670,7 +670,7 @@ namespace EASendMail{
                 offset += 3;
             HeaderCollection2 parsedHeaders = ParseHeaders(data, offset);
             if (Base64Helper.TryGetHeader(source, "subject", ref value, ref valueStart, ref valueEnd))
-                subject = Base64Helper.DecodeHeaderText((ByteCursor)value, charset);
+                subject = Base64Helper.DecodeHeaderText(value, charset);
 
             // These headers and any Content-* header are rebuilt from properties when encoding, so
             // copying them would leave stale duplicates.
@@ -736,17 +736,17 @@ namespace EASendMail{
             if (Base64Helper.TryGetHeader(source, "Sender", ref value, ref valueStart, ref valueEnd))
             {
                 sender = new MailAddress2(value);
-                sender.Name = Base64Helper.DecodeHeaderText((ByteCursor)sender.Name, charset);
+                sender.Name = Base64Helper.DecodeHeaderText(sender.Name, charset);
             }
             if (Base64Helper.TryGetHeader(source, "From", ref value, ref valueStart, ref valueEnd))
             {
                 from = new MailAddress2(value);
-                from.Name = Base64Helper.DecodeHeaderText((ByteCursor)from.Name, charset);
+                from.Name = Base64Helper.DecodeHeaderText(from.Name, charset);
             }
             if (Base64Helper.TryGetHeader(source, "Reply-To", ref value, ref valueStart, ref valueEnd))
             {
                 replyTo = new MailAddress2(value);
-                replyTo.Name = Base64Helper.DecodeHeaderText((ByteCursor)replyTo.Name, charset);
+                replyTo.Name = Base64Helper.DecodeHeaderText(replyTo.Name, charset);
             }
 
             // To, Cc and Bcc may each appear more than once; every occurrence is joined with
@@ -794,17 +794,17 @@ namespace EASendMail{
             for (int i = 0; i < to.Count; i++)
             {
                 MailAddress2 address = to[i];
-                address.Name = Base64Helper.DecodeHeaderText((ByteCursor)address.Name, charset);
+                address.Name = Base64Helper.DecodeHeaderText(address.Name, charset);
             }
             for (int i = 0; i < cc.Count; i++)
             {
                 MailAddress2 address = cc[i];
-                address.Name = Base64Helper.DecodeHeaderText((ByteCursor)address.Name, charset);
+                address.Name = Base64Helper.DecodeHeaderText(address.Name, charset);
             }
             for (int i = 0; i < bcc.Count; i++)
             {
                 MailAddress2 address = bcc[i];
-                address.Name = Base64Helper.DecodeHeaderText((ByteCursor)address.Name, charset);
+                address.Name = Base64Helper.DecodeHeaderText(address.Name, charset);
             }
         }
 
@@ -835,10 +835,10 @@ namespace EASendMail{
                 reader.Dispose();
                 LoadMessage(data);
             }
-            catch (Exception le)
+            catch (Exception ex)
             {
-                lastErrorMessage = le.Message;
-                throw le;
+                lastErrorMessage = ex.Message;
+                throw ex;
             }
         }
 
@@ -893,7 +893,7 @@ namespace EASendMail{
                 }
 
                 string partCharset = "";
-                Base64Helper.TryGetParameter((ByteCursor)contentType, "charset", ref partCharset);
+                Base64Helper.TryGetParameter(contentType, "charset", ref partCharset);
                 if (partCharset.Length > 0)
                 {
                     // An unknown charset name is ignored and the previous encoding stays.
@@ -1107,7 +1107,7 @@ namespace EASendMail{
                 && String.Compare(value, 0, "attachment", 0, "attachment".Length, StringComparison.OrdinalIgnoreCase) == 0)
                 return true;
             if (Base64Helper.TryGetHeader(header, "Content-Type", ref value, ref valueStart, ref valueEnd)
-                && Base64Helper.TryGetParameter((ByteCursor)value, "name", ref value))
+                && Base64Helper.TryGetParameter(value, "name", ref value))
                 return true;
             if (Base64Helper.TryGetHeader(header, "Content-ID", ref value, ref valueStart, ref valueEnd))
                 return true;
@@ -1139,7 +1139,7 @@ namespace EASendMail{
             }
 
             string boundary = "";
-            Base64Helper.TryGetParameter((ByteCursor)contentType, "boundary", ref boundary);
+            Base64Helper.TryGetParameter(contentType, "boundary", ref boundary);
             root.Boundary = String.Format(mimeSplitor, boundaryIndex);
             contentType = contentType.Replace(boundary, root.Boundary);
             root.Headers.ReplaceHeader("Content-Type", contentType);
@@ -1268,32 +1268,30 @@ namespace EASendMail{
         /// the last '@' and appends {0}; other styles assume an ID of at least 17 characters and
         /// use its first two blocks of eight upper-cased characters.
         /// </summary>
-        static string Init(QuoteStyle style)
+        static string MakeBoundaryTemplate(QuoteStyle style)
 		{
 			StringBuilder sb=new StringBuilder();
-			string FileName=Base64Helper.NewMessageId("",QuoteStyle.EASendMailStyle,DateTime.Now.Ticks,0);
-			FileName=FileName.Substring(1);
+			string id=Base64Helper.NewMessageId("",QuoteStyle.EASendMailStyle,DateTime.Now.Ticks,0);
+			id=id.Substring(1);
 			if(style==QuoteStyle.EASendMailStyle)
 			{					
-				int pos=FileName.LastIndexOf('@');
+				int pos=id.LastIndexOf('@');
 				if(pos!=-1)
 				{
-					sb.Append(FileName.Substring(0,pos-1));
+					sb.Append(id.Substring(0,pos-1));
 				}
 				else
 				{
-					sb.Append(FileName.Substring(0,FileName.Length-1));
+					sb.Append(id.Substring(0,id.Length-1));
 				}
 				sb.Append("{0}");		
 			}
 			else
 			{
 				sb.Append("----=_NextPart_000_000{0}_");
-				string strBase=FileName.Substring(0,8).ToUpper();
-				sb.Append(strBase);
+				sb.Append(id.Substring(0,8).ToUpper());
 				sb.Append(".");
-				strBase=FileName.Substring(9,8).ToUpper();
-				sb.Append(strBase);
+				sb.Append(id.Substring(9,8).ToUpper());
 			}
 			return sb.ToString();
 		}
@@ -1301,7 +1299,7 @@ namespace EASendMail{
         /// <summary>
         /// Turns a lone CR or LF into CRLF, so body lines end the way the encoders expect.
         /// </summary>
-        String Escape(String text)
+        String NormalizeLineBreaks(String text)
 		{
             StringBuilder buf = new StringBuilder();
 			int i=0;
@@ -1411,9 +1409,9 @@ namespace EASendMail{
                 // Only the domain of From is used except for OutlookStyle; with no '@' the full
                 // address is used.
                 string strFrom = From.Address;
-                int from = strFrom.LastIndexOf('@');
-                if (from != -1)
-                    strFrom = strFrom.Substring(from + 1);
+                int atIndex = strFrom.LastIndexOf('@');
+                if (atIndex != -1)
+                    strFrom = strFrom.Substring(atIndex + 1);
                 strMessageID = Base64Helper.NewMessageId(strFrom, Style, messageTicks, messageIndex);
             }
 
@@ -1421,12 +1419,11 @@ namespace EASendMail{
 			{
 				// change to hex-formatted form for Outlook express 
 
-				DateTime dt=new DateTime(1970,1,1,0,0,0,0);
-                long lFrom = dt.Ticks;
+                long epochTicks = new DateTime(1970,1,1,0,0,0,0).Ticks;
                 // Seconds since 1970 scaled by 1/429.4967296 and offset by a constant; e.g.
                 // 4294967 seconds adds about 10000, giving 27121902, written as eight hex digits
                 // over characters 5 to 12 of the ID.
-                long lDelta = (long)((date.Ticks - lFrom) / TimeSpan.TicksPerSecond);
+                long lDelta = (date.Ticks - epochTicks) / TimeSpan.TicksPerSecond;
                 double x = 1 / 429.4967296;
 				
                 long lStart = (long)(27111902.8329849 + (x * lDelta));
@@ -1468,7 +1465,6 @@ namespace EASendMail{
 					default:
 						break;
 				}
-				return;
 			}
             else if (style == QuoteStyle.OutlookStyle)
 			{
@@ -1498,7 +1494,6 @@ namespace EASendMail{
 					default:
 						break;
 				}
-				return;
 			}
 
 			else
@@ -1537,7 +1532,6 @@ namespace EASendMail{
 					default:
 						break;
 				}
-				return;
 			}
 		}
         /// <summary>
@@ -1591,7 +1585,7 @@ namespace EASendMail{
 			{
 				style=value;
 				InitHeaders(style,null);
-				mimeSplitor=Init(style);
+				mimeSplitor=MakeBoundaryTemplate(style);
 			}
 		}
         public BodyEncoding TransferEncoding
@@ -1618,19 +1612,19 @@ namespace EASendMail{
 		{
 			value="";
 			int pos=0;
-			int n;
+			int nameStart;
 			int l,ll;
-			bool r=false;
+			bool found=false;
 			
-			while((n=text.IndexOfAny(" \t\n".ToCharArray(),pos))!=-1)
+			while((nameStart=text.IndexOfAny(" \t\n".ToCharArray(),pos))!=-1)
 			{
-				n++;
-				pos=n;
-				if(n>=text.Length-1)
+				nameStart++;
+				pos=nameStart;
+				if(nameStart>=text.Length-1)
 					break;
-				if(String.Compare(text,n,name,0,name.Length)==0)
+				if(String.Compare(text,nameStart,name,0,name.Length)==0)
 				{
-					l=n+name.Length;
+					l=nameStart+name.Length;
 					ll=0;
 					for(int i=l;i<text.Length;i++)
 					{
@@ -1667,7 +1661,7 @@ namespace EASendMail{
 						if(ll<l)
 							break;
 						end=ll;
-						r=true;
+						found=true;
 						value=text.Substring(l,ll-l);
 					}
 					// A longer name that starts with this one, such as srcset for src, is passed over.
@@ -1676,7 +1670,7 @@ namespace EASendMail{
 					break;					
 				}
 			}	
-			return r;
+			return found;
 		}
         #region Inter methods
         /// <summary>
@@ -1686,28 +1680,26 @@ namespace EASendMail{
         /// </summary>
         private async Task<string> ImportStylesheetAsync(string tag, string basePath, HtmlImportOptions options)
         {
-            int ipos = 0;
-            int ilen = 0;
+            int iHrefStart = 0;
+            int iHrefEnd = 0;
             string strHref = "";
-            string returnstr = "";
 
-            if (!FindAttribute(tag, "href", ref strHref, ref ipos, ref ilen))
-                return returnstr;
+            if (!FindAttribute(tag, "href", ref strHref, ref iHrefStart, ref iHrefEnd))
+                return "";
             strHref = strHref.Trim("\" \t\r\n".ToCharArray());
-            Base64Helper.GetFileName(strHref);
 
             string filePath = Base64Helper.ResolvePath(strHref, basePath);
-            string style = "";
+            string css = "";
 
             try
             {
-                style = await Base64Helper.ReadTextAsync(filePath, Encoding.GetEncoding(charset));
-                style = "<style>\r\n" + style + "</style>\r\n";
+                css = await Base64Helper.ReadTextAsync(filePath, Encoding.GetEncoding(charset));
+                css = "<style>\r\n" + css + "</style>\r\n";
             }
             catch (Exception)
             {
             }
-            return style;
+            return css;
         }
         /// <summary>
         /// Returns the tag with src pointing to "cid:" of an embedded part, or an empty string to
@@ -1720,23 +1712,23 @@ namespace EASendMail{
             string attachName;
             string strName;
 
-            int ipos = 0;
-            int ilen = 0;
+            int iSrcStart = 0;
+            int iSrcEnd = 0;
             string strImg = "";
-            if (!FindAttribute(tag, "src", ref strImg, ref ipos, ref ilen))
+            if (!FindAttribute(tag, "src", ref strImg, ref iSrcStart, ref iSrcEnd))
                 return result;
             strImg = strImg.Trim(" \"".ToCharArray());
             
-            string r = strImg;
+            string src = strImg;
             string httpScheme = "http";
 
             Attachment att = null;
             // data: URIs count as local pictures; only base64 payloads are embedded.
-            if (String.Compare(r, 0, "data:", 0, "data:".Length, StringComparison.OrdinalIgnoreCase) == 0)
+            if (String.Compare(src, 0, "data:", 0, "data:".Length, StringComparison.OrdinalIgnoreCase) == 0)
             {
                 if ((options & HtmlImportOptions.ImportLocalPictures) != HtmlImportOptions.ImportLocalPictures)
                     return result;
-                string base64 = r.Substring("data:".Length);
+                string base64 = src.Substring("data:".Length);
                 int pos = base64.IndexOf(';');
                 if (pos != -1)
                 {
@@ -1759,8 +1751,8 @@ namespace EASendMail{
                         string strFileName = "";
                         string alt = "";
                         int iAltPos = 0;
-                        int iAltLen = 0;
-                        if (FindAttribute(tag, "alt", ref alt, ref iAltPos, ref iAltLen))
+                        int iAltEnd = 0;
+                        if (FindAttribute(tag, "alt", ref alt, ref iAltPos, ref iAltEnd))
                         {
                             alt = alt.Trim("\" \t".ToCharArray());
                             pos = alt.LastIndexOfAny("/\\".ToCharArray());
@@ -1792,49 +1784,49 @@ namespace EASendMail{
                         }
                         MimeParts.Add(att);
                         string newsrc = String.Format("=\"cid:{0}\" ", att.ContentID);
-                        result = tag.Substring(0, ipos);
+                        result = tag.Substring(0, iSrcStart);
                         result += newsrc;
-                        result += tag.Substring(ilen);
+                        result += tag.Substring(iSrcEnd);
                     }
                 }
                 return result;
             }
-            string strPath = Base64Helper.GetFileName(r);
-            if (String.Compare(r, 0, "file://", 0, "file://".Length, StringComparison.OrdinalIgnoreCase) == 0)
+            string srcFileName = Base64Helper.GetFileName(src);
+            if (String.Compare(src, 0, "file://", 0, "file://".Length, StringComparison.OrdinalIgnoreCase) == 0)
             {
-                r = r.Substring("file://".Length);
+                src = src.Substring("file://".Length);
                 int i;
-                for (i = 0; i < r.Length; i++)
+                for (i = 0; i < src.Length; i++)
                 {
-                    if (r[i] != '\\' && r[i] != '/')
+                    if (src[i] != '\\' && src[i] != '/')
                         break;
                 }
                 if (i > 0)
-                    r = r.Substring(i);
-                r = r.Replace("/", "\\");
+                    src = src.Substring(i);
+                src = src.Replace("/", "\\");
             }
             bool bInsert = true;
-            string newSrc2 = Base64Helper.ResolvePath(r,basePath);
+            string resolvedSrc = Base64Helper.ResolvePath(src,basePath);
             // With only HTTP import enabled local files are skipped, and with only local import
             // enabled anything starting "http" is skipped.
             if ((options & HtmlImportOptions.ImportHttpPictures) != HtmlImportOptions.ImportHttpPictures)
             {
-                if (String.Compare(newSrc2, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) == 0)
+                if (String.Compare(resolvedSrc, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) == 0)
                     bInsert = false;
             }
             if ((options & HtmlImportOptions.ImportLocalPictures) != HtmlImportOptions.ImportLocalPictures)
             {
-                if (String.Compare(newSrc2, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) != 0)
+                if (String.Compare(resolvedSrc, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) != 0)
                     bInsert = false;
             }
 
             if (!bInsert)
                 return result;
             // &amp; and, for local paths, %20 are restored so the name matches the real file.
-            strName = newSrc2.Replace("&amp;", "&");
-            if (String.Compare(newSrc2, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) != 0)
+            strName = resolvedSrc.Replace("&amp;", "&");
+            if (String.Compare(resolvedSrc, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) != 0)
             {
-                if (newSrc2.IndexOf("%20")!=-1)
+                if (resolvedSrc.IndexOf("%20")!=-1)
                 {
                     strName = strName.Replace("%20", " ");
                 }
@@ -1842,9 +1834,8 @@ namespace EASendMail{
 
             bool bThrowException = (options & HtmlImportOptions.ErrorThrowException)==HtmlImportOptions.ErrorThrowException;
             // binding image
-            int vCols;
-            vCols = MimeParts.ExistSource(strName);
-            if (vCols == -1)
+            int existingIndex = MimeParts.ExistSource(strName);
+            if (existingIndex == -1)
             {
                 att = new Attachment();
                 att.HeaderEncoding = attachmentHeaderEncoding;
@@ -1854,36 +1845,35 @@ namespace EASendMail{
                 {
                     await att.LoadAsync(strName);
                 }
-                catch (Exception attex)
+                catch (Exception ex)
                 {
                     // Load failures are silent unless ErrorThrowException is set; the tag then
                     // stays as it is.
                     if (bThrowException)
-                        throw attex;
+                        throw ex;
                     return result;
                 }
 
-                attachName = strPath;
-                int iVCols = 1;
+                attachName = srcFileName;
+                int copyNumber = 1;
                 // Attachment names stay unique: a second "a.png" becomes "a(1).png", then
                 // "a(2).png".
                 while(MimeParts.ExistAttachment(attachName)!=-1)
                 {
-                    int iPos=strPath.LastIndexOf('.');
-                    string path=strPath;
+                    int iPos=srcFileName.LastIndexOf('.');
+                    string path=srcFileName;
                     string type="";
-                    if(iPos!=-1 && iPos!=strPath.Length-1)
+                    if(iPos!=-1 && iPos!=srcFileName.Length-1)
                     {
-                        path=strPath.Substring(0,iPos);
-                        type=strPath.Substring(iPos+1);
-                        attachName=String.Format("{0}({1}).{2}",path,iVCols,type);
+                        path=srcFileName.Substring(0,iPos);
+                        type=srcFileName.Substring(iPos+1);
+                        attachName=String.Format("{0}({1}).{2}",path,copyNumber,type);
                     }
                     else
                     {
-                        attachName=String.Format("{0}({1})",strPath,iVCols);
+                        attachName=String.Format("{0}({1})",srcFileName,copyNumber);
                     }
-                    iVCols++;
-                    continue;									
+                    copyNumber++;
                 }
 
                 att.Name=attachName;								
@@ -1891,7 +1881,7 @@ namespace EASendMail{
             }
             else
             {
-                att = MimeParts[vCols] as Attachment;
+                att = MimeParts[existingIndex] as Attachment;
             }
             // A part without an ID gets a new GUID and inline disposition, so BuildMimeTree puts
             // it in the related group.
@@ -1901,9 +1891,9 @@ namespace EASendMail{
                 att.Headers.ReplaceHeader("Content-Disposition","inline");
             }
             string strnew = String.Format("=\"cid:{0}\" ", att.ContentID);
-            result = tag.Substring(0,ipos);
+            result = tag.Substring(0,iSrcStart);
             result += strnew;
-            result += tag.Substring(ilen);				
+            result += tag.Substring(iSrcEnd);				
             return result;
         }
 
@@ -1980,10 +1970,10 @@ namespace EASendMail{
                 result += rest;
                 htmlBody = result;
             }
-            catch (Exception he)
+            catch (Exception ex)
             {
-                lastErrorMessage = he.Message;
-                throw he;
+                lastErrorMessage = ex.Message;
+                throw ex;
             }
         }
     
@@ -2059,8 +2049,6 @@ namespace EASendMail{
 			try
 			{
                 IsLicensed();
-                var appPath=Package.Current.InstalledLocation.Path;
-                var local=Windows.Storage.ApplicationData.Current.LocalFolder.Path;
 				fileName = MapAppPath(fileName);
 				
 				int ipos=fileName.LastIndexOfAny("\\/".ToCharArray());
@@ -2070,24 +2058,22 @@ namespace EASendMail{
 				string strFolder=fileName.Substring(0,ipos);
                 string strFile = fileName.Substring(ipos + 1);
 				StorageFolder pFolder=await StorageFolder.GetFolderFromPathAsync(strFolder);
-				StorageFile pFile=await pFolder.CreateFileAsync(strFile,overwrite==true?CreationCollisionOption.ReplaceExisting:CreationCollisionOption.FailIfExists);
+				StorageFile pFile=await pFolder.CreateFileAsync(strFile,overwrite?CreationCollisionOption.ReplaceExisting:CreationCollisionOption.FailIfExists);
 				// Bcc is written into the saved file and cleared again afterwards, so sending
 				// never carries it.
 				if(Bcc.Count>0)
 					Headers.ReplaceHeader("Bcc",Bcc.ToEncodedString(HeaderEncoding,charset));
 				
-                var binary = EncodedContent;
-                await Windows.Storage.FileIO.WriteBytesAsync(pFile, binary);
+                await Windows.Storage.FileIO.WriteBytesAsync(pFile, EncodedContent);
 
 				Headers.ReplaceHeader("Bcc","");
 			}
-			catch(Exception se)
+			catch(Exception ex)
 			{
 				Headers.ReplaceHeader("Bcc","");
-				lastErrorMessage=se.Message;
-				throw se;
+				lastErrorMessage=ex.Message;
+				throw ex;
 			}
-			return;
 		}
         /// <summary>
         /// Appends the encoded form of part to data at length, enlarging data whenever it is too
@@ -2219,9 +2205,9 @@ namespace EASendMail{
 			Buffer.BlockCopy(body,0,data,length,body.Length);
 			length+=body.Length;
 
-			int i,mn;
-			mn=pMimes.Count;
-			for(i=0;i<mn;i++)
+			int i,count;
+			count=pMimes.Count;
+			for(i=0;i<count;i++)
 			{
                 // Boundary lines are encoded as UTF-8 whatever the charset.
                 body = Encoding.UTF8.GetBytes("--" + pMime.Boundary + Base64Helper.LineBreak);
@@ -2269,8 +2255,6 @@ namespace EASendMail{
 				builder.ReplaceHeader(new HeaderItem2("From",From.ToEncodedString(HeaderEncoding,charset)));
 			}
 
-			string sdr = Sender.Address;
-            sdr = sdr.Trim(" \t\r\n<>".ToCharArray());
 			// Sender and Reply-To are only written when they have an address; From, To and Cc are
 			// always written, even when empty.
 			if(builder.GetValueOfKey("Sender").Length==0&&Sender.Address.Length>0)
@@ -2294,15 +2278,13 @@ namespace EASendMail{
 
 			if(builder.GetValueOfKey("Subject").Length==0)
 			{
-				string strSubject = Subject;
-                builder.ReplaceHeader(new HeaderItem2("Subject", Base64Helper.EncodeHeaderText(strSubject, charset, HeaderEncoding)));
+                builder.ReplaceHeader(new HeaderItem2("Subject", Base64Helper.EncodeHeaderText(Subject, charset, HeaderEncoding)));
 			}
 
 		
 			if(builder.GetValueOfKey("Message-ID").Length==0)
 			{
-				string strMessageID = MessageID;
-				builder.ReplaceHeader("Message-ID",strMessageID);
+				builder.ReplaceHeader("Message-ID",MessageID);
 			}
 
 			if(builder.GetValueOfKey("Date").Length==0)
@@ -2373,13 +2355,13 @@ namespace EASendMail{
 
 			if(isRoot)
 			{
-				nSize+="This is a multi-part message in MIME format.\r\n".Length;
+				nSize+=("This is a multi-part message in MIME format." + Base64Helper.LineBreak).Length;
 			}
 			nSize+=Base64Helper.LineBreak.Length;
 
-			int i,mn;
-			mn=pMimes.Count;
-			for(i=0;i<mn;i++)
+			int i,count;
+			count=pMimes.Count;
+			for(i=0;i<count;i++)
 			{
 				nSize+="--".Length;
 				nSize+=pMime.Boundary.Length;
@@ -2405,8 +2387,8 @@ namespace EASendMail{
 				return null;
 			
             Encoding enc = Encoding.GetEncoding(charset);
-			IMimePartPtr pRelated=new MimePart2();
-			IMimePartPtr pPre=new MimePart2();
+			IMimePartPtr pRoot=new MimePart2();
+			IMimePartPtr pBody=new MimePart2();
 			string strTextType = String.Format("text/plain;{0}charset=\"{1}\"", Base64Helper.HeaderFold, charset);
 			string strHtmlType= String.Format("text/html;{0}charset=\"{1}\"", Base64Helper.HeaderFold, charset);
 
@@ -2414,7 +2396,7 @@ namespace EASendMail{
 			// given; one made before is made again from the current HTML.
 			if(textBodyFromHtml)
 				textBody="";
-			if(htmlBody.Length>0 && textBody.Length==0 && autoTextBody==true)
+			if(htmlBody.Length>0 && textBody.Length==0 && autoTextBody)
 			{
 				textBody=HtmlToText(htmlBody);
 				textBodyFromHtml=true;
@@ -2424,30 +2406,30 @@ namespace EASendMail{
             // this changes textBody and htmlBody for good.
             if(htmlBody.Length>0 && transferEncoding!=BodyEncoding.EncodingBase64)
 			{
-                htmlBody = Escape(htmlBody);
+                htmlBody = NormalizeLineBreaks(htmlBody);
 			}
 
 			if(textBody.Length>0&&transferEncoding!=BodyEncoding.EncodingBase64)
 			{
-                textBody = Escape(textBody); 
+                textBody = NormalizeLineBreaks(textBody); 
 			}
 
-			bool bHtml=true;
+			bool bIncludeBody=true;
 			IMimePartPtr pCalendar=null;
 			string strCalendarMethod="";
-			if(autoCalendar && bHtml)
+			if(autoCalendar && bIncludeBody)
 			{
-				string strbody="";
+				string strExtension="";
 				// The first attachment ending in ".ics" is the calendar candidate; it is only used
 				// if its content has a METHOD value.
 				for(int i=0,j=MimeParts.Count;i<j;i++)
 				{
 					pCalendar=MimeParts[i];
-                    strbody = pCalendar.Name;
-					int pos=strbody.LastIndexOf('.');
+                    strExtension = pCalendar.Name;
+					int pos=strExtension.LastIndexOf('.');
 					if(pos!=-1)
-						strbody=strbody.Substring(pos);
-					if(String.Compare(strbody,".ics",StringComparison.OrdinalIgnoreCase)==0)
+						strExtension=strExtension.Substring(pos);
+					if(String.Compare(strExtension,".ics",StringComparison.OrdinalIgnoreCase)==0)
 					{
 						break;
 					}
@@ -2461,7 +2443,7 @@ namespace EASendMail{
 					int istart=0;
 					int iend=0;
 
-                    Base64Helper.TryGetHeader((ByteCursor)pCalendar.UnencodeContent, "METHOD", ref strCalendarMethod, ref istart, ref iend);
+                    Base64Helper.TryGetHeader(pCalendar.UnencodeContent, "METHOD", ref strCalendarMethod, ref istart, ref iend);
 				}
 			}
 
@@ -2479,104 +2461,104 @@ namespace EASendMail{
 
 			if(textBody.Length>0 && htmlBody.Length>0)
 			{
-				MimePart2 pBody1=new MimePart2();
-				pBody1.TransferEncoding=TransferEncoding;
-				pBody1.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strTextType));
-				pBody1.UnencodeContent=enc.GetBytes(textBody);
-				pBody1.Charset=charset;
-                pPre.MimeParts.Add(pBody1);
+				MimePart2 pText=new MimePart2();
+				pText.TransferEncoding=TransferEncoding;
+				pText.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strTextType));
+				pText.UnencodeContent=enc.GetBytes(textBody);
+				pText.Charset=charset;
+                pBody.MimeParts.Add(pText);
 
-				MimePart2 pBody2=new MimePart2();
-				pBody2.TransferEncoding=TransferEncoding;
-				pBody2.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strHtmlType));
-				pBody2.UnencodeContent=enc.GetBytes(htmlBody);
-				pBody2.Charset=charset;
-				pPre.MimeParts.Add(pBody2);	
+				MimePart2 pHtml=new MimePart2();
+				pHtml.TransferEncoding=TransferEncoding;
+				pHtml.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strHtmlType));
+				pHtml.UnencodeContent=enc.GetBytes(htmlBody);
+				pHtml.Charset=charset;
+				pBody.MimeParts.Add(pHtml);	
 
 				if(pCalendar!=null)
 				{
-                    MimePart2 pBody3 = new MimePart2();
-					pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
-					pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
-					pBody3.UnencodeContent=pCalendar.UnencodeContent;
-					pBody3.Charset=charset;
-					pPre.MimeParts.Add(pBody3);
+                    MimePart2 pCalendarBody = new MimePart2();
+					pCalendarBody.TransferEncoding=BodyEncoding.EncodingBase64;
+					pCalendarBody.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
+					pCalendarBody.UnencodeContent=pCalendar.UnencodeContent;
+					pCalendarBody.Charset=charset;
+					pBody.MimeParts.Add(pCalendarBody);
 				}
                 // Boundary indexes "0", "1" and "2" are fixed per level, so they cannot collide in
                 // one message.
-                pPre.Boundary = String.Format(mimeSplitor, "0");
+                pBody.Boundary = String.Format(mimeSplitor, "0");
 			}
 			else if(htmlBody.Length>0&&textBody.Length==0)
 			{
-				pPre.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strHtmlType));
-				pPre.TransferEncoding=TransferEncoding;
-				pPre.Charset=charset;
-                pPre.UnencodeContent = enc.GetBytes(htmlBody);	
+				pBody.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strHtmlType));
+				pBody.TransferEncoding=TransferEncoding;
+				pBody.Charset=charset;
+                pBody.UnencodeContent = enc.GetBytes(htmlBody);	
 
 				if(pCalendar!=null)
 				{
-					MimePart2 pBody3=new MimePart2();
-					pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
-					pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
-					pBody3.UnencodeContent=pCalendar.UnencodeContent;
-					pBody3.Charset=charset;
-                    IMimePartPtr pTmp = pPre;
-                    pPre = new MimePart2();
-                    pPre.MimeParts.Add(pTmp);
-					pPre.MimeParts.Add(pBody3);
-                    pPre.Boundary = String.Format(mimeSplitor, "0"); 
+					MimePart2 pCalendarBody=new MimePart2();
+					pCalendarBody.TransferEncoding=BodyEncoding.EncodingBase64;
+					pCalendarBody.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
+					pCalendarBody.UnencodeContent=pCalendar.UnencodeContent;
+					pCalendarBody.Charset=charset;
+                    IMimePartPtr pTmp = pBody;
+                    pBody = new MimePart2();
+                    pBody.MimeParts.Add(pTmp);
+					pBody.MimeParts.Add(pCalendarBody);
+                    pBody.Boundary = String.Format(mimeSplitor, "0"); 
 				}
 			}
 			else
 			{
-				pPre.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strTextType));
-				pPre.TransferEncoding=TransferEncoding;
-				pPre.Charset=charset;
-                pPre.UnencodeContent = enc.GetBytes(textBody);
+				pBody.Headers.ReplaceHeader(new HeaderItem2("Content-Type",strTextType));
+				pBody.TransferEncoding=TransferEncoding;
+				pBody.Charset=charset;
+                pBody.UnencodeContent = enc.GetBytes(textBody);
 
 				// Only attachments and no text: the empty text part is left out.
 				if(textBody.Length==0 && MimeParts.Count > 0)
 				{
-					bHtml=false;
+					bIncludeBody=false;
 				}
 
-				if(pCalendar!=null && bHtml)
+				if(pCalendar!=null && bIncludeBody)
 				{
-					MimePart2 pBody3=new MimePart2();
-					pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
-					pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
-					pBody3.UnencodeContent=pCalendar.UnencodeContent;
-					pBody3.Charset=charset;
-                    IMimePartPtr pTmp = pPre;
-                    pPre = new MimePart2();
-                    pPre.MimeParts.Add(pTmp);
-					pPre.MimeParts.Add(pBody3);
-                    pPre.Boundary = String.Format(mimeSplitor, "0"); 
+					MimePart2 pCalendarBody=new MimePart2();
+					pCalendarBody.TransferEncoding=BodyEncoding.EncodingBase64;
+					pCalendarBody.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
+					pCalendarBody.UnencodeContent=pCalendar.UnencodeContent;
+					pCalendarBody.Charset=charset;
+                    IMimePartPtr pTmp = pBody;
+                    pBody = new MimePart2();
+                    pBody.MimeParts.Add(pTmp);
+					pBody.MimeParts.Add(pCalendarBody);
+                    pBody.Boundary = String.Format(mimeSplitor, "0"); 
 				}
 			}
 				
-			if(relatedMode==true)
+			if(relatedMode)
 			{
-				if(bHtml)
+				if(bIncludeBody)
 				{
-					IMimePartPtr pAlt=new MimePart2();
-					pAlt.MimeParts.Add(pPre);
+					IMimePartPtr pRelated=new MimePart2();
+					pRelated.MimeParts.Add(pBody);
 					for(int i=0,j=MimeParts.Count;i<j;i++)
 					{
 						IMimePartPtr pTmp=MimeParts[i];
 						if(pTmp.ContentID.Length>0)
 						{
-							pAlt.MimeParts.Add(pTmp);
+							pRelated.MimeParts.Add(pTmp);
 						}
 					}
-					if(pAlt.MimeParts.Count>1)
+					if(pRelated.MimeParts.Count>1)
 					{
-						pAlt.Boundary = String.Format(mimeSplitor, "2");
-						pRelated.MimeParts.Add(pAlt);
+						pRelated.Boundary = String.Format(mimeSplitor, "2");
+						pRoot.MimeParts.Add(pRelated);
 					}
 					else
 					{
-						pRelated.MimeParts.Add(pPre);
+						pRoot.MimeParts.Add(pBody);
 					}
 				}
 				for(int i=0,j=MimeParts.Count;i<j;i++)
@@ -2584,44 +2566,44 @@ namespace EASendMail{
 					IMimePartPtr pTmp=MimeParts[i];
 					if(pTmp.ContentID.Length==0)
 					{
-						pRelated.MimeParts.Add(pTmp);
+						pRoot.MimeParts.Add(pTmp);
 					}
 				}
 			}
 			else
 			{
-				if(bHtml)
+				if(bIncludeBody)
 				{
-					pRelated.MimeParts.Add(pPre);
+					pRoot.MimeParts.Add(pBody);
 				}
 				for(int i=0,j=MimeParts.Count;i<j;i++)
 				{
-					pRelated.MimeParts.Add(MimeParts[i]);
+					pRoot.MimeParts.Add(MimeParts[i]);
 				}
 			}
 			
 			// Without a body part the calendar part replaces the first entry of the top-level
 			// list.
-			if(pCalendar!=null && !bHtml)
+			if(pCalendar!=null && !bIncludeBody)
 			{
-				pRelated.MimeParts.RemoveAt(0);
-				IMimePartPtr pBody3=new MimePart2();
-				pBody3.TransferEncoding=BodyEncoding.EncodingBase64;
-				pBody3.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
-				pBody3.UnencodeContent=pCalendar.UnencodeContent;
-				pBody3.Charset=charset;
-				pRelated.MimeParts.Add(pBody3);
+				pRoot.MimeParts.RemoveAt(0);
+				IMimePartPtr pCalendarBody=new MimePart2();
+				pCalendarBody.TransferEncoding=BodyEncoding.EncodingBase64;
+				pCalendarBody.Headers.ReplaceHeader(new HeaderItem2("Content-Type", String.Format("text/calendar; charset={0}; method={1}",charset,strCalendarMethod)));
+				pCalendarBody.UnencodeContent=pCalendar.UnencodeContent;
+				pCalendarBody.Charset=charset;
+				pRoot.MimeParts.Add(pCalendarBody);
 			}
 
-			pRelated.ReportType=reportType;
-			pRelated.Boundary = String.Format(mimeSplitor, "1"); 
+			pRoot.ReportType=reportType;
+			pRoot.Boundary = String.Format(mimeSplitor, "1"); 
 			
 			// A single-part message is encoded without a multipart wrapper.
-			if(pRelated.MimeParts.Count==1)
+			if(pRoot.MimeParts.Count==1)
 			{
-				pRelated=pRelated.MimeParts[0];
+				pRoot=pRoot.MimeParts[0];
 			}
-			return pRelated;
+			return pRoot;
 		}
         /// <summary>
         /// Rebuilds the tree on each read, so repeated reads redo the encoding.
@@ -2630,13 +2612,12 @@ namespace EASendMail{
 		{
 			get
 			{
-			IMimePartPtr pRelated=BuildMimeTree();
-            int nSize=GetEncodedSize(pRelated,true);
-			byte[] body=null;
-			body=new byte[nSize];
+			IMimePartPtr pRoot=BuildMimeTree();
+            int nSize=GetEncodedSize(pRoot,true);
+			byte[] body=new byte[nSize];
 
-			int i=0;
-			WriteMimePart(pRelated,true,ref body,ref i); 
+			int length=0;
+			WriteMimePart(pRoot,true,ref body,ref length); 
 			return body;
 			}
 		}
@@ -2791,10 +2772,10 @@ namespace EASendMail{
                     textBody = HtmlToText(textBody);
                 }
             }
-			catch(Exception jee)
+			catch(Exception ex)
 			{
-				lastErrorMessage=jee.Message;
-				throw jee;
+				lastErrorMessage=ex.Message;
+				throw ex;
 			}
 		}
         public IAsyncAction ImportHtmlBodyAsync(String fileName, HtmlImportOptions options)
@@ -2818,20 +2799,20 @@ namespace EASendMail{
                 else
                     path = fileName.Substring(0, pos);
                 
-				string basepath="";
+				string baseTag="";
 
                 if (String.Compare(fileName, 0, httpScheme, 0, httpScheme.Length, StringComparison.OrdinalIgnoreCase) == 0 )
 				{
-					basepath = String.Format("<base href=\"{0}\">",path);		// add base path for http scheme
-					html=basepath+html;
+					baseTag = String.Format("<base href=\"{0}\">",path);		// add base path for http scheme
+					html=baseTag+html;
 				}
 
 				await ImportHtmlAsync(html,path, options);
 			}
-			catch(Exception je)
+			catch(Exception ex)
 			{
-				lastErrorMessage=je.Message;
-				throw je;
+				lastErrorMessage=ex.Message;
+				throw ex;
 			}
 		}
 
@@ -2866,8 +2847,8 @@ namespace EASendMail{
                     StringBuilder tempbcc = new StringBuilder();
                     for (int i = 0; i < bcc.Count; i++)
                     {
-                        MailAddress2 add = bcc[i];
-                        tempbcc.Append(add.Address.Trim("<>".ToCharArray()));
+                        MailAddress2 address = bcc[i];
+                        tempbcc.Append(address.Address.Trim("<>".ToCharArray()));
                         if (i < bcc.Count - 1)
                         {
                             tempbcc.Append(",");
