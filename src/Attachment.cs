@@ -44,7 +44,6 @@ namespace EASendMail
             ReportType = "";
             m_sSource = "";
             InitializeHeaders();
-            this.m_TransferEncoding = BodyEncoding.EncodingBase64;
             this.Headers.ReplaceHeader(new HeaderItem2("Content-Transfer-Encoding", "base64"));
         }
 
@@ -62,7 +61,7 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Content-Transform-Encoding values
+        /// Content-Transfer-Encoding values
         /// </summary>
         public BodyEncoding TransferEncoding
         {
@@ -153,7 +152,7 @@ namespace EASendMail
 
                     if (this.m_sName.Length > 0)
                     {
-                        this.m_sName = Base64Helper.DecodeHeaderText((ByteCursor)this.m_sName, this.m_Charset);
+                        this.m_sName = Base64Helper.DecodeHeaderText(this.m_sName, this.m_Charset);
                         int index = this.m_sName.LastIndexOfAny("/\\".ToCharArray());
                         if (index != -1)
                         {
@@ -198,10 +197,10 @@ namespace EASendMail
                 }
 
                 string sType = Base64Helper.GetContentType(this.m_sName);
-                string sSubType = Base64Helper.EncodeHeaderText(this.m_sName, this.m_Charset, this.m_headerencoding);
-                string sContentType = String.Format("{0};{1}name=\"{2}\"", sType, Base64Helper.HeaderFold, sSubType);
+                string sEncodedName = Base64Helper.EncodeHeaderText(this.m_sName, this.m_Charset, this.m_headerencoding);
+                string sContentType = String.Format("{0};{1}name=\"{2}\"", sType, Base64Helper.HeaderFold, sEncodedName);
                 string sContentDisposition =
-                    String.Format("{0};{1}filename=\"{2}\"", "attachment", Base64Helper.HeaderFold, sSubType);
+                    String.Format("{0};{1}filename=\"{2}\"", "attachment", Base64Helper.HeaderFold, sEncodedName);
 
                 Headers.ReplaceHeader(new HeaderItem2("Content-Type", sContentType));
 
@@ -267,11 +266,7 @@ namespace EASendMail
 					return this.encodedContent.Length;
 				}
 
-				// Reading EncodedContent fills encodedContent as a side effect, so the length
-				// below is never read from null.
-				byte[] content = this.EncodedContent;
-
-				return this.encodedContent.Length;
+				return this.EncodedContent.Length;
 			}
 		}
 
@@ -349,50 +344,50 @@ namespace EASendMail
         /// <summary>
         /// Load content from file stream asynchronously
         /// </summary>
-        /// <param name="a"></param>
+        /// <param name="fileName"></param>
         /// <returns></returns>
-        private async Task LoadAsync_Task(string a)
+        private async Task LoadAsync_Task(string fileName)
         {
             encodedContent = null;
             string sHttp = "http";
-            if (string.Compare(a, 0, sHttp, 0, sHttp.Length, StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(fileName, 0, sHttp, 0, sHttp.Length, StringComparison.OrdinalIgnoreCase) == 0)
             {
-                await LoadWebFileAsync_Task(a);
-                m_sSource = a;
+                await LoadWebFileAsync_Task(fileName);
+                m_sSource = fileName;
                 return;
             }
 
-            if (a.IndexOf(":") == -1 && a.Length > 0)
+            if (fileName.IndexOf(":") == -1 && fileName.Length > 0)
             {
-                if (a[0] == '/')
+                if (fileName[0] == '/')
                 {
-                    a = @"ms-appx://" + a;
+                    fileName = @"ms-appx://" + fileName;
                 }
                 else
                 {
 
 
-                    a = @"ms-appx:///" + a;
+                    fileName = @"ms-appx:///" + fileName;
                 }
 
 
             }
 
             _IsFileLoaded = false;
-            bool isAppxFile = (string.Compare(a, 0, @"ms-", 0, @"ms-".Length, StringComparison.OrdinalIgnoreCase) == 0);
+            bool isAppxFile = (string.Compare(fileName, 0, @"ms-", 0, @"ms-".Length, StringComparison.OrdinalIgnoreCase) == 0);
             StorageFile file = null;
 
             if (isAppxFile)
             {
-                a = a.Replace('\\', '/');
+                fileName = fileName.Replace('\\', '/');
                 file = await
-                    Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new System.Uri(a));
+                    Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new System.Uri(fileName));
             }
             else
             {
-                a = a.Replace('/', '\\');
+                fileName = fileName.Replace('/', '\\');
                 file = await
-                    Windows.Storage.StorageFile.GetFileFromPathAsync(a);
+                    Windows.Storage.StorageFile.GetFileFromPathAsync(fileName);
             }
 
             var buffer = await Windows.Storage.FileIO.ReadBufferAsync(file);
@@ -408,9 +403,9 @@ namespace EASendMail
             _IsFileLoaded = true;
             // Name is set after the content is read, so a failed load leaves the previous name and
             // headers in place.
-            Name = a;
-            _Path = a;
-            this.m_sSource = a;
+            Name = fileName;
+            _Path = fileName;
+            this.m_sSource = fileName;
         }
 
         /// <summary>
@@ -435,20 +430,20 @@ namespace EASendMail
         /// <summary>
         /// Load web file from url asynchronously
         /// </summary>
-        /// <param name="a"></param>
+        /// <param name="url"></param>
         /// <returns></returns>
-        private async Task LoadWebFileAsync_Task(string a)
+        private async Task LoadWebFileAsync_Task(string url)
         {
             _IsFileLoaded = false;
-            var request = WebRequest.Create(a);
+            var request = WebRequest.Create(url);
             WebResponse res = await request.GetResponseAsync();
             Stream input = res.GetResponseStream();
             m_Content = await ReadStreamAsync(input, 0);
             encodedContent = null;
             input.Dispose();
 
-            Name = a;
-            _Path = a;
+            Name = url;
+            _Path = url;
         }
 
         /// <summary>
@@ -474,7 +469,6 @@ namespace EASendMail
 
             int read = 0;
 
-            total = 0;
             while ((read = await input.ReadAsync(buffer, total, nBufferSize)) > 0)
             {
 
@@ -546,7 +540,7 @@ namespace EASendMail
 				}
 
 				// will throw exception if invalid charset
-				Encoding enc = Encoding.GetEncoding(value);
+				Encoding.GetEncoding(value);
                 this.m_Charset = value.ToLower();
 			}
 		}
@@ -641,23 +635,23 @@ namespace EASendMail
 						"base64".Length, StringComparison.OrdinalIgnoreCase) == 0)
 					{
 						this.m_TransferEncoding = BodyEncoding.EncodingBase64;
-						byte[] retBuf1 = null;
+						byte[] decoded = null;
 						// Called twice: the first call with a null buffer only yields the decoded
 						// length used to size the array, the second fills it.
-						retBuf1 = new byte[Base64Helper.DecodeBase64(this.encodedContent, ref retBuf1)];
-						Base64Helper.DecodeBase64(this.encodedContent, ref retBuf1);
-						this.m_Content = retBuf1;
+						decoded = new byte[Base64Helper.DecodeBase64(this.encodedContent, ref decoded)];
+						Base64Helper.DecodeBase64(this.encodedContent, ref decoded);
+						this.m_Content = decoded;
 					}
 					else if (string.Compare(sCTransferEncodingValue, 0, "quoted-printable", 0,
 						"quoted-printable".Length, StringComparison.OrdinalIgnoreCase) == 0)
 					{
 						this.m_TransferEncoding = BodyEncoding.EncodingQuotedPrintable;
-						byte[] retBuf2 = null;
+						byte[] decoded = null;
 						// Same two-pass pattern as base64: size first, then decode into the sized
 						// buffer.
-						retBuf2 = new byte[Base64Helper.DecodeQuotedPrintable(this.encodedContent, ref retBuf2)];
-						Base64Helper.DecodeQuotedPrintable(this.encodedContent, ref retBuf2);
-						this.m_Content = retBuf2;
+						decoded = new byte[Base64Helper.DecodeQuotedPrintable(this.encodedContent, ref decoded)];
+						Base64Helper.DecodeQuotedPrintable(this.encodedContent, ref decoded);
+						this.m_Content = decoded;
 					}
 					else if (string.Compare(sCTransferEncodingValue, 0, "7bit", 0,
 						"7bit".Length, StringComparison.OrdinalIgnoreCase) == 0)
@@ -751,7 +745,7 @@ namespace EASendMail
 				for (nPart = 0; nPart < max; nPart++)
 				{
 					IMimePartPtr part = MimeParts[nPart];
-					string sPartContentType = ((HeaderCollection2)part.Headers).GetValueOfKey("Content-Type").ToLower();
+					string sPartContentType = part.Headers.GetValueOfKey("Content-Type").ToLower();
 
 					if (sPartContentType.IndexOf("application/x-pkcs7-signature") != -1)
 					{
@@ -759,7 +753,7 @@ namespace EASendMail
 						break;
 					}
 
-					if (((HeaderCollection2)part.Headers).GetValueOfKey("Content-ID").Trim().Length > 0)
+					if (part.Headers.GetValueOfKey("Content-ID").Trim().Length > 0)
 					{
 						sContentType = "multipart/related";
 						break;
@@ -769,9 +763,9 @@ namespace EASendMail
 					{
 						for (int i = nPart + 1; i < max; i++)
 						{
-							string sTemplate = ((HeaderCollection2)this.MimeParts[i].Headers).GetValueOfKey("Content-Type").ToLower();
-							if (sTemplate.IndexOf("text/html") != -1 ||
-								sTemplate.IndexOf("text/calendar") != -1)
+							string sLaterContentType = this.MimeParts[i].Headers.GetValueOfKey("Content-Type").ToLower();
+							if (sLaterContentType.IndexOf("text/html") != -1 ||
+								sLaterContentType.IndexOf("text/calendar") != -1)
 							{
 								sContentType = "multipart/alternative";
 								break;
@@ -783,8 +777,8 @@ namespace EASendMail
 					{
 						for (int i = nPart + 1; i < max; i++)
 						{
-							string sTemplate = ((HeaderCollection2)this.MimeParts[i].Headers).GetValueOfKey("Content-Type").ToLower();
-							if (sTemplate.IndexOf("text/calendar") != -1)
+							string sLaterContentType = this.MimeParts[i].Headers.GetValueOfKey("Content-Type").ToLower();
+							if (sLaterContentType.IndexOf("text/calendar") != -1)
 							{
 								sContentType = "multipart/alternative";
 								break;
@@ -800,8 +794,8 @@ namespace EASendMail
 
 				}
 
-				string sContentType1 = string.Format("{0};{1}boundary=\"{2}\"", sContentType, Base64Helper.HeaderFold, m_sBoundary);
-				Headers.ReplaceHeader(new HeaderItem2("Content-Type", sContentType1));
+				string sContentTypeValue = string.Format("{0};{1}boundary=\"{2}\"", sContentType, Base64Helper.HeaderFold, m_sBoundary);
+				Headers.ReplaceHeader(new HeaderItem2("Content-Type", sContentTypeValue));
 			}
 		}
 
@@ -819,18 +813,17 @@ namespace EASendMail
         /// <summary>
         /// Export current MIME part to file
         /// </summary>
-        /// <param name="a">file name</param>
-        /// <param name="b">True, to overwrite an existing file.</param>
+        /// <param name="fileName">file name</param>
+        /// <param name="bOverwrite">True, to overwrite an existing file.</param>
         /// <returns></returns>
-        private async Task SaveFileAsync_Task(string a, bool b)
+        private async Task SaveFileAsync_Task(string fileName, bool bOverwrite)
         {
             // The path must contain a '\' or '/' separator to split folder from file name.
-            string sPath = a;
-            int index = sPath.LastIndexOfAny("\\/".ToCharArray());
-            string sFolderPath = sPath.Substring(0, index);
-            string name = sPath.Substring(index + 1);
-            StorageFolder saveLocal = await StorageFolder.GetFolderFromPathAsync(sFolderPath);
-            StorageFile file = await saveLocal.CreateFileAsync(name, (b == true) ? CreationCollisionOption.ReplaceExisting : CreationCollisionOption.FailIfExists);
+            int index = fileName.LastIndexOfAny("\\/".ToCharArray());
+            string sFolderPath = fileName.Substring(0, index);
+            string name = fileName.Substring(index + 1);
+            StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(sFolderPath);
+            StorageFile file = await folder.CreateFileAsync(name, bOverwrite ? CreationCollisionOption.ReplaceExisting : CreationCollisionOption.FailIfExists);
             Stream writer = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(file);
             try
             {

@@ -19,14 +19,12 @@ namespace EASendMail
 
         public void Add(string keyvalue)
         {
-            HeaderItem2 x = new HeaderItem2(keyvalue);
-            items.Add(x);
+            items.Add(new HeaderItem2(keyvalue));
         }
 
         public void Add(string headerKey, string headerValue)
         {
-            HeaderItem2 x = new HeaderItem2(headerKey, headerValue);
-            items.Add(x);
+            items.Add(new HeaderItem2(headerKey, headerValue));
         }
 
         [Windows.Foundation.Metadata.DefaultOverloadAttribute]
@@ -63,12 +61,12 @@ namespace EASendMail
 
         public System.Collections.Generic.IEnumerator<HeaderItem2> GetEnumerator()
         {
-            return (System.Collections.Generic.IEnumerator<HeaderItem2>)items.GetEnumerator();
+            return items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)GetEnumerator();
+            return GetEnumerator();
         }
 
         public bool IsReadOnly
@@ -116,12 +114,12 @@ namespace EASendMail
             int c = items.Count;
             for (i = 0; i < c; i++)
             {
-                HeaderItem2 d = (HeaderItem2)items[i];
+                HeaderItem2 item = items[i];
                 // An item with an empty value is skipped unless ShowAnyway is set, so placeholder
                 // headers can stay in the list without being written.
-                if (d.HeaderValue.Length > 0 || d.ShowAnyway == true) // only output the header item if the value is non-empty
+                if (item.HeaderValue.Length > 0 || item.ShowAnyway) // only output the header item if the value is non-empty
                 {
-                    ret.Append(d.ToString());
+                    ret.Append(item.ToString());
                     // Each written header is followed by the line terminator from Base64Helper.LineBreak.
                     ret.Append(Base64Helper.LineBreak);
                 }
@@ -138,10 +136,10 @@ namespace EASendMail
             StringBuilder ret = new StringBuilder();
             for (int i = startIndex; i < endIndex; i++)
             {
-                HeaderItem2 d = (HeaderItem2)items[i];
-                if (d.HeaderValue.Length > 0 || d.ShowAnyway == true) // only output the header item if the value is non-empty
+                HeaderItem2 item = items[i];
+                if (item.HeaderValue.Length > 0 || item.ShowAnyway) // only output the header item if the value is non-empty
                 {
-                    ret.Append(d.ToString());
+                    ret.Append(item.ToString());
                     ret.Append(Base64Helper.LineBreak);
                 }
             }
@@ -160,8 +158,8 @@ namespace EASendMail
 
             for (i = 0; i < c; i++)
             {
-                HeaderItem2 d = (HeaderItem2)items[i];
-                ret.Add(d.Copy());
+                HeaderItem2 item = items[i];
+                ret.Add(item.Copy());
             }
 
             return ret;
@@ -178,7 +176,7 @@ namespace EASendMail
             int c = items.Count;
             for (i = 0; i < c; i++)
             {
-                HeaderItem2 hi = (HeaderItem2)items[i];
+                HeaderItem2 hi = items[i];
                 if (string.Compare(item.HeaderKey, hi.HeaderKey, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     hi.HeaderValue = item.HeaderValue;
@@ -193,7 +191,7 @@ namespace EASendMail
             int c = items.Count;
             for (i = 0; i < c; i++)
             {
-                HeaderItem2 hi = (HeaderItem2)items[i];
+                HeaderItem2 hi = items[i];
                 if (string.Compare(hi.HeaderKey, headerKey, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     hi.HeaderValue = headerValue;
@@ -213,7 +211,7 @@ namespace EASendMail
             int c = items.Count;
             for (i = 0; i < c; i++)
             {
-                HeaderItem2 hi = (HeaderItem2)items[i];
+                HeaderItem2 hi = items[i];
                 if (string.Compare(item.HeaderKey, hi.HeaderKey, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     hi.HeaderValue = item.HeaderValue;
@@ -232,7 +230,7 @@ namespace EASendMail
             int c = items.Count;
             for (i = 0; i < c; i++)
             {
-                HeaderItem2 hi = (HeaderItem2)items[i];
+                HeaderItem2 hi = items[i];
                 if (string.Compare(hi.HeaderKey, headerKey, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     r = i;
@@ -260,8 +258,8 @@ namespace EASendMail
             int i = SearchKey(headerKey);
             if (i != -1)
             {
-                HeaderItem2 d = (HeaderItem2)items[i];
-                ret = d.HeaderValue;
+                HeaderItem2 item = items[i];
+                ret = item.HeaderValue;
             }
             return ret;
         }

@@ -129,11 +129,11 @@ namespace EASendMail
             {
                 // With no sub key the whole value is handed to Base64Helper.TryGetMainValue; otherwise
                 // Base64Helper.TryGetParameter is given the sub key.
-                Base64Helper.TryGetMainValue((ByteCursor)this.headerValue, ref ret);
+                Base64Helper.TryGetMainValue(this.headerValue, ref ret);
             }
             else
             {
-                Base64Helper.TryGetParameter((ByteCursor)this.headerValue, subKey, ref ret);
+                Base64Helper.TryGetParameter(this.headerValue, subKey, ref ret);
             }
             return ret;
         }

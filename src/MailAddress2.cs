@@ -83,13 +83,13 @@ namespace EASendMail
         /// </summary>
         public string GetAddressDomain()
         {
-            string v = "";
-            int vv = this.address.LastIndexOf("@");
-            if (vv != -1)
+            string domain = "";
+            int atIndex = this.address.LastIndexOf("@");
+            if (atIndex != -1)
             {
-                v = this.address.Substring(vv + 1);
+                domain = this.address.Substring(atIndex + 1);
             }
-            return v;
+            return domain;
         }
 
         public string Additional
@@ -172,11 +172,11 @@ namespace EASendMail
         public MailAddress2 Copy()
         {
             // The certificate and tag are shared with the copy, not duplicated.
-            MailAddress2 v = new MailAddress2(this.name, this.address);
-            v.Certificate = this.certificate;
-            v.Additional = this.Additional;
-            v.Tag = this.Tag;
-            return v;
+            MailAddress2 copy = new MailAddress2(this.name, this.address);
+            copy.Certificate = this.certificate;
+            copy.Additional = this.Additional;
+            copy.Tag = this.Tag;
+            return copy;
         }
 
         public string ToRcptToString()

@@ -120,7 +120,7 @@ namespace EASendMail
 				{
 					IMimePartPtr mimePart = MimeParts[i];
 
-					string ct = ((HeaderCollection2)(mimePart.Headers)).GetValueOfKey("Content-Type").ToLower();
+					string ct = mimePart.Headers.GetValueOfKey("Content-Type").ToLower();
 					// A signature part, or any part with a Content-ID, ends the scan at once, so
 					// the earlier such part in the list wins.
 					if (ct.IndexOf("application/x-pkcs7-signature") != -1)
@@ -128,7 +128,7 @@ namespace EASendMail
 						contentType = "multipart/signed;\r\n\tprotocol=\"application/x-pkcs7-signature\";\r\n\tmicalg=SHA1";
 						break;
 					}
-					else if (((HeaderCollection2)(mimePart.Headers)).GetValueOfKey("Content-ID").Trim().Length > 0)
+					else if (mimePart.Headers.GetValueOfKey("Content-ID").Trim().Length > 0)
 					{
 						contentType = "multipart/related";
 						break;
@@ -140,9 +140,9 @@ namespace EASendMail
 						// alternative.
 						for (int j = i + 1; j < c; j++)
 						{
-							IMimePartPtr mimePart2 = MimeParts[j];
-							string ct2 = ((HeaderCollection2)(mimePart2.Headers)).GetValueOfKey("Content-Type").ToLower();
-							if ((ct2.IndexOf("text/html") != -1 && mimePart2.IsBodyText) || ct2.IndexOf("text/calendar") != -1)
+							IMimePartPtr laterPart = MimeParts[j];
+							string laterContentType = laterPart.Headers.GetValueOfKey("Content-Type").ToLower();
+							if ((laterContentType.IndexOf("text/html") != -1 && laterPart.IsBodyText) || laterContentType.IndexOf("text/calendar") != -1)
 							{
 								contentType = "multipart/alternative";
 								break;
@@ -153,8 +153,8 @@ namespace EASendMail
 					{
 						for (int j = i + 1; j < c; j++)
 						{
-							string ct2 = ((HeaderCollection2)(MimeParts[j].Headers)).GetValueOfKey("Content-Type").ToLower();
-							if (ct2.IndexOf("text/calendar") != -1)
+							string laterContentType = MimeParts[j].Headers.GetValueOfKey("Content-Type").ToLower();
+							if (laterContentType.IndexOf("text/calendar") != -1)
 							{
 								contentType = "multipart/alternative";
 								break;
@@ -168,8 +168,8 @@ namespace EASendMail
 						break;
 					}
 				}
-				string strKey = contentType + ";" + Base64Helper.HeaderFold + "boundary=\"" + this.boundary + "\"";
-				Headers.ReplaceHeader(new HeaderItem2("Content-Type", strKey));
+				string contentTypeValue = contentType + ";" + Base64Helper.HeaderFold + "boundary=\"" + this.boundary + "\"";
+				Headers.ReplaceHeader(new HeaderItem2("Content-Type", contentTypeValue));
 			}
 		}
 
@@ -364,13 +364,13 @@ namespace EASendMail
 					Headers.RemoveKey("Content-Transfer-Encoding");
 				}
 
-				string strKey = Base64Helper.TransferEncodingName(value);
+				string encodingName = Base64Helper.TransferEncodingName(value);
 
 				// An encoded form already cached is decoded by the old encoding and dropped, so
 				// the next read encodes the content with the new one.
 				content = UnencodeContent;
 				EncodedBuffer = null;
-				Headers.ReplaceHeader(new HeaderItem2("Content-Transfer-Encoding", strKey));
+				Headers.ReplaceHeader(new HeaderItem2("Content-Transfer-Encoding", encodingName));
 				transferEncoding = value;
 			}
 		}
@@ -390,7 +390,7 @@ namespace EASendMail
 
 				// GetEncoding throws for a name it does not know, so an unusable charset is
 				// rejected before it is stored. The name is stored in lower case.
-				Encoding e=Encoding.GetEncoding(value); // test for valid charset
+				Encoding.GetEncoding(value); // test for valid charset
 				charset = value.ToLower();
 			}
 		}

@@ -9,7 +9,6 @@ namespace EASendMail
 	/// </summary>
 	public sealed class MimePartCollection2 : IList<IMimePartPtr>, System.Collections.Generic.ICollection<IMimePartPtr>, System.Collections.Generic.IEnumerable<IMimePartPtr>, System.Collections.IEnumerable, IMimePartCollection
 	{
-		/// IList<MimePart>
 		private List<IMimePartPtr> parts = new List<IMimePartPtr>();
 
 		public MimePartCollection2()
@@ -17,7 +16,7 @@ namespace EASendMail
 		}
 		public IEnumerator<IMimePartPtr> GetEnumerator()
 		{
-			return (IEnumerator<IMimePartPtr>)parts.GetEnumerator();
+			return parts.GetEnumerator();
 		}
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
@@ -64,9 +63,9 @@ namespace EASendMail
 			return parts.Contains(item);
 		}
 
-		public void CopyTo(IMimePartPtr[] Array, int index)
+		public void CopyTo(IMimePartPtr[] array, int index)
 		{
-			parts.CopyTo(Array, index);
+			parts.CopyTo(array, index);
 		}
 
 		public int IndexOf(IMimePartPtr item)
