@@ -92,7 +92,7 @@ namespace EASendMail
 
         private static void EnsureSameSource(AnsiStringPointer left, AnsiStringPointer right)
         {
-            if ((object)left == null || (object)right == null || !left.source.Equals(right.source))
+            if (left == null || right == null || !left.source.Equals(right.source))
             {
                 throw new AccessViolationException("Invalid AnsiStringPtr referenced!");
             }

@@ -70,13 +70,13 @@ namespace EASendMail
                 return;
 
             int trimmed = 0;
-            byte[] b = Encoding.UTF8.GetBytes(chars);
+            byte[] trimBytes = Encoding.UTF8.GetBytes(chars);
             for (int i = length - 1; i >= 0; i--)
             {
                 bool found = false;
-                for (int j = 0; j < b.Length; j++)
+                for (int j = 0; j < trimBytes.Length; j++)
                 {
-                    if (Bytes[i] == b[j])
+                    if (Bytes[i] == trimBytes[j])
                     {
                         found = true;
                         break;
@@ -94,8 +94,7 @@ namespace EASendMail
 
         public void AppendString(string text)
         {
-            byte[] b = Encoding.UTF8.GetBytes(text);
-            AppendBytes(b);
+            AppendBytes(Encoding.UTF8.GetBytes(text));
         }
 
         public void Clear()
@@ -106,9 +105,9 @@ namespace EASendMail
 
         public byte[] ToArray()
         {
-            byte[] vt = new byte[length];
-            Buffer.BlockCopy(Bytes, 0, vt, 0, length);
-            return vt;
+            byte[] result = new byte[length];
+            Buffer.BlockCopy(Bytes, 0, result, 0, length);
+            return result;
         }
 
         // we call reserve before append
@@ -133,7 +132,6 @@ namespace EASendMail
 
             Bytes = new byte[newcb];
             Buffer.BlockCopy(src, 0, Bytes, 0, oldcb);
-            length = oldcb;
         }
 
         public void AppendBytes(byte[] data)
@@ -175,7 +173,6 @@ namespace EASendMail
         {
             // keep a small buffer so Bytes is never null
             length = 0; //end pointer
-            Bytes = null;
             Bytes = new byte[2];
         }
 
@@ -200,8 +197,7 @@ namespace EASendMail
 
         public int IndexOfString(string text)
         {
-            byte[] a2 = Encoding.UTF8.GetBytes(text);
-            return IndexOfBytes(a2);
+            return IndexOfBytes(Encoding.UTF8.GetBytes(text));
         }
 
         public int IndexOfByte(byte value)
@@ -250,8 +246,7 @@ namespace EASendMail
 
         public int LastIndexOfString(string text)
         {
-            byte[] a2 = Encoding.UTF8.GetBytes(text);
-            return LastIndexOfBytes(a2);
+            return LastIndexOfBytes(Encoding.UTF8.GetBytes(text));
         }
 
         //search in backward direction.

@@ -101,7 +101,7 @@ namespace EASendMail
 
         public static bool operator >(ByteCursor p1, ByteCursor p2)
         {
-            if (p1.Bytes.Equals(p2.Bytes) == false)
+            if (!p1.Bytes.Equals(p2.Bytes))
                 throw new ArgumentException();
 
             return (p1.Offset > p2.Offset);
@@ -109,7 +109,7 @@ namespace EASendMail
 
         public static bool operator >=(ByteCursor p1, ByteCursor p2)
         {
-            if (p1.Bytes.Equals(p2.Bytes) == false)
+            if (!p1.Bytes.Equals(p2.Bytes))
                 throw new ArgumentException();
 
             return (p1.Offset >= p2.Offset);
@@ -117,7 +117,7 @@ namespace EASendMail
 
         public static bool operator <(ByteCursor p1, ByteCursor p2)
         {
-            if (p1.Bytes.Equals(p2.Bytes) == false)
+            if (!p1.Bytes.Equals(p2.Bytes))
                 throw new ArgumentException();
 
             return (p1.Offset < p2.Offset);
@@ -125,7 +125,7 @@ namespace EASendMail
 
         public static bool operator <=(ByteCursor p1, ByteCursor p2)
         {
-            if (p1.Bytes.Equals(p2.Bytes) == false)
+            if (!p1.Bytes.Equals(p2.Bytes))
                 throw new ArgumentException();
 
             return (p1.Offset <= p2.Offset);
@@ -225,52 +225,52 @@ namespace EASendMail
 
         public ByteCursor FindByteLast(byte value)
         {
-            ByteCursor v = null;
+            ByteCursor found = null;
             for (int i = Bytes.Length - 1; i >= Offset; i--)
             {
                 if (Bytes[i] == value)
                 {
-                    v = new ByteCursor() { Offset = i, Bytes = Bytes };
+                    found = new ByteCursor() { Offset = i, Bytes = Bytes };
                     break;
                 }
             }
-            return v;
+            return found;
         }
 
         public ByteCursor FindByte(byte value)
         {
-            ByteCursor v = null;
+            ByteCursor found = null;
             for (int i = Offset, c = Bytes.Length; i < c; i++)
             {
                 if (Bytes[i] == value)
                 {
-                    v = new ByteCursor() { Offset = i, Bytes = Bytes };
+                    found = new ByteCursor() { Offset = i, Bytes = Bytes };
                     break;
                 }
             }
-            return v;
+            return found;
         }
 
         public ByteCursor FindFirstOfAny(byte[] values)
         {
             byte b;
             int i, j, c;
-            int ai = values.GetLength(0);
-            ByteCursor v = null;
+            int valueCount = values.Length;
+            ByteCursor found = null;
             c = Bytes.Length;
             for (i = Offset; i < c; i++)
             {
                 b = Bytes[i];
-                for (j = 0; j < ai; j++)
+                for (j = 0; j < valueCount; j++)
                 {
                     if (b == values[j])
                     {
-                        v = new ByteCursor() { Offset = i, Bytes = Bytes };
-                        return v;
+                        found = new ByteCursor() { Offset = i, Bytes = Bytes };
+                        return found;
                     }
                 }
             }
-            return v;
+            return found;
         }
 
         public ByteCursor FindFirstOfAny(string chars)
@@ -419,9 +419,7 @@ namespace EASendMail
 
         public static int CompareString(ByteCursor first, string second)
         {
-            ByteCursor a2 = (ByteCursor)Encoding.UTF8.GetBytes(second);
-
-            return CompareCursors(first, a2);
+            return CompareCursors(first, Encoding.UTF8.GetBytes(second));
         }
 
         public static int CompareCursors(ByteCursor first, ByteCursor second)
@@ -463,8 +461,7 @@ namespace EASendMail
 
         public static int CompareStringIgnoreCase(ByteCursor first, string second)
         {
-            ByteCursor a2 = (ByteCursor)Encoding.UTF8.GetBytes(second);
-            return CompareCursorsIgnoreCase(first, a2);
+            return CompareCursorsIgnoreCase(first, Encoding.UTF8.GetBytes(second));
         }
 
         // compare and ignore case
@@ -507,8 +504,7 @@ namespace EASendMail
 
         public static int CompareStringPrefix(ByteCursor first, string second, int count)
         {
-            ByteCursor a2 = (ByteCursor)Encoding.UTF8.GetBytes(second);
-            return CompareCursorPrefix(first, a2, count);
+            return CompareCursorPrefix(first, Encoding.UTF8.GetBytes(second), count);
         }
 
         public static int CompareCursorPrefix(ByteCursor first, ByteCursor second, int count)
@@ -517,21 +513,21 @@ namespace EASendMail
             int v;
             ByteCursor p1 = first.Clone();
             ByteCursor p2 = second.Clone();
-            int e = 1;
+            int compared = 1;
 
-            while (p1.CurrentByte == p2.CurrentByte && (p1.HasMore && e < count))
+            while (p1.CurrentByte == p2.CurrentByte && (p1.HasMore && compared < count))
             {
                 p1++;
                 p2++;
-                e++;
+                compared++;
             }
 
-            if (p1.CurrentByte == p2.CurrentByte && e == count)
+            if (p1.CurrentByte == p2.CurrentByte && compared == count)
             {
                 return 0;
             }
 
-            if (p1.IsAtEnd && p2.IsAtEnd && e > 1)
+            if (p1.IsAtEnd && p2.IsAtEnd && compared > 1)
             {
                 return 0;
             }
@@ -558,21 +554,20 @@ namespace EASendMail
 
         public static int CompareStringPrefixIgnoreCase(ByteCursor first, string second, int count)
         {
-            ByteCursor a2 = (ByteCursor)Encoding.UTF8.GetBytes(second);
-            return CompareCursorPrefixIgnoreCase(first, a2, count);
+            return CompareCursorPrefixIgnoreCase(first, Encoding.UTF8.GetBytes(second), count);
         }
 
         public static ByteCursor FindSubstring(ByteCursor cursor, string text)
         {
-            ByteCursor a2 = (ByteCursor)Encoding.UTF8.GetBytes(text);
-            ByteCursor pb = cursor.Clone();
-            while (!pb.IsAtEnd)
+            ByteCursor pattern = Encoding.UTF8.GetBytes(text);
+            ByteCursor candidate = cursor.Clone();
+            while (!candidate.IsAtEnd)
             {
-                if (ByteCursor.CompareCursorPrefix(pb, a2, a2.Remaining) == 0)
+                if (ByteCursor.CompareCursorPrefix(candidate, pattern, pattern.Remaining) == 0)
                 {
-                    return pb;
+                    return candidate;
                 }
-                pb++;
+                candidate++;
             }
             return null;
         }
@@ -583,21 +578,21 @@ namespace EASendMail
             int v;
             ByteCursor p1 = first.Clone();
             ByteCursor p2 = second.Clone();
-            int e = 1;
+            int compared = 1;
 
-            while (p1.CurrentLowerByte == p2.CurrentLowerByte && (p1.HasMore && e < count))
+            while (p1.CurrentLowerByte == p2.CurrentLowerByte && (p1.HasMore && compared < count))
             {
                 p1++;
                 p2++;
-                e++;
+                compared++;
             }
 
-            if (p1.CurrentLowerByte == p2.CurrentLowerByte && e == count)
+            if (p1.CurrentLowerByte == p2.CurrentLowerByte && compared == count)
             {
                 return 0;
             }
 
-            if (p1.IsAtEnd && p2.IsAtEnd && e > 1)
+            if (p1.IsAtEnd && p2.IsAtEnd && compared > 1)
             {
                 return 0;
             }
@@ -625,8 +620,7 @@ namespace EASendMail
 
         public override string ToString()
         {
-            int len = this.Remaining;
-            return Encoding.UTF8.GetString(Bytes, this.Offset, len);
+            return Encoding.UTF8.GetString(Bytes, this.Offset, this.Remaining);
         }
 
         protected internal void SetCurrentByte(byte value)

@@ -562,7 +562,7 @@ namespace EASendMail
 
         public static int Compare(ByteString first, ByteString second, bool ignoreCase)
         {
-            if ((object)first == (object)second)
+            if (first == second)
             {
                 return 0;
             }
@@ -599,7 +599,7 @@ namespace EASendMail
 
         public static int CompareRange(ByteString first, int firstIndex, ByteString second, int secondIndex, int length, bool ignoreCase)
         {
-            if ((object)first == (object)second && firstIndex == secondIndex)
+            if (first == second && firstIndex == secondIndex)
             {
                 return 0;
             }

@@ -23,7 +23,7 @@ namespace EASendMail
                 }
             }
 
-            byte[] ret = null;
+            byte[] ret;
             // GetValueAndReset returns the finished digest as a buffer, copied out here as a byte
             // array.
             CryptographicBuffer.CopyToByteArray(hasher.GetValueAndReset(), out ret);

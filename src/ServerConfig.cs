@@ -50,15 +50,15 @@ namespace EASendMail
 			this.socksProxyPassword = "";
 			// Splits at the last space, so "smtp.example.com 587" gives Server "smtp.example.com"
 			// and Port 587. A string with no space is taken whole as the server and keeps port 25.
-			int num = serverAndPort.LastIndexOf(" ");
-			if (num != -1)
+			int spaceIndex = serverAndPort.LastIndexOf(" ");
+			if (spaceIndex != -1)
 			{
-				Server = serverAndPort.Substring(0, num).Trim();
+				Server = serverAndPort.Substring(0, spaceIndex).Trim();
 				try
 				{
 					// A port part that does not parse leaves the default 25 in place instead of
 					// failing construction; a parsed 0 also becomes 25 through the Port setter.
-					Port = int.Parse(serverAndPort.Substring(num + 1).Trim());
+					Port = int.Parse(serverAndPort.Substring(spaceIndex + 1).Trim());
 				}
 				catch (Exception)
 				{
