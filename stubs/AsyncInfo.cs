@@ -23,8 +23,8 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         public static IAsyncOperation<TResult> Run<TResult>(Func<CancellationToken, Task<TResult>> taskProvider)
         {
             AsyncWork<TResult> work = new AsyncWork<TResult>();
-            work.Result = AsyncWork.Start(taskProvider, work.Source.Token);
-            work.Task = work.Result;
+            work.ResultTask = AsyncWork.Start(taskProvider, work.Source.Token);
+            work.Task = work.ResultTask;
             return work;
         }
     }
@@ -89,12 +89,12 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
     internal class AsyncWork<TResult> : AsyncWork, IAsyncOperation<TResult>
     {
-        internal Task<TResult> Result;
+        internal Task<TResult> ResultTask;
 
         internal async Task<TResult> WatchResult(CancellationToken token)
         {
             await Watch(token);
-            return Result.Result;
+            return ResultTask.Result;
         }
     }
 
@@ -103,8 +103,8 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         internal static AsyncWork<TResult, TProgress> Run(Func<CancellationToken, Task<TResult>> taskProvider)
         {
             AsyncWork<TResult, TProgress> work = new AsyncWork<TResult, TProgress>();
-            work.Result = Start(taskProvider, work.Source.Token);
-            work.Task = work.Result;
+            work.ResultTask = Start(taskProvider, work.Source.Token);
+            work.Task = work.ResultTask;
             return work;
         }
     }
@@ -121,7 +121,7 @@ namespace System
 
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this global::Windows.Foundation.IAsyncOperation<TResult> source)
         {
-            return ((AsyncWork<TResult>)source).Result.GetAwaiter();
+            return ((AsyncWork<TResult>)source).ResultTask.GetAwaiter();
         }
 
         public static Task AsTask(this global::Windows.Foundation.IAsyncAction source, CancellationToken cancellationToken)

@@ -83,7 +83,7 @@ namespace MailLibrary.Tests
             byte[] data = Sample(200);
             part.Load("data.bin", data);
             string base64 = Encoding.ASCII.GetString(part.EncodedContent);
-            Assert.All(base64.TrimEnd().Split("\r\n"), line => Assert.Equal(76, line.Length < 76 ? 76 : line.Length));
+            Assert.All(base64.TrimEnd().Split("\r\n"), line => Assert.True(line.Length <= 76));
             Assert.Equal(data, Convert.FromBase64String(base64));
 
             part.TransferEncoding = BodyEncoding.EncodingQuotedPrintable;

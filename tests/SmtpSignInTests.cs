@@ -149,7 +149,6 @@ namespace MailLibrary.Tests
             SmtpProtocolException ex = Assert.IsType<SmtpProtocolException>(result.Error);
             Assert.Equal(message, ex.Message);
             Assert.Equal("500", ex.ErrorCode);
-            Assert.Equal(message, ex.Message);
             Assert.Empty(result.Lines);
         }
     }
